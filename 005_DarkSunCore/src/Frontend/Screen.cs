@@ -1,0 +1,2 @@
+using DarkSun.Core.World.Combat;
+namespace DarkSun.Core.Frontend;

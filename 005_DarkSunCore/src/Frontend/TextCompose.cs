@@ -1,0 +1,1 @@
+namespace DarkSun.Core.Frontend;

@@ -1,0 +1,2 @@
+using DarkSun.Core.Cinematics;
+namespace DarkSun.Core.Frontend;

@@ -1,0 +1,115 @@
+namespace DarkSun.Core.Text;
+
+/// <summary>
+/// Values follow declaration order, from Word as 0 to Counter as 3.
+/// </summary>
+public enum FormatArgumentKind { Word, DoubleWord, Text, Counter }
+
+/// <summary>
+/// No member has an explicit value, so each takes its position: PressContinue is 0 and AnswerYesNo
+/// is 1. Inserting or reordering a member shifts every later number.
+/// </summary>
+public enum OriginalMessage
+{
+    PressContinue,
+    AnswerYesNo,
+    DefaultName,
+    NumberedDefault,
+    NoCharacters,
+    DeletePerson,
+    UseableBy,
+    BadControl,
+    BadScriptExit,
+    OutOfAmmo,
+    NoLineOfSight,
+    TooFarAway,
+    NothingHappens,
+    SpellAlreadyKnown,
+    SpellLearned,
+    CannotLearnFromItem,
+    TwoHandedFormat,
+    ArmorBonusFormat,
+    SliderFrameFailed,
+    SliderFillFailed,
+    SphereAir,
+    EnhanceToLevelFormat,
+    PickPower,
+    IsEnhanced,
+    IsLearned,
+    NotEnoughMoney,
+    CannotSell,
+    OfferFormat,
+    ChooseSpell,
+    IsLearnedMark,
+    TurnUndead,
+    CharmedFormat,
+    WeaponInHand,
+    RestRefusal,
+    PartyRests,
+    GameSaved,
+    SaveFailed,
+    SavingGame,
+    LoadingGame,
+    IsLeaderFormat,
+    GuardsFormat,
+    PressRightButton,
+    InactiveCharacter,
+    ComputerControlOn,
+    HelpReturnToGame,
+    HitPointsPrefix,
+    HelpHitPoints,
+    HelpPsionicPoints,
+    HelpCurrentStatus,
+    HelpMusicToggle,
+    HelpMusicVolume,
+    HelpEffectsToggle,
+    HelpEffectsVolume,
+    HelpDifficulty,
+    HelpAnimations,
+    FindMoneyFormat,
+    TooBigToCarry,
+    TooManyItems,
+    GetsItemFormat,
+    SelectFormat,
+    MakeLeaderFormat,
+    ComputerControlPrefix,
+    HelpViewCharacter,
+    HelpViewInventory,
+    HelpCastSpell,
+    HelpSpellEffects,
+    HelpMemorizeSpells,
+    AlignmentLawfulGood,
+    AlignmentLawfulNeutral,
+    AlignmentLawfulEvil,
+    AlignmentNeutralGood,
+    AlignmentTrueNeutral,
+    AlignmentNeutralEvil,
+    AlignmentChaoticGood,
+    AlignmentChaoticNeutral,
+    SpellListHelpFormat,
+    SelectSpellLevel,
+    IllegalPlacement,
+    ArmorCorroded,
+    HaveMorePicks,
+    SpellListZeroFormat,
+    SpellListPluralFormat,
+    NotChosen,
+    ComputerControlLocked,
+    WeaponCorroded,
+    SummoningUnanswered,
+    NoPathFromHere,
+    MonsterDissipates,
+    BackpackFull,
+    NameStringPrefix,
+}
+
+/// <summary>
+/// Values are explicit, and 3 and 7 are unused; the set and clear pairs are adjacent (1 and 2, 9
+/// and 10).
+/// </summary>
+public enum GapOperation : ushort
+{
+    Insert = 0, SetFlag2 = 1, ClearFlag2 = 2, Initialise = 4, CopyOut = 5,
+    Load = 6, Reset = 8, SetFlag4 = 9, ClearFlag4 = 10, GapLeft = 11,
+    GapRight = 12, GrowGapEnd = 13, GrowGapStart = 14, MoveTo = 15,
+}

@@ -1,0 +1,18 @@
+namespace DarkSun.Core.World.Inventory;
+
+/// <summary>A multi-frame UI bitmap, clipped to an interior drawing surface.</summary>
+public interface IPieceBitmap
+{
+    /// <summary>
+    /// Size is per frame, so centring and clipping must pass the same frame that is drawn.
+    /// </summary>
+    int Width(int frame);
+    int Height(int frame);
+
+    /// <summary>Draws an animated piece such as a load bar without moving its origin.</summary>
+    void Draw(int x, int y, int frame);
+
+    /// <summary>Draws a piece clipped to the given rectangle; by default it is drawn unclipped.</summary>
+    void DrawClipped(int x, int y, int frame, int left, int top, int right, int bottom)
+        => Draw(x, y, frame);
+}

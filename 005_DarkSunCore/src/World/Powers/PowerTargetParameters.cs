@@ -1,0 +1,3 @@
+namespace DarkSun.Core.World.Powers
+{
+}
