@@ -42,6 +42,12 @@ public static class GuiEvent
     public const int Close = 1, Control = 2, Idle = 3, Four = 4, Five = 5, Key = 6;
 }
 
+/// <summary>What a window callback returns: 0 keeps the window running, -1 closes it.</summary>
+public static class WindowResult
+{
+    public const int Continue = 0, Closed = -1;
+}
+
 /// <summary>
 /// outX and outY are ref, not out, so the callback need not assign them and the caller must
 /// initialise them first.
