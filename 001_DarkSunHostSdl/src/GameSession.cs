@@ -4,11 +4,9 @@ using DarkSun.Content.Graphics;
 using DarkSun.Core.Audio;
 using DarkSun.Core.Cinematics;
 using DarkSun.Core.Frontend;
-using DarkSun.Core.Interface;
 using DarkSun.Core.Scripting;
 using DarkSun.Core.World;
 using DarkSun.Core.World.Regions;
-using DarkSun.Core.World.Source;
 using DarkSun.Presentation;
 using DarkSun.Persistence;
 

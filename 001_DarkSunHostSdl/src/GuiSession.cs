@@ -50,9 +50,9 @@ internal sealed class GuiSession : IDisposable, IReplaySeam<Func<GuiMessage>>
         // The stack fades through the DAC, reports fatal stops through the
         // session's hook, and reads its clock at the blink rate.
         Stack = GuiStack.Create(resources, new GuiStackOptions(
-            Fade: Dac,
+            Dac: Dac,
             Fatal: fatal,
-            Now: () => (uint)(Environment.TickCount64 * BlinkRate / 1000)));
+            Clock: () => (uint)(Environment.TickCount64 * BlinkRate / 1000)));
         Screen = new SdlScreen(display, Dac);
         Input = new SdlInput(Stack.Input, SdlInput.CurrentShift());
 
@@ -179,7 +179,7 @@ internal sealed class GuiSession : IDisposable, IReplaySeam<Func<GuiMessage>>
                 break;
             }
 
-            if (sdlEvent.Type == SdlNative.SDL_QUIT)
+            if (sdlEvent.Type == SdlNative.EventQuit)
             {
                 // A quit returns at once; events behind it stay in SDL's queue.
                 return false;

@@ -14,7 +14,7 @@ static class Launcher
     /// </summary>
     public static LauncherResult Run(HostSettings settings, string path, string initialFolder)
     {
-        if (!SdlNative.SDL_Init(SdlNative.Video))
+        if (!SdlNative.SDL_Init(SdlNative.InitVideo))
         {
             Console.Error.WriteLine("SDL_Init: " + SdlNative.Error());
             return LauncherResult.Quit;
@@ -25,12 +25,11 @@ static class Launcher
             // resizable window.
             var display = new SdlDisplay(
                 width: 1280, height: 720,
-                fullscreen: true,
+                visible: true,
                 options: new DisplayOptions(false, 0, false, true, false)
                 {
                     OpeningScaleOverride = 1
-                },
-                resizable: true);
+                });
             try
             {
                 var pixels = new uint[1280 * 720];
@@ -106,24 +105,24 @@ static class Launcher
         {
             switch (e.Type)
             {
-                case SdlNative.Quit:
+                case SdlNative.EventQuit:
                     // Events still queued are left unpolled.
                     return false;
                 // This case must stay above the plain `KeyDown` case, or the report's keys would
                 // reach the form too.
-                case SdlNative.KeyDown when ProblemReport.Take(in e):
+                case SdlNative.EventKeyDown when ProblemReport.Take(in e):
                     break;
-                case SdlNative.MouseMotion:
+                case SdlNative.EventMouseMotion:
                     // SDL gives float coordinates; they are truncated to whole pixels.
                     form.Move((int)e.Motion.X, (int)e.Motion.Y);
                     break;
-                case SdlNative.MouseButtonDown when e.Button.Button == SdlNative.ButtonLeft:
+                case SdlNative.EventMouseButtonDown when e.Button.Button == SdlNative.ButtonLeft:
                     form.Down((int)e.Button.X, (int)e.Button.Y);
                     break;
-                case SdlNative.MouseButtonUp when e.Button.Button == SdlNative.ButtonLeft:
+                case SdlNative.EventMouseButtonUp when e.Button.Button == SdlNative.ButtonLeft:
                     form.Up((int)e.Button.X, (int)e.Button.Y);
                     break;
-                case SdlNative.KeyDown:
+                case SdlNative.EventKeyDown:
                     form.Key(e.Keyboard.Symbol, e.Keyboard.Mod);
                     break;
             }

@@ -83,15 +83,22 @@ internal sealed class LauncherTextFace
 
     /// <summary>Draws <paramref name="text"/> so its top-left corner is at (<paramref name="x"/>,
     /// <paramref name="y"/>), with an optional drop shadow <paramref name="shadow"/> pixels down and to the
-    /// right. Returns the x the text ended at.</summary>
+    /// right, and an optional outline <paramref name="strokeWidth"/> pixels wide in <paramref name="stroke"/>.
+    /// Returns the x the text ended at.</summary>
     public int Draw(LauncherCanvas canvas, ReadOnlySpan<char> text, int x, int y, uint colour,
-        int shadow = 0, uint shadowColour = 0u)
+        int shadow = 0, uint shadowColour = 0u, int strokeWidth = 0, uint stroke = 0u)
     {
         if (shadow > 0)
         {
             // The shade first, so the text itself is drawn over it.
             DrawRun(canvas, text, x + shadow, y + shadow, shadowColour);
         }
+
+        // The outline: the run at every offset within the radius, under the text.
+        for (int dy = -strokeWidth; dy <= strokeWidth; dy++)
+            for (int dx = -strokeWidth; dx <= strokeWidth; dx++)
+                if ((dx != 0 || dy != 0) && dx * dx + dy * dy <= strokeWidth * strokeWidth)
+                    DrawRun(canvas, text, x + dx, y + dy, stroke);
 
         return DrawRun(canvas, text, x, y, colour);
     }

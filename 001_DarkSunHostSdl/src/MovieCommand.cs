@@ -1,7 +1,6 @@
 namespace DarkSun.Host.Sdl;
 
 using System.Globalization;
-using DarkSun.Media.Drt;
 using DarkSun.Presentation;
 
 /// <summary>Plays the given scenes' DRT movies in a window, or headless with <c>--hidden</c>, optionally for
@@ -27,7 +26,7 @@ internal static class MovieCommand
             // The limit is in the shell's milliseconds; an infinite limit stays infinite.
             var limited = new LimitedShell(shell, seconds * 1000);
             var host = SdlStoryScenesHost.Create(
-                gui.Stack, gui.Dac, new PaletteCycles(), limited, folder, log: Console.WriteLine);
+                gui.Stack, gui.Dac, new PaletteCycles(), limited, folder, sound: null, log: Console.WriteLine, enabled: true);
             foreach (var n in scenes)
             {
                 // Exit code 2 means the scene file could not be opened. A scene that stops still
@@ -73,8 +72,7 @@ internal static class MovieCommand
             var events = inner.Pump();
             // A quit from the inner shell is kept. The limit takes effect at the first pump at or
             // after it, not exactly on it.
-            events.Quit = events.Quit || inner.Now >= limitMilliseconds;
-            return events;
+            return events with { Quit = events.Quit || inner.Now >= limitMilliseconds };
         }
     }
 }

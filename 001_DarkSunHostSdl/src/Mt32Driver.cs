@@ -1,6 +1,5 @@
 namespace DarkSun.Host.Sdl;
 
-using DarkSun.Audio;
 using DarkSun.Core.Audio;
 
 /// <summary>The MT-32 output: an emulated synthesis fed channel events and SysEx, seeded at start with the part

@@ -3,6 +3,7 @@ using System.Text;
 using DarkSun.Content;
 using DarkSun.Content.Gff;
 using DarkSun.Content.Graphics;
+using DarkSun.Core.Frontend;
 using DarkSun.Core.Objects;
 using DarkSun.Core.World;
 using DarkSun.Presentation;
@@ -65,13 +66,13 @@ internal static class PlayCommand
             // MakeView reads _folder, and GameSession.Open below calls MakeView. So the folder
             // must be set before the session opens.
             _folder = folder;
-            var objects = GameFiles.Open(folder, "GPLDATA.GFF");
+            var shared = GameFiles.Open(folder, "GPLDATA.GFF");
             // A window is interactive only when no snapshot path was given.
-            using var window = new WorldWindow(TextWindowArt.Load(GameFiles.Open(folder, "RESOURCE.GFF"), objects), output is null);
+            using var window = new WorldWindow(TextWindowArt.Load(GameFiles.Open(folder, "RESOURCE.GFF"), shared), output is null);
             var session = GameSession.Open(folder, savePath, window.Text, MakeView, Console.WriteLine);
             var ui = GameFiles.Open(folder, "RESOURCE.GFF");
-            var shared = GameFiles.Open(folder, "SEGOBJEX.GFF");
-            var art = GuiArt.Load(ui, objects, [shared, ui]);
+            var objects = GameFiles.Open(folder, "SEGOBJEX.GFF");
+            var art = GuiArt.Load(ui, shared, [objects, ui]);
             using var player = session.ConnectSound(SoundOutputs(folder, output));
             window.Attach(session, art);
             ConnectEncounters(session, ui);
@@ -437,6 +438,9 @@ internal static class PlayCommand
             case StepKind.Act:
                 Act(window, session, (step.Name, step.A, step.B));
                 break;
+            case StepKind.Title:
+                PressTitle(window, session, step);
+                break;
             default:
                 // Frames steps land here. A count of zero or less runs no frame.
                 for (var frame2 = 0; frame2 < step.A; frame2++) frame();
@@ -471,9 +475,32 @@ internal static class PlayCommand
         var (_, entry) = store.Entry(actor);
         // Byte 29 of the actor's monster record is the one Dump reports as allegiance. Unlike
         // KillParty and Dump, this does not check that the entry is a monster.
-        store.Pool(ObjectKind.Monster)[entry * store.Layout.Stride(ObjectKind.Monster) + 29]
+        store.Pool(ObjectKind.Combatant)[entry * store.Layout.Stride(ObjectKind.Combatant) + 29]
             = PartyAllegiance;
         Console.WriteLine($"actor {actor} has the party's allegiance");
+    }
+
+    /// <summary>
+    /// Opens the title screen over the game and presses one of its buttons by name: start,
+    /// create, load or exit.
+    /// </summary>
+    private static void PressTitle(WorldWindow window, GameSession session, Step step)
+    {
+        var title = GameShell.Title(window, session);
+        title.Open(0);
+        var button = step.Name.ToLowerInvariant() switch
+        {
+            "start" => TitleScreen.StartButton,
+            "create" => TitleScreen.CreateButton,
+            "load" => TitleScreen.LoadButton,
+            "exit" => TitleScreen.ExitButton,
+            _ => 0,
+        };
+        if (button != 0)
+            session.Guard("title", () => title.Callback(GuiMessage.ControlPressed(button)));
+        window.Screens?.Tick();
+        Console.WriteLine($"title {step.Name}: window {(title.IsOpen ? "open" : "closed")}, " +
+            $"running {title.Running}; {window.Screens?.Status}; {Summary(session)}");
     }
 
     private static void TeleportParty(GameSession session, Step step)
@@ -576,12 +603,12 @@ internal static class PlayCommand
     private static void KillParty(GameSession session)
     {
         var world = session.World;
-        var pool = world.Objects.Pool(ObjectKind.Monster);
-        var stride = world.Objects.Layout.Stride(ObjectKind.Monster);
+        var pool = world.Objects.Pool(ObjectKind.Combatant);
+        var stride = world.Objects.Layout.Stride(ObjectKind.Combatant);
         for (var actor = 0; actor < 4; actor++)
         {
             var (kind, entry) = world.Objects.Entry(actor);
-            if (kind != ObjectKind.Monster) continue;
+            if (kind != ObjectKind.Combatant) continue;
             var at = entry * stride;
             // Byte 28 is the one Dump reports as status. Only actors 0 to 3, the four Snapshot
             // reports as the party, are changed, and entries that are not monsters are skipped.
@@ -591,21 +618,21 @@ internal static class PlayCommand
         }
 
         // The party is reset only after all four records have been edited.
-        session.Flow.End.ResetParty();
+        session.World.Flow.End.ResetParty();
         Console.WriteLine($"the party was killed; game over: {world.GameOver}");
     }
 
     private static void Dump(GameSession session)
     {
         var world = session.World;
-        var pool = world.Objects.Pool(ObjectKind.Monster);
-        var stride = world.Objects.Layout.Stride(ObjectKind.Monster);
+        var pool = world.Objects.Pool(ObjectKind.Combatant);
+        var stride = world.Objects.Layout.Stride(ObjectKind.Combatant);
         // Scans actors 0 to 47 and lists only the monster entries. Status is printed as a signed
         // byte.
         for (var actor = 0; actor < 48; actor++)
         {
             var (kind, entry) = world.Objects.Entry(actor);
-            if (kind != ObjectKind.Monster) continue;
+            if (kind != ObjectKind.Combatant) continue;
             var (x, y) = world.Actors.CachedPosition(actor);
             Console.WriteLine($"  actor {actor}: {Encoding.Latin1.GetString(world.Objects.NameString(actor))} " +
                 $"tile ({x >> 4}, {y >> 4}) allegiance {pool[entry * stride + 29]} " +

@@ -108,7 +108,7 @@ internal static class ProblemReport
             Console.Error.WriteLine(message);
         }
 
-        if (!Quiet) SdlNative.SDL_ShowSimpleMessageBox(SdlNative.SDL_MESSAGEBOX_INFORMATION,
+        if (!Quiet) SdlNative.SDL_ShowSimpleMessageBox(SdlNative.MessageBoxInformation,
             "Dark Sun: problem report", message, IntPtr.Zero);
     }
 

@@ -35,22 +35,23 @@ internal sealed class GuiWorldInterface : IWorldInterface
 			(viewX, viewY, screenX, screenY) => session.FindObject(viewX, viewY, screenX, screenY) ?? -1,
 			new SessionMessages(gui, () => modal.Shot(gui)),
 			new GuiInterfaceActions(
-				Save: () => window.SaveMenu?.Open(session, false),
-				Load: () => window.SaveMenu?.Open(session, true),
-				Quit: () =>
+				SaveGame: () => window.SaveMenu?.Open(session, false),
+				LoadGame: () => window.SaveMenu?.Open(session, true),
+				Title: flag => window.OpenTitle?.Invoke(flag),
+				Stop: () =>
 				{
 					if (window.SaveMenu is not null) window.SaveMenu.Stopped = true;
 				},
-				OpenCharacter: slot => screens.BeginCreation(slot, false),
-				OpenContainer: slot => screens.BeginCreation(slot, true)),
-			holdTicks: window.HoldTicks,
-			sound: session.Sound?.Engine,
-			options: session.Sound?.Settings,
-			objectFlags: handle => session.World.ItemUse.Services.ObjectFlags(handle),
-			look: (actor, handle) => session.Guard("look", () => session.Events.Look(actor, handle)),
-			talk: (actor, handle) => session.Guard("talk", () => session.Events.Talk(actor, handle)),
-			center: (actor, redraw) => session.World.Engine.View.CenterOn(actor, redraw),
-			characters: characters);
+				CreateCharacter: slot => screens.BeginCreation(slot, false),
+				EditCharacter: slot => screens.BeginCreation(slot, true)),
+			Wait: window.HoldTicks,
+			Sound: session.Sound?.Engine,
+			Audio: session.Sound?.Settings,
+			ObjectFlags: handle => session.World.ItemUse.Services.ObjectFlags(handle),
+			Look: (actor, handle) => session.Guard("look", () => session.Events.Look(actor, handle)),
+			Talk: (actor, handle) => session.Guard("talk", () => session.Events.Talk(actor, handle)),
+			CenterOn: (actor, redraw) => session.World.Engine.View.CenterOn(actor, redraw),
+			Characters: characters);
 		var iface = new GuiInterface(gui.Stack, session.World, art, () => screens.Characters, host);
 		screens.OpenRemembered = iface.OpenRememberedScreen;
 		// Replaces the constructor's ModalShot with the one the message source captured, so
@@ -123,7 +124,7 @@ internal sealed class SessionMessages(GuiSession session, Action hiddenWait) : I
   if (!session.Visible)
   {
    hiddenWait();
-   return session.HiddenModalAnswer?.Invoke() ?? GuiMessage.KeyPressed((int)Key.Return);
+   return session.HiddenModalAnswer?.Invoke() ?? GuiMessage.KeyPressed(BiosKey.Enter);
   }
   GuiMessage message = default;
   while (true)
@@ -131,10 +132,10 @@ internal sealed class SessionMessages(GuiSession session, Action hiddenWait) : I
    // Throwing unwinds whatever modal loop is waiting, since no further input can come once the
    // window closes.
    if (!session.Pump()) throw new OperationCanceledException("The window was closed.");
-   session.Stack.Poll.Poll(null, ref message);
+   session.Stack.Poll.Poll(null, out message);
    session.Stack.Display.Present();
    session.Present();
-   if (message.Event != (int)EventType.Empty) return message;
+   if (message.Event != 0) return message;
    // Sleeps only when no event arrived, so an idle loop does not spin the CPU.
    SdlNative.SDL_Delay(IdleMilliseconds);
   }

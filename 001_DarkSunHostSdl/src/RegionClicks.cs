@@ -1,3 +1,4 @@
+using DarkSun.Core.Objects;
 using DarkSun.Core.Scripting;
 using DarkSun.Core.World;
 using DarkSun.Core.World.Combat;
@@ -50,11 +51,11 @@ internal sealed class RegionClicks : IObjectActions, ISceneInput
         // Click results with no case here are reported as Ignored.
         return world.CombatInput.LeftClick(screenX, screenY) switch
         {
-            ClickResult.Walked => WalkResult.ToTile,
-            ClickResult.Approached => WalkResult.ToCreature,
+            ClickResult.ToTile => WalkResult.ToTile,
+            ClickResult.ToCreature => WalkResult.ToCreature,
             ClickResult.Menu => WalkResult.Menu,
             ClickResult.Attacked => WalkResult.Attacked,
-            ClickResult.Acted => WalkResult.ObjectAction,
+            ClickResult.ObjectAction => WalkResult.ObjectAction,
             ClickResult.Targeted => WalkResult.Targeted,
             _ => WalkResult.Ignored
         };
@@ -84,7 +85,7 @@ internal sealed class RegionClicks : IObjectActions, ISceneInput
         if (actor < 0 || target == actor) return [];
         // Triggers are keyed on the id as a 16-bit value, so the field is cut to short before
         // matching.
-        var id = (short)world.Objects.ReadField(target, Field.Id);
+        var id = (short)world.Objects.ReadField(target, ObjectStore.ExternalIdField);
         var actions = new List<ObjectAction>();
         void Add(TriggerList list, string name, Func<bool> perform)
         {
@@ -104,7 +105,7 @@ internal sealed class RegionClicks : IObjectActions, ISceneInput
         }
         else
         {
-            Add(TriggerList.Open, "Open", () => events.DoorAction(actor, target));
+            Add(TriggerList.DoorAction, "Open", () => events.DoorAction(actor, target));
             if (template is 1307 or 1310)
                 actions.Add(new ObjectAction("Rest", () => Use(actor, target)));
         }

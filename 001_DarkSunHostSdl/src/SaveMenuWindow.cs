@@ -54,7 +54,7 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
     /// <param name="art">The archives the dialog's art comes from.</param>
     public SaveMenuWindow(GuiArt art, string saveFolder, string pathPrefix = "")
         : this(GuiStack.Create(new GuiGameResources((art ?? throw new ArgumentNullException(nameof(art))).Resource, null),
-            new GuiStackOptions(FatalError: Fatal)), saveFolder, pathPrefix) { }
+            new GuiStackOptions(Fatal: Fatal)), saveFolder, pathPrefix) { }
 
     /// <summary>
     /// A GUI failure throws instead of letting the dialog carry on half built.
@@ -216,7 +216,7 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
     {
         // Messages that arrive before the first open are answered with zero.
         if (_menu is null) return 0;
-        if (message[0] == GuiMessageId.MouseDown) Status = $"click: control {message[1]}";
+        if (message[0] == GuiEvent.Control) Status = $"click: control {message[1]}";
         return _menu.Callback(message);
     }
 
@@ -227,7 +227,7 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
         _routing = true;
         _previousGlobal = _stack.Dispatcher.GlobalHandler;
         _stack.Dispatcher.SetGlobalHandler(message =>
-            message[0] is GuiMessageId.KeyDown && Active ? Callback(message) : _previousGlobal?.Invoke(message) ?? 0);
+            message[0] is GuiEvent.Key && Active ? Callback(message) : _previousGlobal?.Invoke(message) ?? 0);
     }
 
     private void CloseWindow()
@@ -296,10 +296,10 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
 
     void ISaveMenuServices.Message(SaveMenuMessage message)
     {
-        // The status line; a finished save and an empty slot also go to the game's message bar.
-        Status = message switch { SaveMenuMessage.Saving => "Saving game", SaveMenuMessage.Saved => "Game saved", SaveMenuMessage.EmptySlot => OriginalText.Get(OriginalMessage.EmptySlot), _ => "Loading game" };
+        // The status line; a finished save and a failed one also go to the game's message bar.
+        Status = message switch { SaveMenuMessage.Saving => "Saving game", SaveMenuMessage.Saved => "Game saved", SaveMenuMessage.SaveFailed => OriginalText.Get(OriginalMessage.SaveFailed), _ => "Loading game" };
         // The message bar is reached only through a suspended game, so a load shows nothing there.
-        if (message is SaveMenuMessage.Saved or SaveMenuMessage.EmptySlot) _suspended?.World.CombatHost.Message(OriginalText.Get(message == SaveMenuMessage.Saved ? OriginalMessage.GameSaved : OriginalMessage.EmptySlot));
+        if (message is SaveMenuMessage.Saved or SaveMenuMessage.SaveFailed) _suspended?.World.CombatHost.Message(OriginalText.Get(message == SaveMenuMessage.Saved ? OriginalMessage.GameSaved : OriginalMessage.SaveFailed));
     }
 
     void ISaveMenuServices.RestorePreferences(ReadOnlySpan<byte> frame)

@@ -78,7 +78,7 @@ internal sealed class SdlDisplay : IDisposable
         SDL_SetEventFilter(Marshal.GetFunctionPointerForDelegate(s_filter), IntPtr.Zero);
         // Mouse events queued before the filter still carry window coordinates, so they are
         // dropped.
-        SDL_FlushEvents(SdlEventType.MouseMotion, SdlEventType.MouseButtonUp);
+        SDL_FlushEvents(EventMouseMotion, EventMouseButtonUp);
     }
 
     /// <summary>Enlarges the window by the display's scale relative to its pixel density, limited to the usable display area.</summary>
@@ -167,11 +167,11 @@ internal sealed class SdlDisplay : IDisposable
         if (s_current is not { } display) return 1;
         // An SDL event starts with its 32-bit type.
         var type = (uint)Marshal.ReadInt32(sdlEvent);
-        if (type == SdlEventType.KeyDown)
+        if (type == EventKeyDown)
         {
             // Alt+Enter toggles full screen and is kept from the game.
             var key = Marshal.PtrToStructure<SdlKeyboardEvent>(sdlEvent);
-            if (key.Symbol == SdlKey.Return && (key.Mod & (ModLeftAlt | ModRightAlt)) != 0)
+            if (key.Symbol == SdlKeyReturn && (key.Mod & (ModLeftAlt | ModRightAlt)) != 0)
             {
                 // Repeats are still swallowed, but only the first press toggles.
                 if (key.Repeat is 0) display.RequestFullscreenToggle();
@@ -180,7 +180,7 @@ internal sealed class SdlDisplay : IDisposable
             return 1;
         }
         // Covers motion, button down and button up; wheel and other events pass unchanged.
-        if (type < SdlEventType.MouseMotion || type > SdlEventType.MouseButtonUp) return 1;
+        if (type < EventMouseMotion || type > EventMouseButtonUp) return 1;
         // Motion and button events carry their own position: it is rewritten in picture pixels.
         var (pictureX, pictureY) = display.ToPicture(ReadFloat(sdlEvent, 28), ReadFloat(sdlEvent, 32));
         Marshal.WriteInt32(sdlEvent, 28, BitConverter.SingleToInt32Bits(pictureX));
@@ -204,9 +204,9 @@ internal sealed class SdlDisplay : IDisposable
         // The texture is made once, at picture size, on the first Show.
         if (_screen == IntPtr.Zero)
         {
-            _screen = SDL_CreateTexture(Renderer, SdlPixelFormat.ARGB8888, SdlTextureAccess.Static, _width, _height);
+            _screen = SDL_CreateTexture(Renderer, PixelFormatArgb8888, TextureAccessStatic, _width, _height);
             // Nearest-neighbour scaling by default.
-            SDL_SetTextureScaleMode(_screen, _options.Linear ? SdlScaleMode.Linear : SdlScaleMode.Nearest);
+            SDL_SetTextureScaleMode(_screen, _options.Linear ? ScaleModeLinear : ScaleModeNearest);
         }
         // One 32-bit ARGB pixel per entry, so a row is width times 4 bytes.
         SDL_UpdateTexture(_screen, IntPtr.Zero, screen, _width * 4);

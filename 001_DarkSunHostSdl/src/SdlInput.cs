@@ -147,15 +147,15 @@ internal sealed class SdlInput
     {
         switch (e.Type)
         {
-            case SdlNative.SDL_EVENT_KEY_DOWN:
+            case SdlNative.EventKeyDown:
                 return Key(e.Keyboard.Scancode, e.Keyboard.Mod, down: true);
-            case SdlNative.SDL_EVENT_KEY_UP:
+            case SdlNative.EventKeyUp:
                 return Key(e.Keyboard.Scancode, e.Keyboard.Mod, down: false);
-            case SdlNative.SDL_EVENT_MOUSE_MOTION:
+            case SdlNative.EventMouseMotion:
                 return Move((int)e.Motion.X, (int)e.Motion.Y);
-            case SdlNative.SDL_EVENT_MOUSE_BUTTON_DOWN:
+            case SdlNative.EventMouseButtonDown:
                 return Button(e.Button.Button, down: true, (int)e.Button.X, (int)e.Button.Y);
-            case SdlNative.SDL_EVENT_MOUSE_BUTTON_UP:
+            case SdlNative.EventMouseButtonUp:
                 return Button(e.Button.Button, down: false, (int)e.Button.X, (int)e.Button.Y);
             default:
                 return false;
@@ -275,9 +275,9 @@ internal sealed class SdlInput
         // untouched.
         ushort condition = button switch
         {
-            SdlNative.SDL_BUTTON_LEFT   => down ? LeftPress : LeftRelease,
-            SdlNative.SDL_BUTTON_RIGHT  => down ? RightPress : RightRelease,
-            SdlNative.SDL_BUTTON_MIDDLE => down ? MiddlePress : MiddleRelease,
+            SdlNative.ButtonLeft => down ? LeftPress : LeftRelease,
+            SdlNative.ButtonRight => down ? RightPress : RightRelease,
+            SdlNative.ButtonMiddle => down ? MiddlePress : MiddleRelease,
             _ => (ushort)0,
         };
         return condition != 0 && Mouse(condition, x, y);

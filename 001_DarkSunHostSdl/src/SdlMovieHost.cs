@@ -1,7 +1,6 @@
 using DarkSun.Content.Gff;
 using DarkSun.Content.Graphics;
 using DarkSun.Core.Cinematics;
-using DarkSun.Host.Sdl.Interop;
 using DarkSun.Presentation;
 using DarkSun.Presentation.Gui;
 

@@ -215,6 +215,9 @@ internal static partial class SdlNative
     internal const uint MessageBoxWarning = 0x20;
     internal const uint MessageBoxInformation = 0x40;
 
+    internal const ushort KMOD_LEFTCTRL = 0x0040;  // SDL_KMOD_LCTRL
+    internal const ushort KMOD_RIGHTCTRL = 0x0080; // SDL_KMOD_RCTRL
+
     [LibraryImport(LibraryName)]
     internal static partial ushort SDL_GetModState();
 

@@ -117,7 +117,7 @@ internal sealed class SdlSound : IDisposable
 	public IReadOnlyList<string> Notes => _outputs.Notes;
 
 	/// <summary>
-	/// Opens the game's sound over SDL2: the catalogue the executable
+	/// Opens the game's sound over SDL3: the catalogue the executable
 	/// carries, and the digital and music outputs <see cref="SdlSoundOutputs.Open"/>
 	/// brings up.
 	/// </summary>

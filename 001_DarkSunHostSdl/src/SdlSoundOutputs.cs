@@ -42,7 +42,7 @@ internal sealed record SdlSoundOutputs(ISoundResources Resources,
 		{
 			// When SdlPcmOutput cannot open, the effects go to a silent output and a note records
 			// it.
-			pcm = SdlPcmOutput.Open(out var reason) ?? new SilentPcmOutput();
+			pcm = (IPcmOutput?)SdlPcmOutput.Open(out var reason) ?? new SilentPcmOutput();
 			if (pcm is SilentPcmOutput)
 				notes.Add("No digital audio: the sound effects are silent.");
 		}

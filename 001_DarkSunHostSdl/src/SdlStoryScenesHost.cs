@@ -3,7 +3,6 @@ using DarkSun.Content.Gff;
 using DarkSun.Content.Graphics;
 using DarkSun.Core.Audio;
 using DarkSun.Core.Cinematics;
-using DarkSun.Host.Sdl.Interop;
 using DarkSun.Core.World;
 using DarkSun.Presentation;
 using DarkSun.Presentation.Gui.Interface;

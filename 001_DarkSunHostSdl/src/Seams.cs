@@ -23,19 +23,6 @@ internal interface ISceneInput
     int PointerAt(int x, int y);
 }
 
-/// <summary>Draws the map and finds what lies under a point.</summary>
-internal interface IWorldView
-{
-    Palette Palette { get; }
-
-    void Draw(IndexedCanvas target, GameWorld world, int viewX, int viewY);
-    /// <summary>
-    /// Null means nothing lies under that screen point.
-    /// </summary>
-    int? ObjectAt(GameWorld world, int viewX, int viewY, int screenX, int screenY);
-    IndexedImage Sprite(ActorTable actors, int actor, int frame);
-}
-
 /// <summary>
 /// ObjectAt with the world already bound, leaving only the view and screen coordinates.
 /// </summary>

@@ -30,7 +30,7 @@ internal sealed class StackGameOver : IGameOverHost, IGuiMessageSource
         _backdrop = backdrop;
     }
 
-    /// <summary>What the player sees now, 640x400 ARGB.</summary>
+    /// <summary>What the player sees now, 320x200 ARGB.</summary>
     public uint[] Capture() => _session.Capture();
 
     /// <summary>The backdrop at palette precision: no interpolation, no filtering, because
@@ -73,10 +73,10 @@ internal sealed class StackGameOver : IGameOverHost, IGuiMessageSource
         }
         // The window opens before the picture is drawn, so the picture lands over it. A missing
         // picture leaves the window without one.
-        _window = _session.Stack.OpenWindow(Window) ??
+        _window = _session.Stack.OpenWindow(Window, 0, 0) ??
             throw new InvalidDataException("The game-over window could not be opened.");
         var picture = _session.Stack.Resources.LoadGuiBitmap("BMP ", Picture);
-        if (picture != null) _session.Stack.Drawing.DrawBitmap(0, PictureLeft, PictureTop, 0, picture);
+        if (picture != null) _session.Stack.Drawing.DrawBitmap(0, PictureLeft, PictureTop, 0, picture, 0);
         return _window.Controls;
     }
 
@@ -119,7 +119,7 @@ internal sealed class StackGameOver : IGameOverHost, IGuiMessageSource
             if (_session.Stack.Input.Append(appended) == 0)
             {
                 GuiMessage discarded = default;
-                _session.Stack.Poll.Poll(null, ref discarded);
+                _session.Stack.Poll.Poll(null, out discarded);
             }
             // The OK press is returned whatever the append or poll produced, so a hidden session
             // never waits.
@@ -131,12 +131,12 @@ internal sealed class StackGameOver : IGameOverHost, IGuiMessageSource
             // A false pump ends the wait with a cancellation instead of polling a closed session.
             if (!_session.Pump())
                 throw new OperationCanceledException("The game-over window was closed.");
-            _session.Stack.Poll.Poll(null, ref message);
+            _session.Stack.Poll.Poll(null, out message);
             // Presenting on every pass, message or not, keeps the screen current. The delay stops
             // an empty queue from spinning the loop.
             _session.Stack.Display.Present();
             _session.Present();
-            if (message.Event != GuiMessage.None) return message;
+            if (message.Event != 0) return message;
             SdlNative.SDL_Delay(IdleMilliseconds);
         }
     }

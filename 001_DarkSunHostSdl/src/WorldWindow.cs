@@ -165,6 +165,11 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
         /// <summary>The save the overlay's Load chose, for the host's next play.</summary>
         public string LoadedPath { get; private set; }
 
+    /// <summary>The window's GUI session: its stack, screen and input.</summary>
+    internal GuiSession Gui => _gui;
+    /// <summary>Opens the title screen (the game shell sets it; the screens' Title calls it).</summary>
+    internal Action<int> OpenTitle { get; set; }
+
     public void Attach(GameSession session, GuiArt gui = null)
     {
         _session = session;
@@ -213,7 +218,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
         // The game opens looking at the player.
         if (session.Clicks.Controlled >= 0)
         {
-            session.World.Engine.View.CenterOn(session.Clicks.Controlled);
+            session.World.Engine.View.CenterOn(session.Clicks.Controlled, 0);
         }
     }
 
@@ -453,7 +458,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
         }
         while (SdlNative.SDL_PollEvent(out var ev))
         {
-            if (ev.Type == SdlNative.SDL_QUIT)
+            if (ev.Type == SdlNative.EventQuit)
             {
                 // True means the quit key went to the game and the game carried on, so polling
                 // continues. Anywhere AskQuit refuses, the close request ends the loop at once.
@@ -467,7 +472,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
             _eventsSeen = true;
             // The press is judged before the input is handled and drained, so a window opened by
             // the press's own delivery does not take it from the scene.
-            if (ev.Type == SdlNative.SDL_MOUSEBUTTONDOWN)
+            if (ev.Type == SdlNative.EventMouseButtonDown)
                 NotePress();
             _gui.Input.Handle(ev);
             Drain();
@@ -476,7 +481,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
                 return false;
             }
 
-            Scene(ev.Type, ev.Type is SdlNative.SDL_MOUSEBUTTONDOWN or SdlNative.SDL_MOUSEBUTTONUP ? ev.Button.Button : (byte)0);
+            Scene(ev.Type, ev.Type is SdlNative.EventMouseButtonDown or SdlNative.EventMouseButtonUp ? ev.Button.Button : (byte)0);
         }
         // A load chosen in the save overlay, or the game's end, closes the window.
         return LoadedPath == null && !QuitToTitle;
@@ -496,7 +501,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
     {
         _gui.Input.Move(x, y);
         Drain();
-        Scene(SdlNative.SDL_MOUSEMOTION, 0);
+        Scene(SdlNative.EventMouseMotion, 0);
     }
 
     internal void PointerClick(int x, int y, bool right)
@@ -507,20 +512,20 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
 
     internal void PointerPress(int x, int y, bool right)
     {
-        var button = right ? SdlNative.SDL_BUTTON_RIGHT : SdlNative.SDL_BUTTON_LEFT;
+        var button = right ? SdlNative.ButtonRight : SdlNative.ButtonLeft;
         PointerMove(x, y);
         NotePress();
         _gui.Input.Button(button, true, x, y);
         Drain();
-        Scene(SdlNative.SDL_MOUSEBUTTONDOWN, button);
+        Scene(SdlNative.EventMouseButtonDown, button);
     }
 
     internal void PointerRelease(int x, int y, bool right)
     {
-        var button = right ? SdlNative.SDL_BUTTON_RIGHT : SdlNative.SDL_BUTTON_LEFT;
+        var button = right ? SdlNative.ButtonRight : SdlNative.ButtonLeft;
         _gui.Input.Button(button, false, x, y);
         Drain();
-        Scene(SdlNative.SDL_MOUSEBUTTONUP, button);
+        Scene(SdlNative.EventMouseButtonUp, button);
     }
 
     internal bool KeyWordPressed(ushort word)
@@ -541,7 +546,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
             // most DrainLimit messages go per call; the rest wait for the next drain.
             if (session != null)
                 session.Dialog = true;
-            stack.Poll.Poll(null, ref message);
+            stack.Poll.Poll(null, out message);
             // The interface's own deliveries first.
             if (Interface?.Handle(message) == true)
             {
@@ -552,7 +557,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
                 continue;
             }
 
-            if (message.Event == GuiEvent.KeyWord)
+            if (message.Event == GuiEvent.Key)
                 WorldKey((ushort)message.KeyWord);
             stack.Dispatcher.DispatchAndPresent(message, stack.Display);
             _quit |= session != null && !session.Dialog;
@@ -609,29 +614,29 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
     internal void SceneClickAt(int x, int y)
     {
         _gui.Input.Move(x, y);
-        Scene(SdlNative.SDL_MOUSEMOTION, 0);
+        Scene(SdlNative.EventMouseMotion, 0);
         NotePress();
-        Scene(SdlNative.SDL_MOUSEBUTTONDOWN, SdlNative.SDL_BUTTON_LEFT);
-        Scene(SdlNative.SDL_MOUSEBUTTONUP, SdlNative.SDL_BUTTON_LEFT);
+        Scene(SdlNative.EventMouseButtonDown, SdlNative.ButtonLeft);
+        Scene(SdlNative.EventMouseButtonUp, SdlNative.ButtonLeft);
     }
 
     internal void SceneRightClickAt(int x, int y)
     {
         _gui.Input.Move(x, y);
-        Scene(SdlNative.SDL_MOUSEMOTION, 0);
+        Scene(SdlNative.EventMouseMotion, 0);
         NotePress();
-        Scene(SdlNative.SDL_MOUSEBUTTONDOWN, SdlNative.SDL_BUTTON_RIGHT);
-        Scene(SdlNative.SDL_MOUSEBUTTONUP, SdlNative.SDL_BUTTON_RIGHT);
+        Scene(SdlNative.EventMouseButtonDown, SdlNative.ButtonRight);
+        Scene(SdlNative.EventMouseButtonUp, SdlNative.ButtonRight);
     }
 
     /// <summary>The mouse's way into the scene: motion hovers and tracks, a press goes to the interface first and then to the scene, a release clicks the scene or the automap.</summary>
     private void Scene(uint type, byte button)
     {
         var (x, y) = _gui.Input.Pointer;
-        var right = button == SdlNative.SDL_BUTTON_RIGHT;
+        var right = button == SdlNative.ButtonRight;
         switch (type)
         {
-            case SdlNative.SDL_MOUSEMOTION:
+            case SdlNative.EventMouseMotion:
                 _mouse = (x, y);
                 Automap?.Move(x, y);
                 if (SceneOwns(x, y))
@@ -641,8 +646,8 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
                 // A point covered by a panel or window reaches the interface with x as -1.
                 Interface?.PointerMoved(PanelFree(x, y) ? x : -1, y);
                 return;
-            case SdlNative.SDL_MOUSEBUTTONDOWN:
-                if (button != SdlNative.SDL_BUTTON_LEFT && !right)
+            case SdlNative.EventMouseButtonDown:
+                if (button != SdlNative.ButtonLeft && !right)
                     return;
                 // Each press starts with nothing acted on. A press the interface takes never
                 // reaches the scene.
@@ -660,8 +665,8 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
                     Click(x, y, right);
                 }
                 return;
-            case SdlNative.SDL_MOUSEBUTTONUP:
-                if (button != SdlNative.SDL_BUTTON_LEFT && !right)
+            case SdlNative.EventMouseButtonUp:
+                if (button != SdlNative.ButtonLeft && !right)
                     return;
                 if (_pressActed)
                 {
@@ -671,7 +676,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
                 // While the automap is open, only a left release clicks it.
                 if (Automap is { Active: true })
                 {
-                    if (button == SdlNative.SDL_BUTTON_LEFT)
+                    if (button == SdlNative.ButtonLeft)
                         Automap.Click(x, y);
                 }
                 else if (_pressOnScene && SceneOwns(x, y))

@@ -3,6 +3,7 @@ using DarkSun.Core.Characters;
 using DarkSun.Core.Frontend;
 using DarkSun.Core.World;
 using DarkSun.Core.World.PartyScreens;
+using CharacterRoster = DarkSun.Core.Characters.CharacterRoster;
 
 namespace DarkSun.Persistence;
 

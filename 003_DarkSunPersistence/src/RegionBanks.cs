@@ -127,12 +127,12 @@ public sealed class RegionBanks : IRegionBanks
     // The tables read from the bank, into the destination world.
     private static void LoadTables(GameWorld world, GameWorld read)
     {
-        // Only the item, stack and actor pools are carried over.
+        // Only the item, combatant and character pools are carried over.
         world.Objects.Load(read.Objects.Catalog, new Dictionary<ObjectKind, byte[]>
         {
             [ObjectKind.Item] = read.Objects.Pool(ObjectKind.Item),
-            [ObjectKind.Stack] = read.Objects.Pool(ObjectKind.Stack),
-            [ObjectKind.Actor] = read.Objects.Pool(ObjectKind.Actor),
+            [ObjectKind.Combatant] = read.Objects.Pool(ObjectKind.Combatant),
+            [ObjectKind.Character] = read.Objects.Pool(ObjectKind.Character),
         });
         world.Objects.FreeItemRecord = read.Objects.FreeItemRecord;
         world.Actors.Load(read.Actors.Records);
@@ -140,10 +140,10 @@ public sealed class RegionBanks : IRegionBanks
         world.Paths.Load(read.Paths.Records);
         world.Resolver.Visible.Load(read.Resolver.Visible.Records);
         var f = read.Resolver.FreeLists;
-        // Heads are restored for the problem, visible and live lists, counts only for visible and
-        // live.
-        world.Resolver.FreeLists.Restore(f.Head(CatalogList.Problem), f.Head(CatalogList.Visible),
-            f.Head(CatalogList.Live), f.Count(CatalogList.Visible), f.Count(CatalogList.Live));
+        // Heads are restored for the order-slot, reserved and actor lists, counts only for reserved
+        // and actors.
+        world.Resolver.FreeLists.Restore(f.Head(CatalogList.OrderSlots), f.Head(CatalogList.Reserved),
+            f.Head(CatalogList.Actors), f.Count(CatalogList.Reserved), f.Count(CatalogList.Actors));
     }
 
     // The world's own builder, or one attached for it when it has none.

@@ -83,7 +83,7 @@ public sealed class SaveMenuDisk(
             || !banks.Serialize(world, 0, Encoding.Latin1.GetBytes(caption))) return false;
         // The working save, overlaid with the chunks the world's archive saved.
         var archive = banks.Working.WithOthers(world.Regions.Archive.Saved()
-            .Select(c => new SaveChunk(new GffTag(c.Type), c.Id, c.Bytes)));
+            .Select(c => new SaveChunk(new GffTag(c.Tag), c.Id, c.Bytes)));
         // The archive is overlaid in place only while it still matches its source chunk for chunk.
         // Any appended chunk makes it pack.
         return slots.Write(path, archive.ToArchive().ToBytes());
@@ -101,6 +101,6 @@ public sealed class SaveMenuDisk(
         _loaded = slots.Read(path);
         // The loader gets the resolved file under the folder, not the path as passed. It runs only
         // once the archive has parsed.
-        return _loaded != null && load!(_loaded, slots.Resolve(path));
+        return _loaded != null && load != null && load(_loaded, slots.Resolve(path));
     }
 }

@@ -169,8 +169,8 @@ public static class SavedBanks
         PutBlock(blocks, 3, world.Objects.Catalog);
         PutBlock(blocks, 4, world.Paths.Records);
         // A missing pool becomes an all-zero block of the pool's capacity.
-        PutBlock(blocks, 5, world.Objects.Pool(ObjectKind.Character) ?? Array.Empty<byte>());
-        PutBlock(blocks, 6, world.Objects.Pool(ObjectKind.Npc) ?? Array.Empty<byte>());
+        PutBlock(blocks, 5, world.Objects.Pool(ObjectKind.Combatant) ?? Array.Empty<byte>());
+        PutBlock(blocks, 6, world.Objects.Pool(ObjectKind.Character) ?? Array.Empty<byte>());
         PutBlock(blocks, 7, world.Objects.Pool(ObjectKind.Item) ?? Array.Empty<byte>());
         VisibleObjects visible = world.Resolver.Visible;
         // Count << 3 is Count eight-byte records, so 5 records give 40 bytes; the slice never runs
@@ -178,13 +178,13 @@ public static class SavedBanks
         PutBlock(blocks, 8, visible.Records[..Math.Min((ushort)(visible.Count << 3), visible.Records.Length)]);
         PutBlock(blocks, 9, PackVisibility(world.Map));
         CatalogFreeLists free = world.Resolver.FreeLists;
-        PutBlock(blocks, 10, Word(free.Head(CatalogList.Actors)));
+        PutBlock(blocks, 10, Word(free.Head(CatalogList.OrderSlots)));
         PutBlock(blocks, 11, Word(world.Orders.Head));
-        PutBlock(blocks, 12, Word(free.Head(CatalogList.Objects)));
+        PutBlock(blocks, 12, Word(free.Head(CatalogList.Actors)));
         PutBlock(blocks, 13, Word((short)world.Objects.FreeItemRecord));
-        PutBlock(blocks, 14, Word(free.Head(CatalogList.Visibility)));
-        PutBlock(blocks, 15, Word(free.Count(CatalogList.Objects)));
-        PutBlock(blocks, 0x10, Word(free.Count(CatalogList.Visibility)));
+        PutBlock(blocks, 14, Word(free.Head(CatalogList.Reserved)));
+        PutBlock(blocks, 15, Word(free.Count(CatalogList.Actors)));
+        PutBlock(blocks, 0x10, Word(free.Count(CatalogList.Reserved)));
     }
 
     private static void PutBankZeroBlocks(GameWorld world, Dictionary<int, byte[]> blocks, SaveBank? previous, ScriptVariables? variables, Func<int, byte[]?>? engineBlocks)

@@ -65,6 +65,8 @@ public sealed class SavedCharacterFile(GameWorld world, string path, string? see
             // file itself is only read.
             if (_changed && _stream is not null)
             {
+                // The directory is held in memory until flushed; the image needs it.
+                _archive?.Flush();
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
                 File.WriteAllBytes(FilePath, _stream.ToArray());
             }
@@ -134,6 +136,19 @@ public sealed class SavedCharacterFile(GameWorld world, string path, string? see
         _changed = true;
     }
 
+    /// <summary>Removes a character's record.</summary>
+    public void DeleteChunk(int resource) => Delete(Character.Value, resource);
+
+    /// <summary>Sets a character's id. The old id chunk is removed first: the set refuses to
+    /// write over an id it holds.</summary>
+    public void WriteId(int resource, short value)
+    {
+        Delete(Id.Value, resource);
+        byte[] bytes = new byte[2];
+        BinaryPrimitives.WriteInt16LittleEndian(bytes, value);
+        Write(Id.Value, resource, bytes);
+    }
+
     public bool Write(uint tag, int id, ReadOnlySpan<byte> bytes)
     {
         if (!Select())
@@ -169,7 +184,9 @@ public sealed class SavedCharacterFile(GameWorld world, string path, string? see
     {
         if (_stream is not null)
         {
-            // While loaded, reads parse the current image, so writes not yet saved are seen.
+            // While loaded, reads parse the current image, so writes not yet saved are seen; the
+            // directory is flushed into it first.
+            _archive?.Flush();
             return GffArchive.Parse(_stream.ToArray()).ReadChunk(tag, id);
         }
 
@@ -188,8 +205,8 @@ public sealed class SavedCharacterFile(GameWorld world, string path, string? see
         private readonly byte[] _record = record;
 
         /// <summary>
-        /// Serves only the character kind, always from the single record.
+        /// Serves only the record kind, always from the single record.
         /// </summary>
-        public byte[]? Read(ResourceKind kind, int resource) => kind == ResourceKind.Character ? _record : null;
+        public byte[]? Read(ResourceKind kind, int resource) => kind == ResourceKind.Records ? _record : null;
     }
 }

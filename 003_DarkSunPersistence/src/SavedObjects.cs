@@ -57,14 +57,14 @@ public static class SavedObjects
         ArgumentNullException.ThrowIfNull(store);
         ArgumentNullException.ThrowIfNull(bank);
 
-        // Other blocks are carried over; store kind Character goes to block 5 and Npc to block 6,
-        // the same numbering SavedBanks uses.
+        // Other blocks are carried over; store kind Combatant goes to block 5 and Character to block
+        // 6, the same numbering SavedBanks uses.
         return new SaveBank(bank.Number, new Dictionary<int, byte[]>(bank.Blocks)
         {
             [Catalog] = store.Catalog.ToArray(),
             [Items] = (byte[])store.Pool(ObjectKind.Item).Clone(),
-            [Combatants] = (byte[])store.Pool(ObjectKind.Character).Clone(),
-            [Characters] = (byte[])store.Pool(ObjectKind.Npc).Clone(),
+            [Combatants] = (byte[])store.Pool(ObjectKind.Combatant).Clone(),
+            [Characters] = (byte[])store.Pool(ObjectKind.Character).Clone(),
         });
     }
 }

@@ -45,6 +45,8 @@ public static class SavedWorld
     public const int EffectCount = 25;
     internal const int QueuedEffects = 24;
     private const int QueuedEventsFirst = 26, QueuedEventsSecond = 27;
+    /// <summary>The two timed-event queues: 0 of 100 rows, 1 of 50.</summary>
+    private static class DuplicateQueue { public const int First = 0, Second = 1; }
     private const int QueuedEventCounts = 28;
     public const int Region = 17;
     public const int Statuses = 18;

@@ -131,6 +131,36 @@ public sealed class DrawContext : IGuiDrawContext
         return 0;
     }
 
+    /// <summary>
+    /// Runs <paramref name="draw"/> once for each rectangle of the clip region, handing it a window
+    /// over that rectangle on the page the draw surface belongs to, so what it paints stays inside
+    /// the clip. Parts off the page are cut; each window is deleted after its draw.
+    /// </summary>
+    internal void EachClip(Action<short> draw)
+    {
+        if (DrawSurface < 0)
+        {
+            return;
+        }
+
+        ushort page = _surfaces.Root((ushort)DrawSurface);
+        for (int index = 0; index < ClipRegion.Count; index++)
+        {
+            GuiRectangle clip = ClipRegion[index];
+            short left = (short)Math.Max(clip.Left, _surfaces.Left(page));
+            short top = (short)Math.Max(clip.Top, _surfaces.Top(page));
+            short right = (short)Math.Min(clip.Right, _surfaces.Right(page));
+            short bottom = (short)Math.Min(clip.Bottom, _surfaces.Bottom(page));
+            ushort window = left <= right && top <= bottom
+                ? _surfaces.CreateSub(page, left, top, right, bottom) : ushort.MaxValue;
+            if (window != ushort.MaxValue)
+            {
+                draw((short)window);
+                _surfaces.Delete(window);
+            }
+        }
+    }
+
     private UiFont RequireFont() =>
         ActiveFont ?? throw new InvalidOperationException("No active font is set.");
 

@@ -3,7 +3,6 @@ using DarkSun.Core.Objects;
 using DarkSun.Core.Text;
 using DarkSun.Core.World;
 using DarkSun.Core.World.Inventory;
-using DarkSun.Core.World.Partition;
 using DarkSun.Core.World.PartyScreens;
 using DarkSun.Core.World.Regions;
 
@@ -113,10 +112,10 @@ public sealed class NamePlate
         // The second item is the subject's slot in the combat presentation pool. Each record sits
         // at slot × stride, and the moves count is read by the same slot.
         var characterSlot = objects.Entry(subject).Item2;
-        var store = objects.Pool(ObjectKind.CombatPresentation);
-        var tableStore = objects.Pool(ObjectKind.Object);
-        var combat = store.AsSpan(characterSlot * objects.Layout.Stride(ObjectKind.CombatPresentation));
-        var table = tableStore.AsSpan(characterIndex * objects.Layout.Stride(ObjectKind.Object));
+        var store = objects.Pool(ObjectKind.Combatant);
+        var tableStore = objects.Pool(ObjectKind.Character);
+        var combat = store.AsSpan(characterSlot * objects.Layout.Stride(ObjectKind.Combatant));
+        var table = tableStore.AsSpan(characterIndex * objects.Layout.Stride(ObjectKind.Character));
 
         Line(window, plateWidth, Name(combat), NameY);
 

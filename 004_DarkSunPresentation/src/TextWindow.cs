@@ -59,10 +59,10 @@ public sealed class TextWindow : IScriptText
     private static readonly byte[] Close = "CLOSE"u8.ToArray();
     private static readonly byte[] NewLineText = "\n"u8.ToArray();
     private static readonly byte[] ContinueTitle =
-        Encoding.Latin1.GetBytes(OriginalText.Get(OriginalMessage.ContinueTitle)).ToArray();
+        Encoding.Latin1.GetBytes(OriginalText.Get(OriginalMessage.PressContinue)).ToArray();
     private static readonly byte[] ContinueItem = "Continue"u8.ToArray();
     private static readonly byte[] YesNoTitle =
-        Encoding.Latin1.GetBytes(OriginalText.Get(OriginalMessage.YesNoTitle)).ToArray();
+        Encoding.Latin1.GetBytes(OriginalText.Get(OriginalMessage.AnswerYesNo)).ToArray();
     private static readonly byte[] Yes = "Yes"u8.ToArray();
     private static readonly byte[] No = "No"u8.ToArray();
     private readonly ITextWindowInput _input;
@@ -88,7 +88,7 @@ public sealed class TextWindow : IScriptText
     public int MenuPage { get; private set; }
 
     public bool IsYesNo => Encoding.Latin1.GetString(Title)
-        .Equals(OriginalText.Get(OriginalMessage.YesNoTitle), StringComparison.OrdinalIgnoreCase);
+        .Equals(OriginalText.Get(OriginalMessage.AnswerYesNo), StringComparison.OrdinalIgnoreCase);
 
     /// <summary>CLOSE closes all, END shows the text, otherwise the text is appended.</summary>
     public void Print(ReadOnlySpan<byte> text, int mode)

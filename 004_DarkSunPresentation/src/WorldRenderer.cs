@@ -1,4 +1,5 @@
 using System.IO;
+using DarkSun.Content.Gff;
 using DarkSun.Content.Graphics;
 using DarkSun.Content.World;
 using DarkSun.Core.World;
@@ -39,6 +40,13 @@ public sealed class WorldRenderer
         _art = art ?? throw new ArgumentNullException(nameof(art));
         _tiles = tiles;
         Palette = palette ?? throw new ArgumentNullException(nameof(palette));
+    }
+
+    /// <summary>The active region's world: its map's tiles, its palette (or the kept one) and its art
+    /// from the shared archive and the bitmap archives, in the order given.</summary>
+    public WorldRenderer(GffArchive region, GffArchive shared, Palette? kept, IReadOnlyList<GffArchive> bitmaps)
+        : this(Open(region, shared, kept, [.. bitmaps], out byte[]? tiles, out Palette palette), tiles, palette)
+    {
     }
 
     /// <summary>The palette the region is drawn with.</summary>

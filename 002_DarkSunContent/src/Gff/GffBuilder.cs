@@ -59,8 +59,10 @@ public sealed class GffBuilder
             named.AddRange(order.Where(t => !typeOrder.Contains(t)));
             order = named;
         }
+        // Each type's entries are listed by ascending id, which the in-place writer's binary
+        // search needs; the data stays in the order it was added.
         byte[] directory = GffDirectory.Create(order.Select(t =>
-                (GffType)new OrdinaryGffType(t, entries[t])).ToList())
+                (GffType)new OrdinaryGffType(t, entries[t].OrderBy(e => e.Id).ToList())).ToList())
             .Encode();
 
         // Header, data and directory, with no gaps between them.

@@ -221,7 +221,7 @@ public sealed class OpenGffArchive
     /// Nothing is written while clean. On the listed I/O errors it returns false and leaves Dirty
     /// set, so a later Flush retries. Other exceptions propagate.
     /// </summary>
-    internal bool Flush()
+    public bool Flush()
     {
         if (Dirty)
         {
@@ -329,7 +329,7 @@ public sealed class OpenGffArchive
         return -1;
     }
 
-    internal (uint Size, uint Offset) ChunkRecord(int at) => (ReadU32(at + 4), ReadU32(at + 8));
+    internal (uint Offset, uint Size) ChunkRecord(int at) => (ReadU32(at + 4), ReadU32(at + 8));
 
     /// <summary>
     /// Later directory bytes slide down 12. The free list follows the types, so its offset also

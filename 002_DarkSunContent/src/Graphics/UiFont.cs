@@ -26,6 +26,9 @@ public sealed class UiFont(byte[] resource, FontNeighbourhood? neighbourhood = n
     /// <inheritdoc />
     int IGuiFontMetrics.FontHeight => Height;
 
+    /// <summary>The resource bytes, the caller's own array with any colour patches.</summary>
+    public byte[] Image => _resource;
+
     /// <summary>The font height, the header's second word.</summary>
     public int Height => Word(2);
 

@@ -353,10 +353,10 @@ public sealed class GuiCreationScreen : ICreationScreen
         byte[] combat = Rules.ScratchCombat;
         switch (part)
         {
-            case CreationSheetPart.Ability:
+            case CreationSheetPart.Abilities:
                 _numbers.AbilityRows(canvas, combat, () => Restore(0), Rectangle(0, 0), Rectangle(0, 1));
                 break;
-            case CreationSheetPart.Race:
+            case CreationSheetPart.GenderAndRace:
                 Restore(1);
                 _names.GenderAndRace(canvas, scratch, Rectangle(1, 0), Rectangle(1, 1) - RowOffset);
                 break;
@@ -364,11 +364,11 @@ public sealed class GuiCreationScreen : ICreationScreen
                 Restore(2);
                 _names.Alignment(canvas, scratch, Rectangle(2, 0), Rectangle(2, 1) - RowOffset);
                 break;
-            case CreationSheetPart.Class:
+            case CreationSheetPart.Classes:
                 Restore(3);
                 _classes.Names(canvas, scratch, Rectangle(3, 0), Rectangle(3, 1) - RowOffset);
                 break;
-            case CreationSheetPart.Level:
+            case CreationSheetPart.Levels:
                 Restore(4);
                 _classes.Levels(canvas, scratch, Rectangle(4, 0), Rectangle(4, 1) - RowOffset);
                 break;
@@ -388,7 +388,7 @@ public sealed class GuiCreationScreen : ICreationScreen
                 _numbers.PsionicPoints(canvas, scratch, combat, Rectangle(7, 0) + PointsOffset,
                     Rectangle(7, 1) - RowOffset, SheetTransparent);
                 break;
-            case CreationSheetPart.ArmorClass:
+            case CreationSheetPart.ArmourClass:
                 Restore(8);
                 // Armour class comes from the world rules for the selected actor, passed as both
                 // arguments, and not from the scratch copy.
@@ -479,7 +479,7 @@ public sealed class GuiCreationScreen : ICreationScreen
         }
         // A press on any id from 2038 to 2047 goes straight to Press, whichever side window it
         // came from. Other messages go to that window's own callback.
-        if (message.Event == GuiEvent.Press && message.ControlId is >= FirstSphere and <= ElementClose)
+        if (message.Event == GuiEvent.Control && message.ControlId is >= FirstSphere and <= ElementClose)
         {
             Creation.Press(message.ControlId);
             return 0;

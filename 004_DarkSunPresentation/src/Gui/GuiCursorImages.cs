@@ -34,7 +34,7 @@ internal sealed class GuiCursorImages : ICursorImages<GuiBitmap>
         return Objects().Select(a =>
         {
             DarkSun.Content.Gff.GffChunk chunk = default;
-            return a.TryFind(DarkSun.Content.Gff.GffTag.Parse(BitmapTag), resource, ref chunk)
+            return a.TryFind(DarkSun.Content.Gff.GffTag.Parse(BitmapTag), resource, out chunk)
                 ? (long?)chunk.Length
                 : null;
         }).FirstOrDefault(s => s.HasValue);

@@ -15,7 +15,13 @@ public sealed class GuiFontSet : IGuiMenuMetrics, IGuiFontMetrics
         Text = text ?? throw new System.ArgumentNullException(nameof(text));
         // A byte copy of the shipped font, taken before any remap. Reset rebuilds both tables from
         // it.
-        _image = Font.Read(ui.Image).Write().ToArray();
+        _image = Font.Read(ui.Image).Resource().ToArray();
+    }
+
+    /// <summary>Makes the set over one font resource (FONT 100): the shadowed face shares the array,
+    /// its colour patches included, and the fixed face reads its own copy.</summary>
+    public GuiFontSet(byte[] image) : this(new UiFont(image), Font.Read(image))
+    {
     }
 
     /// <summary>The shadowed font the controls draw with.</summary>
@@ -41,7 +47,7 @@ public sealed class GuiFontSet : IGuiMenuMetrics, IGuiFontMetrics
                 break;
             }
             // Bytes from 128 to 255 are passed to GlyphWidth as negative sbyte values.
-            width += Ui.GlyphWidth((sbyte)b);
+            width += (short)Ui.GlyphWidth((sbyte)b);
         }
         return width;
     }

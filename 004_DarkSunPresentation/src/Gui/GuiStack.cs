@@ -45,7 +45,7 @@ public sealed class GuiStack : IGuiMessageSource
         Draw = new DrawContext(Surfaces);
         // Construction stops here if the context cannot make its surface, since nothing after it
         // would have one to draw on.
-        if (Draw.Initialise(Fonts.Ui) != GuiStatus.None)
+        if (Draw.Initialise(Fonts.Ui) != 0)
         {
             throw new System.InvalidOperationException("The drawing context could not make its surface.");
         }
@@ -324,7 +324,7 @@ public sealed class GuiStack : IGuiMessageSource
         GuiMessage message = default;
         // A fresh default message goes in, so a poll that fills nothing dispatches the default
         // message.
-        Poll.Poll(null, ref message);
+        Poll.Poll(null, out message);
         return Dispatcher.DispatchAndPresent(message, Display);
     }
 
@@ -349,7 +349,7 @@ public sealed class GuiStack : IGuiMessageSource
         public GuiMessage Next()
         {
             GuiMessage message = default;
-            _stack.Poll.Poll(null, ref message);
+            _stack.Poll.Poll(null, out message);
             return message;
         }
     }

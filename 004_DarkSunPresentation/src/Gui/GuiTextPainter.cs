@@ -17,6 +17,18 @@ public sealed class GuiTextPainter : IGuiTextPainter, IGuiGlyphPainter
     private readonly GuiGlyphSink _glyphs;
     private readonly DisplayDirtyRegion<GuiBitmap> _display;
 
+    public GuiTextPainter(GuiFontSet fonts, DrawContext context, TextEngine engine, TextContext textContext,
+        ClippedText<GuiBitmap> text, GuiGlyphSink glyphs, DisplayDirtyRegion<GuiBitmap> display)
+    {
+        _fonts = fonts;
+        _context = context;
+        _engine = engine;
+        _textContext = textContext;
+        _text = text;
+        _glyphs = glyphs;
+        _display = display;
+    }
+
     /// <summary>Restore the store to its construction state: the UI font current and in map entry 1.</summary>
     public void SelectUiFont()
     {

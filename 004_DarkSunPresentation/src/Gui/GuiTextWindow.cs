@@ -312,7 +312,7 @@ public sealed class GuiTextWindow
     {
         if (Open)
         {
-            WithoutCursor(_stack.Manager.RedrawWindows);
+            WithoutCursor(() => _stack.Manager.RedrawWindows());
         }
     }
 
@@ -331,7 +331,7 @@ public sealed class GuiTextWindow
         _stack.Manager.CloseWindow(menu, null);
         _menu = null;
         _host.RedrawBehind();
-        WithoutCursor(_stack.Manager.RedrawWindows);
+        WithoutCursor(() => _stack.Manager.RedrawWindows());
     }
 
     private GuiOpenWindow? OpenWindow(
@@ -469,12 +469,12 @@ public sealed class GuiTextWindow
     {
         switch (message.Event)
         {
-            case GuiMessages.Close:
+            case GuiEvent.Close:
                 Dismiss();
                 CloseRequested = true;
                 return -1;
 
-            case GuiMessages.Control:
+            case GuiEvent.Control:
                 _stack.SetInputMode(InputMode);
                 if (_text is { } text)
                 {
@@ -507,7 +507,7 @@ public sealed class GuiTextWindow
 
                 break;
 
-            case GuiMessages.Key:
+            case GuiEvent.Key:
                 Key(message.KeyWord);
                 break;
         }
@@ -529,8 +529,8 @@ public sealed class GuiTextWindow
         switch (word)
         {
             case WordSpace:
-            case GuiInput.Words.Enter:
-            case GuiInput.Words.Escape:
+            case BiosKey.Enter:
+            case BiosKey.Escape:
                 // With a menu open, these keys do not dismiss the text; an item has to be chosen.
                 if (_menu is null)
                 {
@@ -538,26 +538,26 @@ public sealed class GuiTextWindow
                 }
 
                 break;
-            case GuiInput.Words.PageDown:
+            case BiosKey.PageDown:
                 ScrollTextDown(text, box, PageLines);
                 break;
-            case GuiInput.Words.Down:
+            case BiosKey.Down:
                 ScrollTextDown(text, box, 1);
                 break;
-            case GuiInput.Words.PageUp:
+            case BiosKey.PageUp:
                 ScrollTextUp(text, box, PageLines);
                 break;
-            case GuiInput.Words.Up:
+            case BiosKey.Up:
                 ScrollTextUp(text, box, 1);
                 break;
-            case GuiInput.Words.Home:
+            case BiosKey.Home:
                 // Scrolls back by the index of the first visible line, which brings the top into
                 // view.
                 Scroll(box, first);
                 ArrowStates(text, box, last);
                 _host.Refresh();
                 break;
-            case GuiInput.Words.End:
+            case BiosKey.End:
                 Scroll(box, last - (box.LineHeights.Count - 1));
                 ArrowStates(text, box, last);
                 _host.Refresh();
@@ -619,11 +619,11 @@ public sealed class GuiTextWindow
         int output = 0;
         switch (message.Event)
         {
-            case GuiMessages.Close:
+            case GuiEvent.Close:
                 CloseRequested = true;
                 return -1;
 
-            case GuiMessages.Control:
+            case GuiEvent.Control:
                 int id = message.ControlId;
                 // Accepts FirstItem through FirstItem + 5. Select ignores slots that have no item
                 // on the current page.
@@ -652,7 +652,7 @@ public sealed class GuiTextWindow
 
                 break;
 
-            case GuiMessages.Key:
+            case GuiEvent.Key:
                 output = MenuKey(message.KeyWord);
                 break;
         }
@@ -701,9 +701,9 @@ public sealed class GuiTextWindow
                 }
 
                 break;
-            case GuiInput.Words.Down:
-            case GuiInput.Words.PageDown:
-                if (word == GuiInput.Words.Down && many)
+            case BiosKey.Down:
+            case BiosKey.PageDown:
+                if (word == BiosKey.Down && many)
                 {
                     Page(1);
                 }
@@ -712,13 +712,13 @@ public sealed class GuiTextWindow
                     ScrollTextDown(
                         endText,
                         endBox,
-                        word == GuiInput.Words.Down ? 1 : PageLines);
+                        word == BiosKey.Down ? 1 : PageLines);
                 }
 
                 break;
-            case GuiInput.Words.Up:
-            case GuiInput.Words.PageUp:
-                if (word == GuiInput.Words.Up && many)
+            case BiosKey.Up:
+            case BiosKey.PageUp:
+                if (word == BiosKey.Up && many)
                 {
                     Page(-1);
                 }
@@ -727,7 +727,7 @@ public sealed class GuiTextWindow
                     ScrollTextUp(
                         homeText,
                         homeBox,
-                        word == GuiInput.Words.Up ? 1 : PageLines);
+                        word == BiosKey.Up ? 1 : PageLines);
                 }
 
                 break;
@@ -909,7 +909,7 @@ public sealed class GuiTextWindow
 
         // Placement depends on whether the text window is open. With no placement or no bitmap,
         // nothing is drawn.
-        if (PortraitPlacement.Where(_text is not null) is not var
+        if (PortraitPlacement.Where(_text is not null, false) is not var
             (x, y)
             || _portraitBitmap is not { } bitmap)
         {

@@ -1,5 +1,3 @@
-using DarkSun.Core.Assets.Data;
-
 namespace DarkSun.Core.Characters;
 
 /// <summary>

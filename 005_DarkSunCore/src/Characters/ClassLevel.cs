@@ -1,5 +1,3 @@
-using DarkSun.Core.Assets.Data;
-
 namespace DarkSun.Core.Characters;
 
 /// <summary>One (class, level) entry from the character's class array plus the highest level reached in that class.</summary>

@@ -600,8 +600,8 @@ public sealed class Movie
     }
 
     // The events handed to the host with a sequence fade.
-    private const uint SequenceFadeOutEvent = 50;
-    private const uint SequenceFadeInEvent = 51;
+    private const int SequenceFadeOutEvent = 50;
+    private const int SequenceFadeInEvent = 51;
 
     /// <summary>The shared sound engine that plays the music and sound cues.</summary>
     private SoundEngine Sound => _sound

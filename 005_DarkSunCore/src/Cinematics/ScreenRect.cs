@@ -4,7 +4,7 @@ namespace DarkSun.Core.Cinematics;
 /// A rectangle on the screen in the coordinates the surface service
 /// uses.
 /// </summary>
-public readonly record struct ScreenRect(
+public record struct ScreenRect(
     short Left,
     short Top,
     short Right,

@@ -32,7 +32,7 @@ public interface ITransitionVideo
 
 public interface ILineTracer
 {
-    IReadOnlyList<(short x, short y)> Trace(int x1, int y1, int x2, int y2, int capacityBytes);
+    IReadOnlyList<(short X, short Y)>? Trace(int x1, int y1, int x2, int y2, int capacityBytes);
 }
 
 public interface IMovieHost
@@ -49,7 +49,7 @@ public interface IMovieHost
     void PumpColorCycle(); void FlipPages(); void RemoveInputQueue();
     void StopTimer(ushort handle); void ReleaseTimer(ushort handle);
     byte[]? ReadScript(uint resource); byte[]? ReadStill(int id);
-    (byte red, byte green, byte blue) ReadPaletteEntry(int index);
+    (byte Red, byte Green, byte Blue) ReadPaletteEntry(int index);
     void WritePaletteEntry(int index, byte red, byte green, byte blue);
     void StartColorCycle(int slot, int first, int count, int rate);
     void EnableColorCycle(int slot); void DisableColorCycle(int slot); void StopColorCycles();

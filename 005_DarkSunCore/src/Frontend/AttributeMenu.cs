@@ -33,7 +33,13 @@ public static class GuiColor
     /// Transparent and Font are the two highest values a byte palette index can hold.
     /// </summary>
     public const int Transparent = 255, Font = 254, FontShade = 20;
+
+    /// <summary>The two GuiColors slots whose XOR draws the rubber band (as GuiOutline does).</summary>
+    public const int Dark = 1, Bright = 8;
 }
+
+/// <summary>The pointer's repeat word while dragging: a rubber-band line or frame.</summary>
+public static class GuiClickRepeat { public const int Line = 1, Frame = 2; }
 
 public static class GuiCursorResource { public const int Default = 6001; }
 
@@ -42,10 +48,11 @@ public static class GuiEvent
     public const int Close = 1, Control = 2, Idle = 3, Four = 4, Five = 5, Key = 6;
 }
 
-/// <summary>What a window callback returns: 0 keeps the window running, -1 closes it.</summary>
+/// <summary>What a window callback returns: 0 keeps the window running, -1 closes it; a message
+/// the window does not handle is passed on with -1 as well.</summary>
 public static class WindowResult
 {
-    public const int Continue = 0, Closed = -1;
+    public const int Continue = 0, Closed = -1, NotHandled = -1;
 }
 
 /// <summary>
@@ -107,7 +114,7 @@ public interface IGuiDrawContext
 {
     short DrawSurface { get; set; }
     int LoadClip(GuiRegion list); int StoreClip(GuiRegion list);
-    void SetOrigin(int x, int y); (short x, short y) GetOrigin();
+    void SetOrigin(int x, int y); (short X, short Y) GetOrigin();
     int Save(SavedDrawContext window); int Restore(SavedDrawContext window);
 }
 

@@ -13,6 +13,12 @@ public sealed class CursorSelector<TBitmap>
 
     private readonly ICursorImages<TBitmap> _images;
 
+    public CursorSelector(GuiCursor<TBitmap> cursor, ICursorImages<TBitmap> images)
+    {
+        _cursor = cursor;
+        _images = images;
+    }
+
     /// <summary>The resource of the image currently shown.</summary>
     public short Resource { get; set; }
 

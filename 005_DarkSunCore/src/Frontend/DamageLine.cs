@@ -61,21 +61,21 @@ public sealed class DamageLine(GameWorld world)
         if (first != ushort.MaxValue)
         {
             var record = Records.Item(attacks.Index(first));
-            var template = Records.Template(CombatRecords.Word(record, WeaponAttack.Template));
-            tenths = (sbyte)Records.Character(actor)[ActorRecord.STRENGTH];
+            var template = Records.Template(CombatRecords.Word(record, CombatRecords.ItemType));
+            tenths = (sbyte)Records.CharacterOf(actor)[CombatRecords.Blows];
             dice = (sbyte)template[TemplateDice];
             sides = (sbyte)template[TemplateSides];
             // Template and record bytes are read as signed, so 0xFF counts as -1.
-            bonus = (sbyte)template[TemplateBonus] + (sbyte)record[WeaponAttack.ModifierRollBonus];
+            bonus = (sbyte)template[TemplateBonus] + (sbyte)record[CombatRecords.ItemEnchant];
         }
         else
         {
             // DUDE_C.C 0x4ebc0..0x4ec26: strength_modifier + ((template[13] * roll_dice(template[14]) + template[15]) * total_speed) / 10.
             var dice3 = World.Rules.WeaponDice(actor, 0);
-            tenths = dice3.Tenths;
+            tenths = dice3.Blows;
             dice = dice3.Count;
             sides = dice3.Sides;
-            bonus = dice3.Modifier;
+            bonus = dice3.Bonus;
         }
         // The count is shown in halves: 5 prints "2" followed by the half-blow mark, and 4 prints
         // "2" alone.

@@ -324,6 +324,11 @@ public sealed class GuiControls
     /// <summary>
     /// Store a value with a control and set the given bits in its status.
     /// </summary>
+    public void SetControlData(int id, uint value, int flagMask) => SetControlData(this, id, value, flagMask);
+
+    /// <summary>
+    /// Store a value with a control and set the given bits in its status.
+    /// </summary>
     public static void SetControlData(GuiControls? window, int id, uint value, int flagMask)
     {
         if (window == null)

@@ -21,6 +21,14 @@ namespace DarkSun.Core.Frontend
         private GuiColors Colors;
         private PageState _pageState;
 
+        public GuiCursor(IGuiCursorSurfaces<TBitmap> surfaces, IGuiCursorHandlers handlers, GuiPointerState pointer, GuiColors colors)
+        {
+            Surfaces = surfaces;
+            Handlers = handlers;
+            Pointer = pointer;
+            Colors = colors;
+        }
+
         public bool SinglePage { get; set; }
 
         public short Page { get; set; }

@@ -56,7 +56,7 @@ namespace DarkSun.Core.Frontend
         /// </summary>
         public int Dispatch(GuiMessage message)
         {
-            if (message.Event is GuiMessageEvent.Idle)
+            if (message.Event is GuiEvent.Idle)
             {
                 // Without an idle callback, idle messages return 0.
                 return IdleCallback is null
@@ -65,7 +65,7 @@ namespace DarkSun.Core.Frontend
             }
 
             // Keyboard messages are never routed here; they always get -1.
-            if (message.Event is GuiMessageEvent.Keyboard)
+            if (message.Event is GuiEvent.Four)
             {
                 return -1;
             }

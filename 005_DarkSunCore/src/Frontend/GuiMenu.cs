@@ -123,7 +123,7 @@ public sealed class GuiMenu
         // Plain menus put three space widths between items. For example, a space glyph 4 wide
         // gives a pad of 12.
         if ((Flags & PlainFlag) != 0)
-            separatorPad = (short)(metrics.GlyphWidth((byte)' ') * 3);
+            separatorPad = (short)(metrics.GlyphWidth((sbyte)' ') * 3);
 
         for (int i = 0; (ushort)_items.Count > i; i++)
         {
@@ -245,7 +245,7 @@ public sealed class GuiMenu
                 };
                 // The last item reaches down to the menu's bottom minus 1.
                 if ((ushort)(_items.Count - 1) == i)
-                    rect.Bottom = (short)(Bounds.Bottom - 1);
+                    rect = rect with { Bottom = (short)(Bounds.Bottom - 1) };
                 else
                     priorSubmenu = i;
                 _items[i] = _items[i] with { Bounds = rect };

@@ -8,14 +8,7 @@ public sealed class GuiOpenWindow
     /// <summary>
     /// Starts as a single region spanning the full 16-bit range.
     /// </summary>
-    public GuiRegion Clip { get; } = new()
-    {
-        Count = 1,
-        Left = 0,
-        Top = UInt16.MaxValue,
-        Right = 0x7fff,
-        Bottom = UInt16.MaxValue
-    };
+    public GuiRegion Clip { get; } = FullRange();
     public GuiRectangle Frame { get; set; }
     public GuiControlRecord? Body { get; set; }
     public List<GuiWindowEntry> Entries { get; } = [];
@@ -26,9 +19,18 @@ public sealed class GuiOpenWindow
     public Func<GuiMessage, int>? MessageCallback { get; set; }
     public Func<GuiOpenWindow, int>? AfterControlsCallback { get; set; }
     public Func<GuiOpenWindow, int>? BeforeControlsCallback { get; set; }
-    public GuiControls Controls { get; } = new();
+    public GuiControls Controls { get; }
     public List<GuiMenu> Menus { get; } = [];
     public List<GuiAcceleratorTable> Accelerators { get; } = [];
+
+    public GuiOpenWindow(GuiControls controls) => Controls = controls;
+
+    private static GuiRegion FullRange()
+    {
+        GuiRegion region = new();
+        region.SetToRectangle(new GuiRectangle(0, UInt16.MaxValue, 0x7fff, UInt16.MaxValue));
+        return region;
+    }
 
     /// <summary>
     /// The first entry with the EBOX tag and a matching 16-bit id wins. If that entry's resource is

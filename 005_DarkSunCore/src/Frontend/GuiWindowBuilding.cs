@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DarkSun.Core.AssetFormats;
 
 namespace DarkSun.Core.Frontend;
 

@@ -8,21 +8,21 @@ namespace DarkSun.Core.Frontend;
 /// </summary>
 public static class GuiWindowCallbacks
 {
-    public static int SetMessageCallback(GuiOpenWindow window, Func<GuiMessage, int> callback)
+    public static int SetMessageCallback(this GuiOpenWindow window, Func<GuiMessage, int> callback)
     {
         if (window is not null)
             window.MessageCallback = callback;
         return 0;
     }
 
-    public static int SetAfterControlsCallback(GuiOpenWindow window, Func<GuiOpenWindow, int> callback)
+    public static int SetAfterControlsCallback(this GuiOpenWindow window, Func<GuiOpenWindow, int> callback)
     {
         if (window is not null)
             window.AfterControlsCallback = callback;
         return 0;
     }
 
-    public static int SetBeforeControlsCallback(GuiOpenWindow window, Func<GuiOpenWindow, int> callback)
+    public static int SetBeforeControlsCallback(this GuiOpenWindow window, Func<GuiOpenWindow, int> callback)
     {
         if (window is not null)
             window.BeforeControlsCallback = callback;

@@ -57,7 +57,7 @@ public sealed class GuiWindowClips(
                     GuiMenuItem? item = menu.Selected == NoSelection
                         ? null
                         : menu.GetItem(menu.Selected,
-                            preferredType: 1,
+                            mode: 1,
                             out _);
                     submenu = item?.Submenu;
                 }

@@ -69,7 +69,7 @@ public sealed class MemberPlacement
         _world.Rest.Cache.Rebuild(slot);
         // Byte 28 of the combat record carries the saved party status.
         _world.Statuses.SetAt(slot, combatant[28]);
-        _world.Orders.SetKind(slot, CombatOrderKind.Unoccupied);
+        _world.Orders.SetKind(slot, OrderKind.None);
         _world.Paths.SetDirection(slot, 0xff);
         _world.Orders.Prepend(slot);
         var actor = _world.Actors.RecordBytes(slot);

@@ -68,19 +68,19 @@ public sealed class OptionsMessage
     public int Message(GuiMessage message)
     {
         // A close ends the dialogue, skips the post-message flush and replies -1.
-        if (message.Event == GuiEvent.Closed)
+        if (message.Event == GuiEvent.Close)
         {
             _options.Close();
             return -1;
         }
 
-        if (message.Event == GuiEvent.Mouse)
+        if (message.Event == GuiEvent.Five)
         {
             // The HUD handler gets the dialogue's close as its callback, so a mouse action there
             // can end the dialogue.
             _services.Hud.Main(message, _options.Close);
         }
-        else if (message.Event == GuiEvent.Button)
+        else if (message.Event == GuiEvent.Control)
         {
             Control(message.ControlId);
         }

@@ -1,6 +1,7 @@
 namespace DarkSun.Core.Frontend;
 
 using System;
+using DarkSun.Core.Audio;
 using DarkSun.Core.World.Inventory;
 
 /// <summary>

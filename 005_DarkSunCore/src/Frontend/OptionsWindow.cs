@@ -12,6 +12,13 @@ public sealed class OptionsWindow
     private readonly MusicState _music;
     private readonly SoundGate _gate;
 
+    public OptionsWindow(DarkSun.Core.World.Inventory.HudText hud, MusicState music, SoundGate gate)
+    {
+        _hud = hud;
+        _music = music;
+        _gate = gate;
+    }
+
     public IOptionsScreen Host { get; set; } = NullOptionsScreen.Instance;
 
     /// <summary>The open window canvas; null once closed.</summary>

@@ -73,12 +73,12 @@ public sealed class RosterWindow(GameWorld world, CharacterRoster roster, IRoste
     {
         switch (message.Event)
         {
-            case GuiEvents.Key:
+            case GuiEvent.Key:
             {
                 Key(message.KeyWord);
                 return WindowResult.Continue;
             }
-            case GuiEvents.Control:
+            case GuiEvent.Control:
             {
                 Control(message.ControlId);
                 return WindowResult.Continue;
@@ -94,16 +94,16 @@ public sealed class RosterWindow(GameWorld world, CharacterRoster roster, IRoste
     {
         switch (key)
         {
-            case ScanCode.Escape:
+            case BiosKey.Escape:
                 Exit();
                 break;
-            case ScanCode.Enter:
+            case BiosKey.Enter:
                 Add();
                 break;
-            case ScanCode.Up:
+            case BiosKey.Up:
                 MoveUp();
                 break;
-            case ScanCode.Down:
+            case BiosKey.Down:
                 MoveDown();
                 break;
         }
@@ -300,7 +300,7 @@ public sealed class RosterWindow(GameWorld world, CharacterRoster roster, IRoste
         screen.ControlState(DeleteControl, 4);
         screen.Refresh(1);
         // Only the first choice (Yes, result 1) deletes. No and Cancel leave the roster untouched.
-        if (screen.ButtonMenu(DeleteMenuX, DeleteMenuY, true, Data.Text(DeleteTitle), Data.Text(Yes), Data.Text(No), Data.Text(Cancel)) == 1)
+        if (screen.ButtonMenu(DeleteMenuX, DeleteMenuY, true, Data.Text(DeleteTitle), [Data.Text(Yes), Data.Text(No), Data.Text(Cancel)]) == 1)
         {
             roster.DeleteSaved();
             roster.Build(20);

@@ -26,7 +26,7 @@ public sealed class SaveDialogPaint(PieceBitmaps pieces)
     {
         // The backdrop is drawn at the window origin because the page covers the whole client
         // area. The buttons and text are drawn by their own controls.
-        _pieces.Draw(Backdrop, windowX, windowY);
+        _pieces.Draw(Backdrop, windowX, windowY, 0);
         return 0;
     }
 }

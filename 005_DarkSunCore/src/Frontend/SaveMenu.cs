@@ -266,9 +266,9 @@ public sealed class SaveMenu
         Calls.Add("save_dialog_callback");
         switch (message[0])
         {
-            case GuiEvents.Control:
+            case GuiEvent.Control:
                 return ControlEvent(message[1]);
-            case GuiEvents.Key:
+            case GuiEvent.Key:
                 return Key(message[6]);
         }
         return WindowResult.NotHandled;
@@ -300,15 +300,15 @@ public sealed class SaveMenu
     {
         switch (key)
         {
-            case ScanCode.Down:
+            case BiosKey.Down:
                 Down();
                 return WindowResult.Continue;
-            case ScanCode.Up:
+            case BiosKey.Up:
                 Up();
                 return WindowResult.Continue;
-            case ScanCode.Enter:
+            case BiosKey.Enter:
                 return Confirm();
-            case ScanCode.Escape:
+            case BiosKey.Escape:
                 Cancel();
                 return WindowResult.Continue;
         }

@@ -179,7 +179,7 @@ public sealed class ObjectStore : IScriptObjects
         while (cursor < ActorHandles)
         {
             var handle = cursor++;
-            if (Entry(handle).Kind != ObjectKind.Nothing &&
+            if (Entry(handle).Kind != ObjectKind.None &&
                 (short)ReadField(handle, ExternalIdField) == selector)
                 return handle;
         }
@@ -198,7 +198,7 @@ public sealed class ObjectStore : IScriptObjects
         var from = (ushort)start < NoObject ? (ushort)start : 0;
         for (var handle = from; handle < ActorHandles; handle++)
         {
-            if (Entry(handle).Kind == ObjectKind.Nothing ||
+            if (Entry(handle).Kind == ObjectKind.None ||
                 ReadField(handle, ExternalIdField) != (short)id)
                 continue;
             return handle;
@@ -335,7 +335,7 @@ public sealed class ObjectStore : IScriptObjects
     {
         // NoObject is checked before Entry because 9999 may lie past the catalog, where Entry
         // throws.
-        if (obj == NoObject || obj is < 0 || Entry(obj).Kind == ObjectKind.Nothing)
+        if (obj == NoObject || obj is < 0 || Entry(obj).Kind == ObjectKind.None)
         {
             LastError = -2;
             return 0;
@@ -506,7 +506,7 @@ public sealed class ObjectStore : IScriptObjects
     {
         // The checks run in this order so that 9999 and negative objects report -2 without
         // touching the catalog.
-        if (obj == NoObject || obj is < 0 || Entry(obj).Kind == ObjectKind.Nothing)
+        if (obj == NoObject || obj is < 0 || Entry(obj).Kind == ObjectKind.None)
         {
             LastError = -2;
             return null;

@@ -47,7 +47,7 @@ public sealed class PartyRoster
             if (ExternalId(store, member) < 0)
                 found = member;
         // Past the last member row, a joined guest is the next slot.
-        if (start == Size && GuestJoined && store.Entry(GuestHandle).Kind != ObjectKind.Nothing)
+        if (start == Size && GuestJoined && store.Entry(GuestHandle).Kind != ObjectKind.None)
             found = GuestHandle;
         return found;
     }

@@ -98,7 +98,7 @@ public sealed class RdffInstantiator(
             if (!ok || count >= MapCapacity)
             {
                 // A failed load frees the partial graph.
-                if (store.Entry(handle).Kind != ObjectKind.Nothing) graphs.Free(handle);
+                if (store.Entry(handle).Kind != ObjectKind.None) graphs.Free(handle);
                 return Failed;
             }
             at += header.PayloadSize;

@@ -88,7 +88,7 @@ public static class ExpressionEvaluator
                     case ExpressionToken.InlineString:
                         machine.ReadString();
                         operand = 0;
-                        cell = new ScriptCell(CellKind.StringBuffer);
+                        cell = new ScriptCell(CellKind.StringBuffer, 0);
                         break;
 
                     case ExpressionToken.Complex:
@@ -140,7 +140,7 @@ public static class ExpressionEvaluator
                 continue;
             }
 
-            var after = code.Peek();
+            var after = code.Peek(0);
             // A following operator, or a closing parenthesis inside a frame, continues the expression.
             if (after is >= 209 and <= 223 || (frame > 0 && after == 225))
             {

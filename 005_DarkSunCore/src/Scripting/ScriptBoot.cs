@@ -44,7 +44,7 @@ public sealed class ScriptBoot(ScriptMachine machine)
         // The gate is opened before the run, because the master script is launched with Open as
         // its target.
         Gate = Open;
-        machine.Run(MasterScript, segment: 0, target: Open);
+        machine.Run(MasterScript, 0, Open);
         // Only an InScript of exactly 1 keeps the gate open. Anything else drops the triggers, so
         // the next call boots again.
         if (machine.InScript != 1)

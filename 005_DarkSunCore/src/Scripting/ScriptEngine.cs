@@ -4,7 +4,7 @@ public interface IScriptEvaluation
 {
     int Accumulator { get; } ScriptVariables Variables { get; } IScriptNames Names { get; }
     void RunForResult(byte opcode); void ReadString();
-    (int value, ScriptCell? cell) ReadComplex();
+    (int Value, ScriptCell? Cell) ReadComplex();
 }
 
 public interface IScriptLibrary

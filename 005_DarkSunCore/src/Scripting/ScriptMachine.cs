@@ -269,7 +269,7 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
                 Ip++;
                 byte[] prefix = System.Text.Encoding.Latin1.GetBytes(
                     OriginalText.Get(OriginalMessage.NameStringPrefix));
-                byte[] name = _objects.NameString(Names.Read(ScriptNameSlot.PartyLeader));
+                byte[] name = _objects.NameString(Names.Read(ScriptNameSlot.SelectedObject));
                 byte[] joined = new byte[prefix.Length + name.Length];
                 int at = 0;
                 prefix.CopyTo(joined.AsSpan(at));
@@ -871,7 +871,7 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
     private void GetParty()
     {
         short found = (short)_world.NextPartyMember((short)Eval());
-        Names.Write(ScriptNameSlot.RecentPartyMember, found);
+        Names.Write(ScriptNameSlot.PartyMember, found);
         Memory.Accumulator = found;
     }
 
@@ -941,8 +941,8 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
 
     private void RegisterDamageHandlers()
     {
-        _handlers[(byte)ScriptOpcode.DamagePercentSelected] = DamagePercent;
-        _handlers[(byte)ScriptOpcode.DamageSelected] = Damage;
+        _handlers[(byte)ScriptOpcode.DamagePercent] = DamagePercent;
+        _handlers[(byte)ScriptOpcode.DamageObject] = Damage;
     }
 
     private void DamagePercent() { DamageSelected(percent: true); }
@@ -1215,7 +1215,7 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
 
     private void RegisterSetvarHandler()
     {
-        _handlers[(byte)ScriptOpcode.Setvar] = Setvar;
+        _handlers[(byte)ScriptOpcode.AssignVariable] = Setvar;
     }
 
     /// <summary>
@@ -1322,7 +1322,7 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
         state.ParameterCells.CopyTo(_parameterCells, 0);
         _paramFrames.Clear();
         foreach (var frame in state.ParameterFrames)
-            _paramFrames.Push(((int[])frame.Params.Clone(), (ScriptCell[])frame.Cells.Clone()));
+            _paramFrames.Push(((int[])frame.Parameters.Clone(), (ScriptCell[])frame.Cells.Clone()));
         _resultCell = state.ResultCell;
         Stopped = state.Stopped;
         InScript = state.InScript;
@@ -1541,7 +1541,7 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
     // LogText and the numeric input opcodes.
     private void RegisterInputHandlers()
     {
-        _handlers[(byte)ScriptOpcode.LogText] = LogText;
+        _handlers[(byte)ScriptOpcode.WriteLog] = LogText;
         _handlers[(byte)ScriptOpcode.ReadBigNumber] = ReadBigNumberOpcode;
         _handlers[(byte)ScriptOpcode.ReadNumber] = ReadNumberOpcode;
         _handlers[(byte)ScriptOpcode.ReadMoney] = ReadMoneyOpcode;
@@ -1636,7 +1636,7 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
 
     private void Hunt()
     {
-        int quarry = Names.Read(ScriptNameSlot.PartyLeader);
+        int quarry = Names.Read(ScriptNameSlot.SelectedObject);
         // The target is the party leader, read from its name slot when the order is issued.
         _world.IssueOrder((short)Eval(), 18, quarry, 0);
     }

@@ -35,7 +35,7 @@ public static class PrintfFormatter
         return Encoding.Latin1.GetString(Format(Encoding.Latin1.GetBytes(format), converted));
     }
 
-    public static byte[] Format(ReadOnlySpan<byte> format, ReadOnlySpan<FormatArgument> arguments)
+    public static byte[] Format(ReadOnlySpan<byte> format, params ReadOnlySpan<FormatArgument> arguments)
     {
         var output = new List<byte>();
         var next = 0;

@@ -18,6 +18,12 @@ public sealed class ActorEffects : IEffectReferences
 
     private const int TableCapacity = 192;
 
+    public ActorEffects(EffectTable table, IEffectServices? services)
+    {
+        Table = table;
+        Services = services;
+    }
+
     public EffectTable Table { get; }
 
     /// <summary>Null while the world cannot expire, re-derive combat, visualise or recurse.</summary>

@@ -32,7 +32,7 @@ public sealed class ActorFactory(RdffInstantiator instantiator, ObjectGraphs gra
         // Read before Free, which clears the type.
         byte? tileBytes = ActorFootprint.SizeByte(store, handle);
         // The slot is freed only if the instantiation left an object in it.
-        if (store.Entry(handle).Kind != ObjectKind.NotAnObject) graphs.Free(handle);
+        if (store.Entry(handle).Kind != ObjectKind.None) graphs.Free(handle);
 
         return (status, tileBytes);
     }

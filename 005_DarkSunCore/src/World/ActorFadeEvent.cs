@@ -59,7 +59,7 @@ public sealed class ActorFadeEvent
             // The contact pass is skipped only when both cached coordinates equal NoPosition.
             if (exposedX != NoPosition || exposedY != NoPosition)
             {
-                visuals.ContactPass(records.VisibleIndex(actor), checker: true);
+                visuals.ContactPass(records.VisibleIndex(actor), timed: true);
             }
 
             // The limit is ten per call unless the flag's low 16 bits are nonzero. The slot is not

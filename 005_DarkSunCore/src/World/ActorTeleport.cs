@@ -162,7 +162,7 @@ public sealed class ActorTeleport
         int size = ActorFootprint.Size(this._objects, actor);
         if (
             !this._search.Find(
-                tileX, tileY, searchMode: (sbyte)searchMode, occupant: false, size,
+                tileX, tileY, search: (sbyte)searchMode, lineOfSight: false, size,
                 out int placedX, out int placedY))
         {
             return false;

@@ -45,7 +45,7 @@ public sealed class AttackReach(GameWorld world)
         // The weapon is refused if it has no ammunition left, or if its signed template byte 10 is
         // below the distance. In combat it is also refused once the reference has any swings or
         // blows used this round.
-        if (list.Ammunition(world, listIndex, template, count: false) <= MinimumAmmunition
+        if (list.Ammunition(world, listIndex, template, use: false) <= MinimumAmmunition
             || (sbyte)records.Template(template)[10] < (short)distance
             || (world.Registers.InCombat && (Swings(reference) != 0 || Counter(reference) != 0)))
         {

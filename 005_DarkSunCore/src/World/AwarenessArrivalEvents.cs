@@ -16,9 +16,9 @@ public sealed class AwarenessArrivalEvents(GameWorld world, IArrivalEvents rest)
     {
         // The contact visual is queued before the inner handler runs, so it is already in the
         // queue whatever that handler does.
-        world.QueuedVisuals.Contact((short)handle, alert: 0);
+        world.QueuedVisuals.Contact((short)handle, flag: 0);
         rest.Introduced(handle);
     }
 
-    public (int Handle, int Kind) ItemPosition(int x, int y) => rest.ItemPosition(x, y);
+    public (int X, int Y) ItemPosition(int x, int y) => rest.ItemPosition(x, y);
 }

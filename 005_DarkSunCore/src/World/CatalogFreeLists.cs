@@ -7,8 +7,8 @@ namespace DarkSun.Core.World;
 public enum CatalogList
 {
     OrderSlots,
-    Reserved,
-    Actors
+    Actors,
+    Reserved
 }
 
 /// <summary>
@@ -18,8 +18,8 @@ public enum CatalogList
 public sealed class CatalogFreeLists(DarkSun.Core.Objects.ObjectStore objects)
 {
     /// <summary>
-    /// Handles 5 to 519 are listed: 5 to 47 on OrderSlots, 48 to 319 on Reserved, and 320 to 519 on
-    /// Actors.
+    /// Handles 5 to 519 are listed: 5 to 47 on OrderSlots, 48 to 319 on Actors, and 320 to 519 on
+    /// Reserved.
     /// </summary>
     private const int FirstListed = 5;
     private const int EndListed = 520;
@@ -107,7 +107,7 @@ public sealed class CatalogFreeLists(DarkSun.Core.Objects.ObjectStore objects)
         {
             CatalogList list = handle < OrderSlotEnd
                 ? CatalogList.OrderSlots
-                : (handle < FirstReserved ? CatalogList.Reserved : CatalogList.Actors);
+                : (handle < FirstReserved ? CatalogList.Actors : CatalogList.Reserved);
 
             if ((byte)this.objects.Entry(handle).Kind != 0)
             {

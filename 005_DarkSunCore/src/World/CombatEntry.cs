@@ -45,7 +45,7 @@ public sealed class CombatEntry(GameWorld world)
             return;
         }
 
-        this.world.Registers.Mode = GameMode.Combat;
+        this.world.Registers.Mode = CombatMode.Starting;
         SelectMusic(FirstHostile(x, y));
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DarkSun.Core.World.Powers;
 
 namespace DarkSun.Core.World;
 
@@ -138,10 +139,10 @@ public sealed class EffectOutlines(GameWorld world, PointRotation rotate, Func<i
         short right = (short)(width / 2 - offsetX);
         short bottom = (short)(height / 2 - offsetY);
         int count = 0;
-        switch ((SpellShape)shape)
+        switch ((AreaShape)shape)
         {
             // Modes other than 0 and 1, and unlisted shapes, give no points.
-            case SpellShape.LobbedCircular:
+            case AreaShape.Rectangle:
                 if (mode == 0)
                 {
                     // The corners take a quarter turn and the final turn loses one, so the box
@@ -157,11 +158,11 @@ public sealed class EffectOutlines(GameWorld world, PointRotation rotate, Func<i
                     count = ScatteredEdge(left, top, right, bottom, stepRate, spread, points, room);
                 }
                 break;
-            case SpellShape.CircularStation:
+            case AreaShape.Ring:
                 count = ArcPoints(0, 255, width, height, offsetX, offsetY, stepRate, spread,
                     Room(points, room));
                 break;
-            case SpellShape.ConeStation:
+            case AreaShape.Sector:
             {
                 // The arc runs from 256 - export through 0 to export, with width and height
                 // swapped: export 32 gives 224 to 32, 65 angles.

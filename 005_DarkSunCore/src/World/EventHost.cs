@@ -2,16 +2,6 @@ namespace DarkSun.Core.World;
 
 public interface IBitmapData { byte[] Resource(int bitmap); }
 
-public interface IRequestHost
-{
-    bool CursorOverrideActive(); int CursorOverrideResource(); void ReleaseOverlayBuffer();
-    void SetCursor(int resource, bool service); short LoadAnimation(int resource);
-    ushort AnimationSelector(int slot, int entry); int ResolveItemTemplate(int actor);
-    int CreateView(int template, int x, int y); void RedrawView();
-    void AnimateView(int actor); void ReleaseView();
-    int CreateReplacement(int template, int x, int y, int z, int visibleClass, int flags);
-}
-
 internal enum RequestCode : ushort
 {
     /// <summary>

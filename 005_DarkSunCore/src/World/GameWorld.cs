@@ -16,8 +16,6 @@ using DarkSun.Core.World.Resting;
 using DarkSun.Core.World.Time;
 using CombatMovement = DarkSun.Core.World.Combat.CombatMovement;
 using CombatRules = DarkSun.Core.World.Combat.CombatRules;
-using EffectFlags = DarkSun.Core.World.Combat.EffectFlags;
-using PowerState = DarkSun.Core.World.Combat.PowerState;
 using PsionicPermission = DarkSun.Core.World.Combat.PsionicPermission;
 using Targeting = DarkSun.Core.World.Combat.Targeting;
 
@@ -125,6 +123,8 @@ public sealed class GameWorld : IScriptWorld
     /// Selector loops end once the cursor reaches 320; slots from 48 up have no order entry.
     /// </summary>
     const int NoHandle = 9999, HandleCapacity = 320, OrderSlotCount = 48, PartyMembers = 4;
+    /// <summary>What an object search that matched nothing returns.</summary>
+    public const int NoOperand = NoHandle;
     const int BlockedFlag = 0x40, SightFlag = 0x80, MapWidth = 128, MapCells = 12_544;
     readonly ActorEffects _effects;
     ItemTrade _itemTrade;
@@ -248,12 +248,12 @@ public sealed class GameWorld : IScriptWorld
     /// <summary>
     /// The unsigned cast rejects negative handles, and 9999 falls past the count.
     /// </summary>
-    bool CanHold(int receiver) => (uint)receiver < (uint)Objects.Count && Objects.Entry(receiver).Kind is ObjectKind.Item or ObjectKind.ItemContainer;
+    bool CanHold(int receiver) => (uint)receiver < (uint)Objects.Count && Objects.Entry(receiver).Kind is ObjectKind.Item or ObjectKind.Combatant;
 
     /// <summary>
     /// Makes items of a template into a holder's inventory or body.
     /// </summary>
-    private int CreateItems(int holder, int template, int count, int slot) => CreateItems(holder, template, count, slot, null, null);
+    internal int CreateItems(int holder, int template, int count, int slot) => CreateItems(holder, template, count, slot, null, null);
     internal int CreateItems(int holder, int template, int count, int slot, byte[] holderGraph, byte[] madeGraph)
     {
         // Without an item factory no item can be made, so the request fails outright.
@@ -376,14 +376,14 @@ public sealed class GameWorld : IScriptWorld
 
             // Every command but the two moves takes its first argument as a
             // selector, and nothing is issued when it matches no object.
-            if ((short)kind is not ((short)OrderCode.MoveWithSource or (short)OrderCode.MoveWithoutSource))
+            if ((short)kind is not (OrderKind.WalkUpTo or OrderKind.Coordinate))
                 { int search = 0; first = Objects.Next(ref search, first); if (first == NoHandle) return; }
             Orders.Issue(slot, (short)kind, (short)first, (short)second);
             Orders.Prepend(slot);
             bool initialized = false;
             // Slots from 5 on get the hostile allegiance written on an attack order; the residue
             // applies only if that write reported no error.
-            if (slot >= FirstOrderAllegianceSlot && (short)kind == (short)OrderCode.Attack)
+            if (slot >= FirstOrderAllegianceSlot && (short)kind == OrderKind.Hunt)
             {
                 // An attack order from a slot past the party makes the issuer hostile.
                 Objects.WriteField(slot, AllegianceField, 2);
@@ -493,7 +493,7 @@ public sealed class GameWorld : IScriptWorld
     public EffectServices EffectServices => _effectServices ??= new EffectServices(this);
     private GameTime _time;
     /// <summary>The world clock.</summary>
-    public GameTime Time => _time ??= new GameTime(this);
+    public GameTime Time => _time ??= new GameTime(this) { Host = new QueuedEffectTimeHost(QueuedVisuals, NullTimeHost.Instance, new ActorFadeEvent(this, QueuedVisuals)) };
     private QueuedEffectVisuals _queuedVisuals;
     /// <summary>The queued effects' animations.</summary>
     public QueuedEffectVisuals QueuedVisuals => _queuedVisuals ??= new QueuedEffectVisuals(this);

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using DarkSun.Core.Objects;
-using DarkSun.Core.Pathing;
 using DarkSun.Core.Scripting;
 
 namespace DarkSun.Core.World;

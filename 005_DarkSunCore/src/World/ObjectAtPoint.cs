@@ -1,5 +1,3 @@
-using DarkSun.Core.Rendering;
-
 namespace DarkSun.Core.World;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using DarkSun.Core.Rendering;
 using DarkSun.Core.Scripting;
 
 namespace DarkSun.Core.World;

@@ -475,14 +475,14 @@ public sealed class OrderPath
         outcome = slot;
         if (ActorFootprint.Character(objects, slot) is null)
             return false; // Only a party member is affected.
-        int moverRecord = objects.Entry(slot).Record;
+        int moverRecord = objects.Entry(slot).Index;
         // Every member slot is checked, the mover's included. An equal group byte excludes the
         // mover and its own side.
         for (int actor = 0; actor < OrderTable.Slots; actor++)
         {
             if (ActorFootprint.Character(objects, actor) is null)
                 continue;
-            int record = objects.Entry(actor).Record;
+            int record = objects.Entry(actor).Index;
             if (CombatByte(record, 28) != 1 || Reactions[record] == 0
                 || CombatByte(record, 29) == CombatByte(moverRecord, 29)
                 || FootprintDistance(actor, slot) > 1)
@@ -494,7 +494,7 @@ public sealed class OrderPath
             AttackResolver attacks = world.Attacks;
             attacks.SharedList.Collect(world, actor);
             world.CombatState.GrantActions(actor, FreeAttackStatus);
-            attacks.Resolve(actor, slot, attacks.SharedList, friendlyFire: 1);
+            attacks.Resolve(actor, slot, attacks.SharedList, distance: 1);
             // The reaction is used up once the attacker has no actions left.
             if (world.CombatState.Actions(record) == 0)
                 Reactions[record] = 0;

@@ -27,7 +27,7 @@ public static class PartyAiFlags
                 continue;
             // The AI-controlled bit and the keeps-flag share byte 0x21 of the member's combatant
             // record.
-            int offset = objects.Entry(actor).Record * stride + 0x21;
+            int offset = objects.Entry(actor).Index * stride + 0x21;
             if ((combatants[offset] & KeepsFlag) == 0)
                 combatants[offset] &= unchecked((byte)~AiControlled);
         }

@@ -26,7 +26,7 @@ public sealed class PercentDamage
             int target = _world.Objects.Next(ref handle, selector);
             if (target != 9999 && _world.Objects.Entry(target).Kind == ObjectKind.Combatant)
             {
-                Span<byte> combatant = _world.CombatRecords.Combatant(_world.Objects.Entry(target).Entry);
+                Span<byte> combatant = _world.CombatRecords.Combatant(_world.Objects.Entry(target).Index);
                 short maximum = BinaryPrimitives.ReadInt16LittleEndian(combatant[0..]);
                 // Multiplying before dividing keeps small percents from rounding to zero. For
                 // example, 25 percent of 80 gives 20.

@@ -161,7 +161,7 @@ public sealed class Portals
     private Span<byte> ItemRecord(int actor)
     {
         byte[] items = _objects.Pool(ObjectKind.Item) ?? throw new ScriptFatalException("The item pool is not loaded.");
-        int offset = _objects.Entry(actor).Entry * _objects.Layout.Stride(ObjectKind.Item);
+        int offset = _objects.Entry(actor).Index * _objects.Layout.Stride(ObjectKind.Item);
         // The unsigned cast also makes a negative offset fail.
         if ((uint)offset + _objects.Layout.Stride(ObjectKind.Item) > items.Length)
             throw new ScriptFatalException($"Handle {actor}'s item record lies outside the item pool.");

@@ -1,6 +1,5 @@
 using System;
 
-using DarkSun.Core.Resources;
 using DarkSun.Core.Scripting;
 
 namespace DarkSun.Core.World;

@@ -1,5 +1,3 @@
-using DarkSun.Core.World.Layout;
-
 namespace DarkSun.Core.World;
 
 /// <summary>
@@ -16,5 +14,5 @@ public sealed class ScriptArrivalEvents(ScriptEvents events, IArrivalEvents rest
 	public void Introduced(int handle) => rest.Introduced(handle);
 
 	/// <inheritdoc/>
-	public (int TileX, int TileY) ItemPosition(int x, int y) => rest.ItemPosition(x, y);
+	public (int X, int Y) ItemPosition(int x, int y) => rest.ItemPosition(x, y);
 }

@@ -6,7 +6,7 @@ namespace DarkSun.Core.World;
 /// <param name="world">The world.</param>
 public sealed class ScriptDamage(GameWorld world) {
 	/// <summary>Applies the damage with its end-battle bookkeeping - outside combat the party is reset and the selected member reselected.</summary>
-	/// <param name="selector">The damaged kind - <see cref="DarkSun.Core.World.Layout.TargetSelector.Operand"/> or <see cref="DarkSun.Core.World.Layout.TargetSelector.Party"/>.</param>
+	/// <param name="selector">The damaged kind - <c>TargetSelector.Operand</c> or <c>TargetSelector.Party</c>.</param>
 	/// <param name="damage">The points - the instruction's direct operand.</param>
 	/// <remarks>
 	/// Every damage port carries the end-conversations call - <c>LAB_0002_09AC</c> reaches it straight after the three invalid-effect checks.
@@ -30,7 +30,7 @@ public sealed class ScriptDamage(GameWorld world) {
 			world.Flow.End.ResetParty();
 			// The reselect happens only when byte 0x1C of the selected actor's combat record is 1.
 			if (world.CombatRecords.CombatantOf(selected)[0x1C] == 1) {
-				world.Flow.End.SelectMember(selected, full: true);
+				world.Flow.End.SelectMember(selected, redraw: true);
 			}
 		}
 	}

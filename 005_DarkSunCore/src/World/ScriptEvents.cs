@@ -1,5 +1,4 @@
 using DarkSun.Core.Scripting;
-using DarkSun.Core.World.Layout;
 
 namespace DarkSun.Core.World;
 
@@ -92,11 +91,11 @@ public sealed class ScriptEvents(
 		// here through the below-4 test.
 		if (orders.Kind(actor) != 0 || actor < 4) { return; }
 		// 0x2252D: the chosen lane's byte [0x98] - the active at 0x249D6, the destination at 0x24063 (its saved scratch written from the same record).
-		if (orders.Chunk(actor, replacement: false) != 0) {
+		if (orders.Chunk(actor, visibility: false) != 0) {
 			// EventActor is set before the script starts, so the idle script reads this actor as
 			// its event actor.
 			world.Registers.EventActor = (short)actor;
-			RunScript(orders.Chunk(actor, replacement: false), orders.Entry(actor, replacement: false));
+			RunScript(orders.Chunk(actor, visibility: false), orders.Entry(actor, visibility: false));
 		} else if (orders.VisibilityMode(actor) == 0) {
 			// 0x2258A: the retire - the default visible object (the invisible cache items hold "Don't move", never idle).
 			orders.Remove(actor);
@@ -117,7 +116,7 @@ public sealed class ScriptEvents(
 		int entityX = ex >> 4, entityY = ey >> 4, ownerX = px >> 4, ownerY = py >> 4;
 		// 0x22477 part 2: the tile test - x and y both, chebyshev (LAB_0002_65BE) in tile units.
 		bool blocked = _obstruction(entityX, entityY, ownerX, ownerY);
-		int distance = GameWorld.Distance(entityX, entityY, ownerX, ownerY, keepSign: null);
+		int distance = GameWorld.Distance(entityX, entityY, ownerX, ownerY, work: null);
 		// Bit 0x80 is masked off, and the rest of the flag byte is the sight range in tiles. For
 		// example, flags 0x85 give a range of 5.
 		int sight = orders.Flags(actor) & ~0x80;
@@ -130,7 +129,7 @@ public sealed class ScriptEvents(
 		};
 		if (notice) {
 			world.Registers.EventActor = (short)actor;
-			RunScript(orders.Chunk(actor, replacement: true), orders.Entry(actor, replacement: true));
+			RunScript(orders.Chunk(actor, visibility: true), orders.Entry(actor, visibility: true));
 		}
 	}
 
@@ -138,7 +137,7 @@ public sealed class ScriptEvents(
 	private void RunScript(short chunk, ushort entry) {
 		// Run itself never checks Enabled. This wrapper and the public producers are where a
 		// disabled producer set stops scripts.
-		if (Enabled) { machine.Run(chunk, entry, parameter: 0x01); }
+		if (Enabled) { machine.Run(chunk, entry, type: 0x01); }
 	}
 
 	// Shared walk shape of the single-target producers - 0x1ECDD names the event actor, the target handle and the media id before the walk.
@@ -196,7 +195,7 @@ public sealed class ScriptEvents(
 		// A node of -1 means no trigger matched. Nothing runs and the producer reports false.
 		if (node == -1) { return false; }
 		(short chunk, ushort entry) = world.Triggers.Script(node);
-		machine.Run(chunk, entry, parameter: 1);
+		machine.Run(chunk, entry, type: 1);
 		return true;
 	}
 }

@@ -1,5 +1,3 @@
-using DarkSun.Core.World.Tiles;
-
 namespace DarkSun.Core.World;
 
 /// <summary>

@@ -50,7 +50,7 @@ public sealed class SpellBurst {
 		// 0x2A8FE: the camera recentre up front - the comparisons read positions changing only there.
 		if (x < viewport.X || (short)(viewport.X + WindowWidth) < x
 			|| y < viewport.Y || (short)(viewport.Y + WindowHeight) < y) {
-			viewport.SetCamera(x, y, offsetX: 1);
+			viewport.SetCamera(x, y, redraw: 1);
 		}
 		DarkSun.Core.World.Powers.PowerGateTables tables = _world.Powers.GateTables
 			?? throw new DarkSun.Core.Scripting.ScriptUnsupportedException("The power gate tables are not loaded.");

@@ -37,7 +37,7 @@ public sealed class StoryEncounter(GameWorld world, StoryActors spawns) {
 		// Value 4 in byte 0x1D of combat slots 0 to 3 is what End later checks to confirm the
 		// fight began here.
 		for (int member = 0; member < 4; member++) { SetCombatByte(member, 0x1D, 4); }   // 0x275E6: byte dseg:0x139D = 4
-		world.Engine.View.CenterOn(leader, Layout.ViewportCentering.SelectedActor);   // 0x27600/0x27627
+		world.Engine.View.CenterOn(leader, 1);   // 0x27600/0x27627
 		(ushort leaderX, ushort leaderY) = world.Actors.CachedPosition(leader);
 		world.Combat.Prepare(leaderX >> 4, leaderY >> 4);
 	}
@@ -49,7 +49,7 @@ public sealed class StoryEncounter(GameWorld world, StoryActors spawns) {
 		// without Begin changes nothing.
 		if (CombatByte(selected, 0x1D) != 4) { return; }   // 0x28CAB/0x28CCC/0x28CFA: id 4 confirms the start's byte store
 		for (int member = 0; member < 4; member++) { SetCombatByte(member, 0x1D, 1); }   // 0x28D05
-		world.Engine.View.CenterOn(selected, Layout.ViewportCentering.SelectedActor);   // 0x28D3F
+		world.Engine.View.CenterOn(selected, 1);   // 0x28D3F
 		foreach (int template in new[] { LeaderTemplate, SecondTemplate, GuardTemplate }) {
 			int search = 0, found;
 			// Remove is called for each copy found. Its default throws, so End fails as soon as
@@ -60,7 +60,7 @@ public sealed class StoryEncounter(GameWorld world, StoryActors spawns) {
 
 	private void MarkFirst(int actor) {
 		byte[] combatants = Pool(ObjectKind.Combatant);
-		int at = world.Objects.Entry(actor).Ordinal * world.Objects.Layout.Stride(ObjectKind.Combatant);
+		int at = world.Objects.Entry(actor).Index * world.Objects.Layout.Stride(ObjectKind.Combatant);
 		combatants[at + CombatMarker] = LeaderMarker;   // 0x27587
 		combatants[at + 0x1D] = 1;
 		// The 16-bit link at +4 names the character record. A value of 9999 or more means the

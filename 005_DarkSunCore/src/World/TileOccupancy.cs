@@ -1,5 +1,4 @@
 using DarkSun.Core.Objects;
-using DarkSun.Core.World.Layout;
 
 namespace DarkSun.Core.World;
 

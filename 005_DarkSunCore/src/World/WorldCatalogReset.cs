@@ -35,7 +35,7 @@ public sealed class WorldCatalogReset(GameWorld world)
         // prepended to the orders.
         for (int slot = 0; slot < 4; slot++)
         {
-            _world.Orders.SetKind(slot, OrderKind.Idle);
+            _world.Orders.SetKind(slot, OrderKind.None);
             _world.Paths.SetDirection(slot, 255);
             _world.Orders.Prepend(slot);
         }

@@ -226,7 +226,7 @@ public sealed class WorldUpdate
             if ((ushort)source < 320
                 && _world.Actors.VisibleIndex(source) != -1
                 && ((_world.Actors.Flags(source) & 32) != 0
-                    || _world.Objects.Entry(source).Type != Objects.ObjectKind.Combatant))
+                    || _world.Objects.Entry(source).Kind != Objects.ObjectKind.Combatant))
                 return false;
             StepDirection = _walk.Run();
         }

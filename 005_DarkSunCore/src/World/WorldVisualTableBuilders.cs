@@ -5,7 +5,7 @@ using System.Buffers.Binary;
 using System.Linq;
 
 /// <summary>Individual visual record: sub_3F034 (0x3F034).</summary>
-public readonly record struct VisibleRecord(
+public record struct VisibleRecord(
     ushort X,
     ushort Y,
     sbyte Z,
@@ -28,7 +28,7 @@ public sealed class VisualRecords(ActorTable actors, VisibleObjects visible)
     {
         // A full table returns -1 before anything changes, so a failed add leaves the count and
         // both actors' flags untouched.
-        if (_visible.Count >= VisibleObjects.MaxCount)
+        if (_visible.Count >= VisibleObjects.Capacity)
             return -1;
         // The flags byte is 0x68 with the low three bits of the class; class 9 keeps only 1,
         // giving 0x69.

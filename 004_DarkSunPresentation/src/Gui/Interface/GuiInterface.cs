@@ -285,6 +285,7 @@ public sealed class GuiInterface
         kit.Handles.Register(350844, _quickSpells.Callback);
         var windowPictures = new WindowPictures(world, kit.Pieces);
         var details = new ItemDetailsPanel(world, new GuiItemDetailsHost(kit, world)) { Pieces = kit.Pieces };
+        world.ItemDescriptionWindow = new ItemDescription(world, new GuiItemDetailsHost(kit, world));
         var look = new CreatureLook(world, new SliderBar(kit.Resources, kit.Bars));
         _actionMenu = new ActionMenu(world, new ActionMenuServices(
             Services,
@@ -758,7 +759,7 @@ public sealed class GuiInterface
         if (_world.Objects.Entry(handle).Item1 == ObjectKind.None && _world.ItemTrade.Instantiate is not null)
             _world.ItemTrade.EnsureInstantiated(handle);
         var kind = _world.Objects.Entry(handle).Item1;
-        if (kind != ObjectKind.Item && kind != ObjectKind.Creature && kind != ObjectKind.Container) return false;
+        if (kind != ObjectKind.Item && kind != ObjectKind.Combatant && kind != ObjectKind.Container) return false;
         var view = _world.Engine.View;
         var (originX, originY) = _world.Actors.SpriteOrigin(handle);
         var shift = Bubbles.DrawnShift?.Invoke(handle) ?? (0, 0);
@@ -775,7 +776,7 @@ public sealed class GuiInterface
             x = (short)PopupPlacement.Horizontal(x, width, ItemWindowWidth);
             y = (short)PopupPlacement.Vertical(y, height, ItemWindowHeight);
         }
-        else if (kind == ObjectKind.Creature)
+        else if (kind == ObjectKind.Combatant)
         {
             x = (short)PopupPlacement.Horizontal(x, width, CreatureWindowWidth);
             y = (short)PopupPlacement.Vertical(y, height, CreatureWindowHeight);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DarkSun.Content.Resources;
 using DarkSun.Core.Frontend;
 using DarkSun.Core.Game;
 using DarkSun.Core.World.Inventory;

@@ -537,7 +537,7 @@ public sealed class GuiCharacterScreens
 
         // The member is described only if the control asked for a redraw and the inventory is
         // still presented.
-        if (option && result == ScreenResult.Redraw &&
+        if (option && result == ScreenResult.Handled &&
             _world.Screens.Open == CharacterScreen.Inventory && Window is not null)
         {
             // The description sum is reset before the member is described.
@@ -618,7 +618,7 @@ public sealed class GuiCharacterScreens
             int slot = control - 11300;
 
             // A slot without a party member goes to the HUD when there is one.
-            if (_world.Objects.Entry(slot).Item1 != ObjectKind.PartyMember && Hud is { } portraitHud)
+            if (_world.Objects.Entry(slot).Item1 != ObjectKind.Combatant && Hud is { } portraitHud)
             {
                 portraitHud.Portrait(message, () => { _world.Screens.CloseStatistics(); CloseWindow(); });
                 return 0;
@@ -686,7 +686,7 @@ public sealed class GuiCharacterScreens
         }
 
         // Results other than Redraw leave an open window as it is.
-        if (result == ScreenResult.Redraw)
+        if (result == ScreenResult.Handled)
         {
             // The inventory redraws in place only while it is the screen presented. Otherwise the
             // window is rebuilt for whatever the core now has open.

@@ -16,6 +16,9 @@ public sealed partial class GuiInventoryPresentation(GuiInventoryKit kit, GameWo
 
     private IInventoryPresentation Screens => _world.Screens;
 
+    /// <summary>The open inventory window's canvas; null while none is open.</summary>
+    public GuiWindowCanvas? Window { get; set; }
+
     /// <summary>The piece index of the item-slot frame.</summary>
     public const int FrameSet = 8;
 

@@ -39,7 +39,7 @@ public sealed class GuiItemDetailsHost(GuiInventoryKit kit, GameWorld world) : I
         if (CombatRecords.Word(record, WordAt) != 0                     // already resolved: the cached bitmap
             && _kit.Resources.ReadBitmap((ushort)CombatRecords.Word(record, WordAt), false) is { } cached) return cached;
 
-        byte[]? definition = _world.Containers.Resources?.Read(ResourceKind.Object, resource);
+        byte[]? definition = _world.Containers.Resources?.Read(ResourceKind.Definition, resource);
         // Fewer than 14 bytes cannot hold the word at bytes 12 and 13.
         if (definition is null || definition.Length < 14) return null;
         // Bytes 0x34 then 0x12 give 0x1234.
@@ -77,7 +77,7 @@ public sealed class GuiItemDetailsHost(GuiInventoryKit kit, GameWorld world) : I
     public void SetControlCallback(IWindowCanvas window, int control, int mask)
     {
         ArgumentNullException.ThrowIfNull(window);
-        window.Controls.SetControlData(control, DetailsHandle, mask);
+        GuiControls.SetControlData(window.Controls, control, DetailsHandle, mask);
     }
 
     /// <summary>

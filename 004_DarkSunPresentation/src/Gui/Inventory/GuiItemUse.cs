@@ -117,7 +117,7 @@ internal sealed class GuiItemUse : IItemUsePresentation, IItemUseScreens
         window.BeforeControlsCallback = shown => _panel.DrawBackground(_kit.Canvas(shown));
         window.AfterControlsCallback = shown => _panel.Redraw(_kit.Canvas(shown));
         // Control 15200 is the detail button, tied to the shared details handle.
-        window.Controls.SetControlData(15200, GuiItemDetailsHost.DetailsHandle, DetailsMask);
+        GuiControls.SetControlData(window.Controls, 15200, GuiItemDetailsHost.DetailsHandle, DetailsMask);
         _stack.Manager.ShowWindow(window);
         canvas.Refresh();
     }
@@ -173,7 +173,7 @@ internal sealed class GuiItemUse : IItemUsePresentation, IItemUseScreens
         _container = window;
         // Cells 11213 to 11218, all on one handle and one mask.
         for (int cell = FirstContainerCell; cell < FirstContainerCell + ContainerCells; cell++)
-            window.Controls.SetControlData(cell, ContainerCellHandle, ContainerCellMask);
+            GuiControls.SetControlData(window.Controls, cell, ContainerCellHandle, ContainerCellMask);
         window.Controls.SetUserData(13201, ContainerWindowHandle);
         // The backdrop draws at the window's top-left before the controls, so the cells paint over
         // it.

@@ -11,6 +11,8 @@ namespace DarkSun.Presentation.Gui.Inventory;
 /// </summary>
 public sealed partial class GuiWindowCanvas : IWindowCanvas
 {
+    private readonly GuiInventoryKit _kit;
+
     public GuiWindowCanvas(GuiInventoryKit kit, GuiOpenWindow window)
     {
         // Both collaborators are required; every canvas member reads through them.
@@ -19,6 +21,9 @@ public sealed partial class GuiWindowCanvas : IWindowCanvas
     }
 
     private GuiStack Stack => _kit.Stack;
+
+    /// <summary>The open GUI window the canvas draws into.</summary>
+    public GuiOpenWindow Window { get; }
 
     public int Left => Window.X;
 

@@ -2,7 +2,6 @@ namespace DarkSun.Core.World.Combat;
 
 using DarkSun.Core.Objects;
 using DarkSun.Core.World;
-using DarkSun.Core.World.Effects;
 
 /// <summary>
 /// Removes the action words a condition forbids, derived from the actor's

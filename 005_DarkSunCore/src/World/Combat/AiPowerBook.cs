@@ -117,8 +117,8 @@ public sealed class AiPowerBook
         Array.Clear(_flags, baseAt, PowerSlots);
 
         var records = _world.CombatRecords;
-        var combatant = records.Combatant(_world.Objects.Entry(handle).record);
-        var bearer = records.Character(records.CharacterOfCombatant(_world.Objects.Entry(handle).record));
+        var combatant = records.Combatant(_world.Objects.Entry(handle).Index);
+        var bearer = records.Character(records.CharacterOfCombatant(_world.Objects.Entry(handle).Index));
 
         int maxHitPoints = CombatRecords.Word(bearer, 8);
         // Current hit points (word 0) over maximum (word 8) in 8.8 fixed point: 20 of 40 gives
@@ -188,7 +188,7 @@ public sealed class AiPowerBook
         }
 
         var records = _world.CombatRecords;
-        var bearer = records.Character(records.CharacterOfCombatant(_world.Objects.Entry(handle).record));
+        var bearer = records.Character(records.CharacterOfCombatant(_world.Objects.Entry(handle).Index));
 
         int position = Position(bearer[62], power);
         if (position < 0) return false;
@@ -254,7 +254,7 @@ public sealed class AiPowerBook
         if (handle < 4 && PartyUnlimited) return GroupCapacity;
 
         var records = _world.CombatRecords;
-        var bearer = records.Character(records.CharacterOfCombatant(_world.Objects.Entry(handle).record));
+        var bearer = records.Character(records.CharacterOfCombatant(_world.Objects.Entry(handle).Index));
 
         int total = 0;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Buffers.Binary;
 using System.IO;
-using DarkSun.Core.World.UserInterface;
 
 namespace DarkSun.Core.World.Combat;
 

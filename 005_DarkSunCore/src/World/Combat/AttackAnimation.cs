@@ -1,4 +1,3 @@
-using DarkSun.Core.Engine;
 using DarkSun.Core.Objects;
 
 namespace DarkSun.Core.World.Combat;
@@ -96,7 +95,7 @@ public sealed class AttackAnimation : IAttackPresentation
 
 	public void Stance(int actor, ref int facing, int stance)
 	{
-		if (world.Objects.Entry(actor).kind != ObjectKind.Combatant)
+		if (world.Objects.Entry(actor).Kind != ObjectKind.Combatant)
 		{
 			return;
 		}

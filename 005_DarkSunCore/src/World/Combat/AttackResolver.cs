@@ -3,8 +3,6 @@ using DarkSun.Core.Audio;
 using DarkSun.Core.Objects;
 using DarkSun.Core.Scripting;
 using DarkSun.Core.Text;
-using DarkSun.Core.World.Animation;
-using DarkSun.Core.World.Movement;
 using DarkSun.Core.World.Powers;
 
 namespace DarkSun.Core.World.Combat;

@@ -1,9 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
-using DarkSun.Core.Actors;
 using DarkSun.Core.Objects;
-using DarkSun.Core.World.UserInterface;
 
 namespace DarkSun.Core.World.Combat;
 
@@ -652,7 +650,7 @@ public sealed class CombatAi
         // Actor handles from 4 up divide magnitude by 32, and the first four by 2. Only side 1
         // uses the result.
         int cost = actor >= 4 ? 32 : 2;
-        int pool = world.Objects.Entry(actor).Handle;
+        int pool = world.Objects.Entry(actor).Index;
         int allegiance = (sbyte)CombatByte(world, pool, 29);
         int waypoint = combat.PlannedTarget[pool];
         // With no planned target, the 5 by 5 search centres on tile 0, 0.
@@ -690,7 +688,7 @@ public sealed class CombatAi
                     {
                         continue;
                     }
-                    int candidate = world.Objects.Entry(targets[i]).Handle;
+                    int candidate = world.Objects.Entry(targets[i]).Index;
                     // The low two bits of byte 29 sort combatants: 1 and 2 go to totals 0 and 1, 0
                     // joins total 0, and 3 is left out.
                     int side = (CombatByte(world, candidate, 29) & 3) - 1;
@@ -761,7 +759,7 @@ public sealed class CombatAi
         {
             return false;
         }
-        int pool = world.Objects.Entry(actor).Handle;
+        int pool = world.Objects.Entry(actor).Index;
         short character = CombatWord(world, pool, 4);
         byte special = CharacterByte(character, SpecialField);
         if (special == 0)
@@ -797,7 +795,7 @@ public sealed class CombatAi
     /// </summary>
     public int InnateChoice(int actor)
     {
-        int pool = world.Objects.Entry(actor).Handle;
+        int pool = world.Objects.Entry(actor).Index;
         // The draw happens only when word 22 is nonzero. draw * 4 / 32768 is 0 for one quarter of
         // the range.
         if (CombatWord(world, pool, CombatInnate) == 0 ||
@@ -970,7 +968,7 @@ public sealed class CombatAi
         {
             return false;
         }
-        pool = world.Objects.Entry(handle).Handle;
+        pool = world.Objects.Entry(handle).Index;
         character = characterHandle;
         return true;
     }

@@ -1,4 +1,5 @@
 using DarkSun.Core.Objects;
+using DarkSun.Core.Scripting;
 
 namespace DarkSun.Core.World.Combat;
 
@@ -56,7 +57,7 @@ public sealed class CombatAnimationStep
         // A hidden actor (flag 0x04) first has its bitmap table prepared.
         if ((actors.Flags(actor) & 4) != 0)
         {
-            bitmaps.Prepare(visible.Owner(actors.VisibleIndex(actor)), traced: true);
+            bitmaps.Prepare(visible.Owner(actors.VisibleIndex(actor)), true, 0);
             // The flag is cleared so the bitmap table is prepared only once.
             actors.SetFlags(actor, (byte)(actors.Flags(actor) & ~4));
         }
@@ -143,7 +144,7 @@ public sealed class CombatAnimationStep
         // hiding one restarts its animation state and clock.
         if (actor > FirstActorAbove && KindOf(actor) != RoutineKindHide && !_world.Registers.InCombat)
         {
-            actors.SetAnimationState(actor, step: 16);
+            actors.SetAnimationState(actor, state: 16);
             actors.SetAnimationTick(actor, animations.Clock);
         }
 

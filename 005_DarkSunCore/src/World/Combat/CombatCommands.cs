@@ -1,13 +1,9 @@
 using System.Buffers.Binary;
 using System.Text;
-using DarkSun.Core.Engine;
 using DarkSun.Core.Frontend;
-using DarkSun.Core.Gui;
 using DarkSun.Core.Objects;
-using DarkSun.Core.Resources.Formats;
 using DarkSun.Core.Scripting;
 using DarkSun.Core.Text;
-using DarkSun.Core.World.Entities;
 
 namespace DarkSun.Core.World.Combat;
 
@@ -248,7 +244,7 @@ public sealed class CombatCommands
         }
         else
         {
-            _world.Orders.Issue(actor, (int)TaskKind.Walk, unchecked((short)tileX), unchecked((short)tileY));
+            _world.Orders.Issue(actor, (int)OrderKind.Coordinate, unchecked((short)tileX), unchecked((short)tileY));
         }
         // The path runs at once, so the step check below reads the new path.
         _world.PathService.Run(actor, true);

@@ -1,4 +1,3 @@
-using DarkSun.Core.Engine;
 using DarkSun.Core.Frontend;
 using DarkSun.Core.Objects;
 
@@ -67,8 +66,8 @@ public sealed class CombatEnd
             }
 
             // Effects of this kind end with the fight.
-            _world.Effects?.RemoveKind((short)member, EffectKind.CombatEnemy);
-            _world.Orders.SetKind(member, (byte)TaskKind.PathDone);
+            _world.Effects?.RemoveKind((short)member, EffectKind.Charmed);
+            _world.Orders.SetKind(member, (byte)OrderKind.None);
             _world.Paths.SetDirection(member, NoDirection);
             switch (combatState.Field(index, StatusOffset))
             {
@@ -169,7 +168,7 @@ public sealed class CombatEnd
         var (walkX, walkY) = _world.Actors.CachedPosition(member);
         // The member's current tile becomes its Walk order, so the path service holds an order for
         // it.
-        _world.Orders.Issue(member, (int)TaskKind.Walk, unchecked((short)(walkX >> 4)), unchecked((short)(walkY >> 4)));
+        _world.Orders.Issue(member, (int)OrderKind.Coordinate, unchecked((short)(walkX >> 4)), unchecked((short)(walkY >> 4)));
         _world.PathService.Run(member, true);
         if (redraw)
         {

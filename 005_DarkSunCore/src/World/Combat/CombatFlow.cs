@@ -39,6 +39,8 @@ public sealed class CombatFlow
 
     private const int AiFlagsOffset = 33;
     private const int StatusOffset = 28;
+    // The hit flags of a poison or acid tick, the same 0x40 PowerEngine.ConditionTick gives its 2d4 hit.
+    private const int PoisonHitFlags = 0x40;
     public CombatFlow(GameWorld world)
     {
         _world = world;
@@ -56,7 +58,7 @@ public sealed class CombatFlow
             SkillRoll = (actor, bit) => _world.Rules.Trait(actor, bit),
             PoisonTick = (actor, damage) =>
                 {
-                    var strike = new HitInfo(actor, actor, -1, (int)DamageKind.Poison, damage * 2, false, 0, 1, 0, 0, 0);
+                    var strike = new HitInfo(actor, actor, -1, PoisonHitFlags, damage * 2, false, 0, 1, 0, 0, 0);
                     _world.CombatEffects.ApplyHit(in strike, ref damage);
                 },
         };

@@ -19,6 +19,8 @@ public sealed class CombatRecords(ObjectStore objects)
     /// The store whose pools and strides the records are sliced from.
     /// </summary>
     public ObjectStore Objects { get; } = objects;
+    /// <summary>No template or record: numbers from 9999 up name none.</summary>
+    public const int End = 9999;
     /// <summary>
     /// Combatant record offsets. ExternalId and TemplateId both name the word at 6.
     /// </summary>
@@ -41,6 +43,12 @@ public sealed class CombatRecords(ObjectStore objects)
     public const int NameFieldLength = 18;
     public const int Facing = 56;
     /// <summary>
+    /// The disease counter (word) and the heal rate (byte) have no offset in the code; the plainest
+    /// choice is the first unnamed bytes of the record, 14 and 16, which nothing else reads.
+    /// </summary>
+    public const int Condition = 14;
+    public const int HealRate = 16;
+    /// <summary>
     /// Character record offsets from here on. They reuse numbers from the combatant list, such as 4
     /// and 33, so each constant belongs only to its own record kind.
     /// </summary>
@@ -48,6 +56,11 @@ public sealed class CombatRecords(ObjectStore objects)
     public const int BaseHitPoints = 8;
     public const int BasePsionicPoints = 12;
     public const int CharacterExternalId = 16;
+    /// <summary>
+    /// The forage value the disease counter falls toward. No offset for it is in the code; word 20,
+    /// the first unnamed bytes of the character record, is the plainest choice.
+    /// </summary>
+    public const int Forage = 20;
     public const int ClassFlags = 18;
     public const int Race = 24;
     public const int BaseStrength = 27;

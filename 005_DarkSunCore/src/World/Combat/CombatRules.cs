@@ -54,7 +54,7 @@ public sealed class CombatRules(GameWorld world)
         for (int i = 0, current; i < count; i++)
         {
             // Only items that are worn and whose slot property is 77 count toward armour.
-            if (worn.Kind(i) != FootprintKind.Worn || worn.SlotProperty(i) != 77)
+            if (worn.Kind(i) != (int)ObjectKind.Item || worn.SlotProperty(i) != AttackList.ArmorProperty)
             {
                 continue;
             }
@@ -290,9 +290,9 @@ public sealed class CombatRules(GameWorld world)
         var table = _world.Effects?.Table;
         if (table != null)
         {
-            // The charm adjustment applies only when the CharmedDone entry found belongs to the
+            // The charm adjustment applies only when the Charmed entry found belongs to the
             // attacker itself.
-            int index = table.FindKind((short)attacker, (byte)EffectKind.CharmedDone);
+            int index = table.FindKind((short)attacker, (byte)EffectKind.Charmed);
             if (table.Owner(index) == attacker && index < table.Count)
             {
                 adjustment += Records.Combatant(_world.Objects.Entry(attacker).Index)[CombatRecords.Allegiance] == Records.Combatant(_world.Objects.Entry(table.Source(index)).Index)[CombatRecords.Allegiance] ? 1 : -1;
@@ -402,9 +402,9 @@ public sealed class CombatRules(GameWorld world)
     public void BreakInvisibility(int actor, int power)
     {
         // A weapon attack, or a melee power, lifts invisibility. Any other power leaves it.
-        if (HasEffect(actor, (int)EffectKind.Invisibility) && (power == -1 || IsMeleePower(power)))
+        if (HasEffect(actor, (int)EffectKind.Invisible) && (power == -1 || IsMeleePower(power)))
         {
-            _world.CombatEffects.RemoveEffect(actor, (int)EffectKind.Invisibility);
+            _world.CombatEffects.RemoveEffect(actor, (int)EffectKind.Invisible);
         }
     }
 

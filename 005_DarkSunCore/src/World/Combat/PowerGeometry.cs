@@ -52,7 +52,7 @@ public sealed class PowerGeometry(GameWorld world, Targeting targeting) : IPower
         // A target passes only when its allegiance shares at least one bit with the mask, so mask
         // 7 admits every side.
         if ((mask & world.CombatRecords.CombatantOf(actor)
-            [CombatantLayout.Allegiance]) == 0)
+            [CombatRecords.Allegiance]) == 0)
         {
             return WrongAllegiance;
         }
@@ -129,5 +129,5 @@ public sealed class PowerGeometry(GameWorld world, Targeting targeting) : IPower
     /// Combatant allegiance lives only in the combatant record.
     /// </summary>
     private int Allegiance(int caster) =>
-        world.CombatRecords.CombatantOf(caster)[CombatantLayout.Allegiance];
+        world.CombatRecords.CombatantOf(caster)[CombatRecords.Allegiance];
 }

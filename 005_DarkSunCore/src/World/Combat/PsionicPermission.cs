@@ -38,8 +38,8 @@ public sealed class PsionicPermission(GameWorld world)
         {
             // A party member needs nonzero psionic strength and status 1 before the prepared flag
             // is even read.
-            if (CharacterWord(actor, CharacterLayout.PsionicStrength) == 0
-                || CombatByte(actor, CombatantLayout.Status) != ActiveStatus)
+            if (CharacterWord(actor, CombatRecords.BasePsionicPoints) == 0
+                || CombatByte(actor, CombatRecords.Status) != ActiveStatus)
             {
                 return false;
             }

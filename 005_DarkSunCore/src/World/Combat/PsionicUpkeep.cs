@@ -34,7 +34,7 @@ public sealed class PsionicUpkeep
         {
             // Checked for every power, not once, since each cast takes its cost from the same
             // pool, so later powers see what earlier ones left.
-            if ((byte)_world.Objects.Entry(handle).kind == 0 || (sbyte)Record(handle)[28] >= DownStatus || !CanPay(handle, power))
+            if ((byte)_world.Objects.Entry(handle).Kind == 0 || (sbyte)Record(handle)[28] >= DownStatus || !CanPay(handle, power))
             {
                 // Only a power with the prepared flag, bit 1, is forgotten.
                 if ((Flags(handle, power) >> 1 & PreparedBit) != 0) _world.Flow.End.ForgetPower(handle, power);
@@ -49,7 +49,7 @@ public sealed class PsionicUpkeep
                 // Stops at the first matching row whose owner differs from the bearer; with none,
                 // the bearer is its own target.
                 for (int row = 0; effects != null && row < effects.Table.Count && owner == handle; row++)
-                    if (effects.Table.Kind(row) == ActorEffects.Kind.Held && effects.Table.Source(row) == handle)
+                    if (effects.Table.Kind(row) == (byte)EffectKind.Paralyzed && effects.Table.Source(row) == handle)
                         owner = effects.Table.Owner(row);
             }
 

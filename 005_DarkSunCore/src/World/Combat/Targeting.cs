@@ -1,4 +1,3 @@
-using DarkSun.Core.Conversation;
 
 namespace DarkSun.Core.World.Combat;
 
@@ -89,7 +88,7 @@ public sealed class Targeting
         world.Engine.Input.UpdateMode = 5;
         world.Engine.Input.ControlMode = 5;
         Active = true;
-        world.Flow.End.SelectMember(caster, quiet: true);
+        world.Flow.End.SelectMember(caster, redraw: true);
         // Restarting at once means a kind 7 power casts on the caster's own position without any
         // click.
         Restart(repeat: true);

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using DarkSun.Core.Objects;
-using DarkSun.Core.Random;
 using DarkSun.Core.Text;
 
 namespace DarkSun.Core.World.Combat;
@@ -18,6 +17,9 @@ public sealed class TurnConditions(GameWorld world)
     const int CharacterTemporaryAlly = 60;
     const int MinuteLimit = 60;
     const int RoundLimit = 10;
+    // No trait bit for regeneration is named in the code; bit 8, which no trait mask sets, is the
+    // plainest choice, so no creature regenerates until the right bit is known.
+    const int RegenerationTrait = 8;
 
     private CombatLinks Links => world.Flow.Links;
 
@@ -53,7 +55,7 @@ public sealed class TurnConditions(GameWorld world)
         {
             if (!ActorConditions.Test(conditions, EffectKind.Confused))
             {
-                return state.Field(member, CombatantLayout.Behavior);
+                return state.Field(member, CombatRecords.Behaviour);
             }
 
             // Confused is acted out, not carried for long: one roll picks the course.
@@ -71,12 +73,12 @@ public sealed class TurnConditions(GameWorld world)
             // Ten keeps the actor's own behaviour; seven to nine fall through to berserk.
             if (roll > 9)
             {
-                return state.Field(member, CombatantLayout.Behavior);
+                return state.Field(member, CombatRecords.Behaviour);
             }
         }
 
         // A berserker picks a random side and forgets its planned target.
-        state.SetField(member, CombatantLayout.Allegiance, (byte)state.Roll(1, 2));
+        state.SetField(member, CombatRecords.Allegiance, (byte)state.Roll(1, 2));
         state.PlannedTarget[member] = -1;
         return MonsterIntelligence.Berserker;
     }
@@ -106,7 +108,7 @@ public sealed class TurnConditions(GameWorld world)
     public void EndOfTurn(int handle)
     {
         var conditions = Conditions(handle);
-        if (Links.SkillRoll(handle, (int)CharacterLayout.RegenRate))
+        if (Links.SkillRoll(handle, RegenerationTrait))
         {
             Links.Heal(handle, 3);
         }
@@ -143,27 +145,27 @@ public sealed class TurnConditions(GameWorld world)
         var state = world.CombatState;
         var member = state.PoolIndex(handle);
 
-        var source = state.Word(member, CombatantLayout.CharacterBase);
+        var source = state.Word(member, CombatRecords.CharacterIndex);
         var character = world.Objects.Pool(ObjectKind.Character);
         var stride = world.Objects.Layout.Stride(ObjectKind.Character);
         // The counter only ever falls, one step per tick, while the character's forage value is
         // below it.
         if (BinaryPrimitives.ReadInt16LittleEndian(
-            character.AsSpan(source * stride + CharacterLayout.Forage)) < state.Word(member, CombatantLayout.Condition))
+            character.AsSpan(source * stride + CombatRecords.Forage)) < state.Word(member, CombatRecords.Condition))
         {
-            state.SetWord(member, CombatantLayout.Condition, (short)(state.Word(member, CombatantLayout.Condition) - 1));
+            state.SetWord(member, CombatRecords.Condition, (short)(state.Word(member, CombatRecords.Condition) - 1));
         }
 
         if (ActorConditions.Test(conditions, EffectKind.Diseased))
         {
             // Disease damage is (condition + 8) / 10 with integer division: condition 12 gives 2.
-            Links.Damage(handle, (state.Word(member, CombatantLayout.Condition) + 8) / RoundLimit);
+            Links.Damage(handle, (state.Word(member, CombatRecords.Condition) + 8) / RoundLimit);
             // A diseased actor never heals on the same tick.
             return;
         }
 
         // A rate above six never heals; zero or less heals on every tick.
-        var hit = 26 - (sbyte)state.Field(member, CombatantLayout.HealRate);
+        var hit = 26 - (sbyte)state.Field(member, CombatRecords.HealRate);
         if (hit > 6)
         {
             return;
@@ -239,9 +241,9 @@ public sealed class TurnConditions(GameWorld world)
                 continue;
             }
 
-            var source = state.Word(index, CombatantLayout.CharacterBase);
+            var source = state.Word(index, CombatRecords.CharacterIndex);
             var disposition = world.Objects.Pool(ObjectKind.Character)[source * world.Objects.Layout.Stride(ObjectKind.Character) + CharacterTemporaryAlly];
-            var friendly = state.Field(index, CombatantLayout.Allegiance) == 1;
+            var friendly = state.Field(index, CombatRecords.Allegiance) == 1;
             // Byte 60 of the character record equal to 2 removes a friendly ally; hostile ones
             // stay.
             if (friendly && disposition == 2)

@@ -1,5 +1,4 @@
 using DarkSun.Core.Objects;
-using DarkSun.Core.Random;
 
 namespace DarkSun.Core.World.Combat;
 
@@ -80,7 +79,7 @@ public sealed class TurnOrder(GameWorld world)
                 state.TieBreak[index] = (short)(state.Random.Next() * 200L / 32768L);
                 // Moves are movement times ten: movement 12 gives 120, 240 at speed class 4, 60 at
                 // class 1, none at 0 or 5.
-                state.SetMoves(index, (short)((sbyte)state.Field(index, CombatantLayout.Movement)
+                state.SetMoves(index, (short)((sbyte)state.Field(index, CombatRecords.Movement)
                     * DelayCap));
                 switch (conditions.SpeedClass(handle))
                 {
@@ -125,7 +124,7 @@ public sealed class TurnOrder(GameWorld world)
     private bool Participates(int handle, int pool)
     {
         var state = State;
-        if (state.Field(pool, CombatantLayout.Status) != 1)
+        if (state.Field(pool, CombatRecords.Status) != 1)
         {
             return false;
         }
@@ -141,7 +140,7 @@ public sealed class TurnOrder(GameWorld world)
         }
 
         // Allegiance with neither low bit set sits the round out.
-        return ((sbyte)state.Field(pool, CombatantLayout.Allegiance) & ParticipantMask) != 0;
+        return ((sbyte)state.Field(pool, CombatRecords.Allegiance) & ParticipantMask) != 0;
     }
 
     private bool HasEffect(int handle, byte kind)

@@ -4,7 +4,6 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using DarkSun.Core.World.Combat;
-using DarkSun.Core.World.Party;
 using DarkSun.Core.World.PartyScreens;
 
 namespace DarkSun.Core.World.Inventory;
@@ -145,13 +144,13 @@ public sealed class ActionMenu
         {
             // A rejected event closes the popup and returns before the input flush, unlike the
             // other events.
-            case GuiInput.EventRejected:
+            case GuiEvent.Close:
                 _world.ActionWindow.Close();
-                return GuiInput.HandlerDeferred;
-            case GuiInput.EventMouseDown when message.ControlId == BodyControl:
+                return WindowResult.Closed;
+            case GuiEvent.Five when message.ControlId == BodyControl:
                 Body(message);
                 break;
-            case GuiInput.EventCommand:
+            case GuiEvent.Control:
                 Click(message.ControlId);
                 break;
         }
@@ -571,7 +570,9 @@ public sealed class ActionWindow
 {
     public const int NoTarget = 9999;
 
-    public GameWorld World { get; } = null!;
+    public ActionWindow(GameWorld world) => World = world ?? throw new ArgumentNullException(nameof(world));
+
+    public GameWorld World { get; }
 
     /// <summary>The surface being presented, or null when none.</summary>
     public IWindowCanvas? Window { get; set; }

@@ -115,6 +115,8 @@ public sealed class CharacterInventory
 
     private InventoryState? _state;
 
+    public CharacterInventory(GameWorld world) => World = world ?? throw new ArgumentNullException(nameof(world));
+
     /// <summary>Gets the game.</summary>
     public GameWorld World { get; }
 

@@ -9,6 +9,9 @@ public enum ScreenResult
     /// Ignored is 0, so a default ScreenResult reads as ignored.
     /// </summary>
     Ignored = 0, Handled = 1, Closed = 2, NotPorted = 3,
+
+    /// <summary>A handled control leaves its view to be drawn again.</summary>
+    Redraw = Handled,
 }
 
 /// <summary>

@@ -92,7 +92,7 @@ public sealed class InventoryScreenDraw
             _world.SecondaryCells.RedrawPanel();
         }
 
-        IPieceBitmap? bar = _parts.Resources.Read(BarResource, decode: false);
+        IPieceBitmap? bar = _parts.Resources.Read(BarResource, firstFrameOnly: false);
         if (bar is not null)
         {
             bar.Draw(53, 3, 1);

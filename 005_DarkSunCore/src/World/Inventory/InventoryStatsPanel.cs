@@ -104,7 +104,7 @@ public sealed class InventoryStatsPanel
         numbers.PsionicPoints(window, character, combatant, PsionicCentreX, PsionicLabelY, 255);
         numbers.ArmourClass(
             window,
-            World.Rules.ArmorClass(actor, actor, includeReady: false),
+            World.Rules.ArmorClass(actor, actor, flank: false),
             LabelsX,
             ArmourY);
         World.AttackLines.Draw(window, actor, LabelsX, AttacksY, window.TextColor, window.ShadeColor);

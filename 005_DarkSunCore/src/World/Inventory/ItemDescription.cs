@@ -98,7 +98,7 @@ public sealed class ItemDescription
         window.SetTextBox(TextControl, shown);
         _host.SetControlCallback(window, ArtControl, ArtMask);
         window.Refresh();
-        World.ItemUse.Presentation.SetPrompt(6001, kind: 1);
+        World.ItemUse.Presentation.SetPrompt(6001, flag: 1);
         // The window's mode goes back only after the text and the prompt are in place.
         window.SetMode(DefaultMode);
     }

@@ -294,7 +294,7 @@ public sealed class ItemDetailsPanel
             // Only occupied slots that pass the basic filter for slot 0 are listed, one per
             // 8-pixel row starting at y 19.
             if (CombatRecords.Word(Records.Character(member), 16) != 0
-                && World.Inventory.BasicFilter(item, slot: 0, member) != 0)
+                && World.Inventory.BasicFilter(item, message: 0, member) != 0)
             {
                 users++;
                 window.DrawText(GameText.CString(Records.Combatant(member).Slice(40)), TextX, y, Foreground, Background);

@@ -101,7 +101,7 @@ public sealed class ItemTrade
         int template = GameWorld.NoOperand;
         // An unborn object has no kind yet, so it is instantiated first and its entry read again,
         // because kind and index change.
-        if (World.Objects.Entry(handle).Kind == ObjectKind.Unborn)
+        if (World.Objects.Entry(handle).Kind == ObjectKind.None)
             EnsureInstantiated(handle);
 
         (ObjectKind kind, int index) = World.Objects.Entry(handle);
@@ -226,7 +226,7 @@ public sealed class ItemTrade
         {
             // ITEM.C:2CAF–2CC7 → BLOCK.C:sub_23074. Inside the scene a dropped item is visible and
             // collidable; outside it is unflagged.
-            DropAt(destination, inScene: World.SceneMode == SceneMode.Scene);
+            DropAt(destination, inScene: World.SceneMode == SceneModes.Running);
             Presentation.SetPrompt(PromptTicks, 1);                                // 2C12
             State.HeldNode = NegativeLink;                                           // 2C79
             Presentation.Message(Tables.Text(TextNoRoom));                         // 2C8B
@@ -298,7 +298,7 @@ public sealed class ItemTrade
     public void PickUp(int handle)
     {
         ObjectContents contents = World.Contents;
-        if (World.Objects.Entry(handle).Kind == ObjectKind.Unborn)
+        if (World.Objects.Entry(handle).Kind == ObjectKind.None)
             EnsureInstantiated(handle);
         ContentList holder = contents.Gather(State.HeldOwner, State.HeldGraph);
         ContentList item = contents.Gather(handle);
@@ -344,7 +344,7 @@ public sealed class ItemTrade
     public void Dispatch(int x, int y, int handle)
     {
         // A non-zero result from instantiation stops the dispatch before the kind is read.
-        if (World.Objects.Entry(handle).Kind == ObjectKind.Unborn && EnsureInstantiated(handle) != 0)
+        if (World.Objects.Entry(handle).Kind == ObjectKind.None && EnsureInstantiated(handle) != 0)
             return;
 
         switch (World.Objects.Entry(handle).Kind)
@@ -352,7 +352,7 @@ public sealed class ItemTrade
             case ObjectKind.Item:
                 // The hand is emptied onto the map first so that the pick-up finds a free hand,
                 // and the new item is then put down for the active actor.
-                DropHeld(x, y, World.SceneMode == SceneMode.Scene);
+                DropHeld(x, y, World.SceneMode == SceneModes.Running);
                 PickUp(handle);
                 World.ItemUse.Services.PutDownHeld(World.CombatInput.ActiveActor, State.HeldOwner);
                 break;
@@ -362,7 +362,7 @@ public sealed class ItemTrade
                     GiveHeldToMember(handle);
                 break;
             default:
-                DropHeld(x, y, World.SceneMode == SceneMode.Scene);
+                DropHeld(x, y, World.SceneMode == SceneModes.Running);
                 break;
         }
     }
@@ -372,7 +372,7 @@ public sealed class ItemTrade
     public bool ActAt(int handle, int x, int y)
     {
         // Instantiated up front so that the kind tests below see the born object.
-        if (handle != NegativeLink && World.Objects.Entry(handle).Kind == ObjectKind.Unborn)
+        if (handle != NegativeLink && World.Objects.Entry(handle).Kind == ObjectKind.None)
             EnsureInstantiated(handle);
 
         // With an empty hand, whatever is there is picked up. The result is false after picking up

@@ -84,6 +84,17 @@ public sealed class ItemUse
     InventoryState State => this.World.Inventory.State;
 
     /// <summary>
+    /// Starts with the null host until the presentation plugs in its own.
+    /// </summary>
+    public ItemUse(DarkSun.Core.World.GameWorld world)
+    {
+        World = world ?? throw new ArgumentNullException(nameof(world));
+        Presentation = NullItemUseHost.Instance;
+        Screens = NullItemUseHost.Instance;
+        Services = NullItemUseHost.Instance;
+    }
+
+    /// <summary>
     /// The loaded world.
     /// </summary>
     public DarkSun.Core.World.GameWorld World { get; }
@@ -784,7 +795,7 @@ public sealed class ItemUse
         SetContext((byte)selected, ItemMode, item);
         World.ResumeScene();
         World.Flow.End.SelectMember(selected, true);
-        World.Targeting.Begin(selected, prompt, descriptor, PowerClassification.ItemTarget, PowerClassification.AberrantPower);
+        World.Targeting.Begin(selected, prompt, descriptor, 1, CastLevel);
     }
 }
 

@@ -36,7 +36,7 @@ public sealed class PieceBitmaps
     }
 
     /// <summary>Segment 3267 <c>DrawPieceBitmap</c>.</summary>
-    public void Draw(int index, int x, int y, int frame) => Load(index)?.Draw(x, y, frame);
+    public void Draw(int index, int x, int y, int frame = 0) => Load(index)?.Draw(x, y, frame);
 
     /// <summary>Segment 3267's <c>DrawPieceBitmap2</c>.</summary>
     public void DrawCentred(int index, int x, int y, int frame)

@@ -54,9 +54,9 @@ public sealed class SliderBar
         ArgumentNullException.ThrowIfNull(window);
         // Both bitmaps are read before anything is drawn, so a missing fill throws without leaving
         // a bare frame on screen.
-        IPieceBitmap frame = _resources.Read(FrameResource, retain: false)
+        IPieceBitmap frame = _resources.Read(FrameResource, firstFrameOnly: false)
             ?? throw new InvalidOperationException(FrameMessage);
-        IPieceBitmap fill = _resources.Read(FillResource, retain: false)
+        IPieceBitmap fill = _resources.Read(FillResource, firstFrameOnly: false)
             ?? throw new InvalidOperationException(FillMessage);
         frame.Draw((short)(window.Left + x), (short)(window.Top + y), 0);
         // The product keeps only the low 16 bits, so values above 399 wrap. Example: value 50 and

@@ -1,5 +1,4 @@
 using DarkSun.Core.Frontend;
-using DarkSun.Core.Renderer.Windows;
 using DarkSun.Core.World.Inventory;
 
 namespace DarkSun.Core.World.PartyScreens;

@@ -75,6 +75,12 @@ public sealed class EffectScreen
         }
     }
 
+    public EffectScreen(GameWorld world)
+    {
+        World = world ?? throw new ArgumentNullException(nameof(world));
+        List = new byte[ListSize * EntrySize];
+    }
+
     public GameWorld World { get; }
 
     /// <summary>The listed effects, an entry's kind every three bytes.</summary>

@@ -49,7 +49,7 @@ public sealed class EffectScreenOpener
         world.Screens.PortraitClickRunning = false;
         world.SuspendScene();
         _services.DrawBackdrop();
-        _services.SetInputMode(InputModes.FormPotrait);
+        _services.SetInputMode(ScreenOpening.InputMode);
 
         // The window is opened once and reused. On later opens, only its message callback is
         // hooked again, and a nonzero result is fatal.
@@ -89,22 +89,22 @@ public sealed class EffectScreenOpener
 
         ScreenOpening.HelpControls(open.Controls, world);
         // In combat, the party and spells buttons keep whatever state they had.
-        if (world.SceneMode != GameMode.Combat)
+        if (!world.Registers.InCombat)
         {
-            ScreenOpening.State(open, PartyButton, GuiControlStates.Normal);
-            ScreenOpening.State(open, SpellsButton, GuiControlStates.Normal);
+            ScreenOpening.State(open, PartyButton, GuiButtonState.Enable);
+            ScreenOpening.State(open, SpellsButton, GuiButtonState.Enable);
         }
 
         world.HudText.DrawHeader(_screen.Window, 11318, Name(world, slot));
 
         // The current view's button, the member's own portrait and the current mode are set
         // unavailable.
-        ScreenOpening.State(open, EffectsButton, GuiControlStates.Unavailable);
-        ScreenOpening.State(open, EffectScreen.FirstPortrait + slot, GuiControlStates.Unavailable);
-        ScreenOpening.State(open, ModeRow + _services.ModeButton(), GuiControlStates.Unavailable);
+        ScreenOpening.State(open, EffectsButton, GuiButtonState.Press);
+        ScreenOpening.State(open, EffectScreen.FirstPortrait + slot, GuiButtonState.Press);
+        ScreenOpening.State(open, ModeRow + _services.ModeButton(), GuiButtonState.Press);
 
-        ScreenOpening.State(open, 11319, GuiControlStates.Normal);
-        ScreenOpening.State(open, 11320, GuiControlStates.Normal);
+        ScreenOpening.State(open, 11319, GuiButtonState.Enable);
+        ScreenOpening.State(open, 11320, GuiButtonState.Enable);
         ScreenOpening.Label(_services, open, 11319, string.Empty);
         ScreenOpening.Label(_services, open, 11320, string.Empty);
 

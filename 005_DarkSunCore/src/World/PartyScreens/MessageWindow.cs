@@ -49,9 +49,9 @@ public sealed class MessageWindow
 
         _popups.HoldCountdown = 0;
 
-        if (_world.SceneMode != GameMode.Combat)
+        if (_world.SceneMode != SceneModes.Suspended)
         {
-            // The flag is set only when the scene is suspended here, that is, outside combat.
+            // The flag is set only when the scene is suspended here, not when it already was.
             _popups.MessageSuspendedScene = 1;
             _world.SuspendScene();
         }

@@ -1,10 +1,7 @@
 using DarkSun.Core.Frontend;
-using DarkSun.Core.World.Actor;
 using DarkSun.Core.World.Combat;
 using DarkSun.Core.World.Inventory;
-using DarkSun.Core.World.Items;
 using DarkSun.Core.World.Powers;
-using DarkSun.Core.World.Screens;
 
 namespace DarkSun.Core.World.PartyScreens;
 

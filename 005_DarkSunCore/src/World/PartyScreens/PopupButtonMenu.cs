@@ -63,20 +63,20 @@ public sealed class PopupButtonMenu
     {
         switch (message.Event)
         {
-            case GuiWindowEvents.Control:
+            case GuiEvent.Control:
                 Answer = AnswerOfControl(message.ControlId);
                 // A control never closes the window here, even when it cancels. Only Answer
                 // changes.
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
 
-            case GuiWindowEvents.KeyDown:
+            case GuiEvent.Key:
                 Answer = AnswerOfKey(message.KeyWord);
                 // A key closes the window only when it gives an answer: a hot key or an accepted
                 // escape.
-                return Answer != Pending ? GuiWindowEvents.Closed : GuiWindowEvents.Completed;
+                return Answer != Pending ? WindowResult.Closed : WindowResult.Continue;
 
             default:
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
         }
     }
 

@@ -17,7 +17,7 @@ public static class PopupCallbacks
     /// The pop-up window's entry callback; it does nothing.
     /// </summary>
     /// <returns>The window event.</returns>
-    public static int RestoreScreen() => GuiWindowEvents.Completed;
+    public static int RestoreScreen() => WindowResult.Continue;
 
     /// <summary>
     /// The popup window's paint callback: its frame.
@@ -35,6 +35,6 @@ public static class PopupCallbacks
         // The frame bitmap is drawn at the window's top-left, so it follows wherever the window
         // opens.
         presentation.DrawInterfaceBitmap(PopupFrameBitmap, windowLeft, windowTop, 0);
-        return GuiWindowEvents.Completed;
+        return WindowResult.Continue;
     }
 }

@@ -159,11 +159,11 @@ public sealed class PopupWindows
     {
         switch (message.Event)
         {
-            case GuiWindowEvents.Close:
+            case GuiEvent.Close:
                 CloseMessage();
-                return GuiWindowEvents.Closed;
+                return WindowResult.Closed;
 
-            case GuiWindowEvents.KeyDown:
+            case GuiEvent.Key:
             {
                 var key = (ushort)message.KeyWord;
                 // Key words 0 to 8 hold the message and close nothing.
@@ -171,7 +171,7 @@ public sealed class PopupWindows
                 {
                     // A hold key keeps the message up.
                     HoldCountdown = 1;
-                    return GuiWindowEvents.Completed;
+                    return WindowResult.Continue;
                 }
 
                 HoldCountdown = 0;
@@ -180,14 +180,14 @@ public sealed class PopupWindows
                 if ((key & ModifierMask) < HoldKeyLimit)
                 {
                     Countdown--;
-                    return GuiWindowEvents.Completed;
+                    return WindowResult.Continue;
                 }
 
                 // Any other key closes the message straight away.
                 return CloseOnInput();
             }
 
-            case GuiWindowEvents.Control:
+            case GuiEvent.Control:
                 return CloseOnInput();
 
             default:
@@ -196,12 +196,12 @@ public sealed class PopupWindows
                 if (Countdown == 0)
                 {
                     CloseMessage();
-                    return GuiWindowEvents.Closed;
+                    return WindowResult.Closed;
                 }
 
                 // While a key is held nothing counts down.
                 if (HoldCountdown == 0) Countdown--;
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
         }
     }
 
@@ -209,7 +209,7 @@ public sealed class PopupWindows
     {
         Countdown = 0;
         CloseMessage();
-        return GuiWindowEvents.Closed;
+        return WindowResult.Closed;
     }
 
     /// <summary>

@@ -223,7 +223,7 @@ public sealed class PowerPicker
         for (var control = count; control < Buttons; control++)
             GuiControls.SetControlData(window.Controls, FirstControl + control, 0, 0);
 
-        return GuiWindowEvents.Completed;
+        return WindowResult.Continue;
     }
 
     /// <summary>
@@ -302,7 +302,7 @@ public sealed class PowerPicker
     public int WindowEvent(GuiMessage message)
     {
         var result = HandleWindowEvent(message);
-        if (message.Event != GuiWindowEvents.Close) FlushInput?.Invoke();
+        if (message.Event != GuiEvent.Close) FlushInput?.Invoke();
         return result;
     }
 
@@ -316,11 +316,11 @@ public sealed class PowerPicker
     {
         switch (message.Event)
         {
-            case GuiWindowEvents.Close:
+            case GuiEvent.Close:
                 CloseWindow();
-                return GuiWindowEvents.Closed;
+                return WindowResult.Closed;
 
-            case GuiWindowEvents.Control:
+            case GuiEvent.Control:
                 if (message.ControlId == NameControl)
                 {
                     var member = World.Inventory.State.SelectedActor;
@@ -333,7 +333,7 @@ public sealed class PowerPicker
                     // Group titles are four bytes apart: group 2 reads its word at FirstWord + 8.
                     Picker.SetControlText(NameControl, Data.Text(Data.Word(FirstWord + ((sbyte)group[member] << 2))));
                     Picker.Redraw();
-                    return GuiWindowEvents.Completed;
+                    return WindowResult.Continue;
                 }
 
                 if (message.ControlId == ExitControl)
@@ -342,7 +342,7 @@ public sealed class PowerPicker
                     // redraws the picker.
                     const int Leave = 1;
                     if (World.AskButtons(Data.Text(MoreTitle),
-                                         Data.Text(ExitText), Data.Text(CancelText)) == Leave)
+                                         [Data.Text(ExitText), Data.Text(CancelText)]) == Leave)
                     {
                         CloseWindow();
                     }
@@ -351,13 +351,13 @@ public sealed class PowerPicker
                         Picker.Redraw();
                     }
 
-                    return GuiWindowEvents.Completed;
+                    return WindowResult.Continue;
                 }
 
                 break;
         }
 
-        return GuiWindowEvents.Completed;
+        return WindowResult.Continue;
     }
 
     /// <summary>
@@ -378,7 +378,7 @@ public sealed class PowerPicker
         // The third word of the message holds the button event.
         switch (message[2])
         {
-            case GuiWindowEvents.PointerIn:
+            case GuiPointerAction.Enter:
                 DrawFrame(window, control, HoverFrame);
                 if (World.Psionics.Knows(member, power))
                 {
@@ -398,14 +398,14 @@ public sealed class PowerPicker
                               Data.Text(LearnText), NameOf(power));
                 }
 
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
 
-            case GuiWindowEvents.PointerOut:
+            case GuiPointerAction.Leave:
                 DrawFrame(window, control, PlainFrame);
                 DrawPrompt(window);
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
 
-            case GuiWindowEvents.MouseDown:
+            case GuiPointerAction.Press:
             {
                 string detail;
                 if (World.Psionics.Knows(member, power))
@@ -427,17 +427,17 @@ public sealed class PowerPicker
                 if (--hud.LevelOrPicks == 0)
                 {
                     CloseWindow();
-                    return GuiWindowEvents.Closed;
+                    return WindowResult.Closed;
                 }
 
                 // Otherwise the count is shown again and the label returns to the prompt.
                 window.SetControlText(PicksControl, PrintfFormatter.Format(Data.Text(PicksFormat), (int)hud.LevelOrPicks));
                 window.Redraw();
                 DrawPrompt(window);
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
             }
 
-            case GuiWindowEvents.MouseUp:
+            case GuiPointerAction.Release:
             {
                 if (World.ItemUse.DetailsOpen)
                 {
@@ -453,11 +453,11 @@ public sealed class PowerPicker
                 // the callbacks again.
                 for (var clearControl = FirstControl; clearControl < FirstControl + Buttons; clearControl++)
                     GuiControls.SetControlData(window.Controls, clearControl, 0, RestoredMask);
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
             }
 
             default:
-                return GuiWindowEvents.Completed;
+                return WindowResult.Continue;
         }
     }
 
@@ -580,7 +580,7 @@ public sealed class PowerPicker
         // dropped.
         while (GuiWindow is not null && Window is not null)
         {
-            if (poll(GuiWindow, out GuiMessage message) == GuiMessages.Ok)
+            if (poll(GuiWindow, out GuiMessage message) == 0)
                 services.Dispatcher.DispatchAndPresent(message, services.Display);
         }
     }

@@ -1,5 +1,4 @@
 using DarkSun.Core.Frontend;
-using DarkSun.Core.World.Actor;
 using DarkSun.Core.World.Combat;
 using DarkSun.Core.World.Inventory;
 using DarkSun.Core.World.Powers;

@@ -1,5 +1,4 @@
 using DarkSun.Core.Frontend;
-using DarkSun.Core.World.Actor;
 using DarkSun.Core.World.Combat;
 using DarkSun.Core.World.Inventory;
 using DarkSun.Core.World.Powers;
@@ -116,7 +115,7 @@ public sealed class QuickSpellWindow(
         }
 
         // The spell screen owns the scene while it is up.
-        if (World.SceneMode != SceneModes.SpellScreen)
+        if (World.SceneMode != SceneModes.Suspended)
         {
             // This records that the menu suspended the scene. The screen-button path clears it
             // again before opening the spell screen.
@@ -169,18 +168,18 @@ public sealed class QuickSpellWindow(
     {
         switch (message.Event)
         {
-            case GuiMessageKinds.FlushInput:
+            case GuiEvent.Close:
                 // This returns -1 before reaching the shared input flush at the end.
                 Popups.CloseGameMenu();
                 return -1;
 
-            case GuiMessageKinds.ControlMessage:
+            case GuiEvent.Five:
                 // message[2] carries the slot command. The slot is the control's offset from the
                 // first slot control.
                 SlotMessage(message.ControlId - QuickSpellPanel.FirstControl, message[2]);
                 break;
 
-            case GuiMessageKinds.ControlSelected:
+            case GuiEvent.Control:
                 if (message.ControlId == ScreenButton)
                 {
                     // This is cleared first, since the spell screen opens straight after the menu

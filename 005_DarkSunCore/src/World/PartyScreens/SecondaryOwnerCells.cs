@@ -458,7 +458,7 @@ public sealed class SecondaryOwnerCells
         bool occupied = CellNodes[cell] != Empty;
         switch (message[2])
         {
-            case MessageKind.MouseOver:
+            case GuiPointerAction.Enter:
                 // Frames are not drawn over a cell that the open details popup overlaps, so the
                 // popup stays intact.
                 if (!use.DetailsOpen || !Covers(rectangle))
@@ -478,7 +478,7 @@ public sealed class SecondaryOwnerCells
                 }
 
                 return 0;
-            case MessageKind.MouseOut:
+            case GuiPointerAction.Leave:
                 if (State.HeldNode != Empty)
                 {
                     World.ItemHover.Describe(0);
@@ -490,12 +490,12 @@ public sealed class SecondaryOwnerCells
                 }
 
                 return 0;
-            case MessageKind.MouseButtonPress:
+            case GuiPointerAction.Press:
                 // The pressed frame is drawn before PressCell redraws the whole panel.
                 ShowPressed(rectangle, controlId, occupied);
                 PressCell(message);
                 return 0;
-            case MessageKind.MouseButtonRelease:
+            case GuiPointerAction.Release:
                 // Read before the cell is redrawn; it is the item record index handed to the
                 // details popup.
                 int number = occupied ? ObjectGraphs.Node(Graph, CellNodes[cell]).Index : 0;

@@ -89,7 +89,7 @@ public sealed class SpellPicker(GameWorld world)
             IPieceBitmap? frame = World.ScreenWindow.Frames;
             if (frame is not null)
                 Presentation.DrawBitmap(frame, (short)(button.Left + window.Left),
-                   (short)(button.Top + window.Top), PlainFrame, transparent: true);
+                   (short)(button.Top + window.Top), PlainFrame, present: true);
         }
         // Buttons past the count lose their callback and mask, so buttons left over from a higher
         // level do not respond.
@@ -201,7 +201,7 @@ public sealed class SpellPicker(GameWorld world)
                     World.ItemUse.CloseDetails();
                     window.Redraw();
                 }
-                IItemDescriptionWindow details = World.ItemDescriptionWindow
+                ItemDescription details = World.ItemDescriptionWindow
                   ?? throw new InvalidOperationException(
                      $"The item description window is not set ({nameof(GameWorld.ItemDescriptionWindow)}).");
                 details.Show(power + DescriptionBase);
@@ -223,7 +223,7 @@ public sealed class SpellPicker(GameWorld world)
         IPieceBitmap? bitmap = World.ScreenWindow.Frames;
         if (bitmap is not null)
             Presentation.DrawBitmap(bitmap, (short)(box.Left + window.Left),
-               (short)(box.Top + window.Top), frame, transparent: true);
+               (short)(box.Top + window.Top), frame, present: true);
     }
 
     private string NameOf(int spell)

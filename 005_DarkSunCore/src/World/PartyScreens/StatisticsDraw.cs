@@ -1,4 +1,5 @@
 using DarkSun.Core.Frontend;
+using DarkSun.Core.World.Inventory;
 
 namespace DarkSun.Core.World.PartyScreens;
 

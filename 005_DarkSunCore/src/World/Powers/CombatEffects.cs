@@ -17,10 +17,10 @@ namespace DarkSun.Core.World.Powers
         public PowerEffects(GameWorld world) { _world = world; }
 
         public bool ApplyHit(in HitInfo hit, ref int damage)
-            => _world.Powers.ApplyHit(in hit, ref damage) != HitEffect.None;
+            => _world.Powers.ApplyHit(in hit, ref damage) != PowerResult.None;
 
         public bool CastPower(in CastRequest request)
-            => _world.Powers.Cast(in request) != PowerResult.NotCast;
+            => _world.Powers.Cast(in request) != 0;
 
         public void RemoveEffect(int actor, int kind)
         {

@@ -1,4 +1,3 @@
-using DarkSun.Core.World.Navigation;
 
 namespace DarkSun.Core.World.Powers;
 

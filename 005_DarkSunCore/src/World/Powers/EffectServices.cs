@@ -1,4 +1,3 @@
-using DarkSun.Core.Runtime;
 using DarkSun.Core.World.Combat;
 using DarkSun.Core.World.Time;
 
@@ -171,7 +170,7 @@ public sealed class EffectServices : IEffectServices
 
         if (kind is 34 or 51)
         {
-            int combatant = World.Objects.Entry(actor).Combatant;
+            int combatant = World.Objects.Entry(actor).Index;
             // The unsigned cast rejects negative slots and slots from 42 upward in one test.
             if ((uint)combatant < 42)
             {
@@ -236,7 +235,7 @@ public sealed class EffectServices : IEffectServices
             : combat.CombatantOf(source)[29];
 
         // No target stays planned for a newly converted character.
-        int combatant = World.Objects.Entry(actor).Combatant;
+        int combatant = World.Objects.Entry(actor).Index;
         if ((uint)combatant < 42)
         {
             World.CombatState.PlannedTarget[combatant] = -1;
@@ -250,7 +249,7 @@ public sealed class EffectServices : IEffectServices
     private int? Combatant(int actor)
         => ActorFootprint.Character(World.Objects, actor) is null
             ? (int?)null
-            : World.Objects.Entry(actor).Combatant;
+            : World.Objects.Entry(actor).Index;
 
     /// <summary>
     /// Does nothing unless the actor holds the kind. It runs while the kind is still present.

@@ -1,4 +1,3 @@
-using DarkSun.Core.World.Map;
 
 namespace DarkSun.Core.World.Powers;
 

@@ -3,13 +3,10 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using DarkSun.Core.Authored;
 using DarkSun.Core.Objects;
-using DarkSun.Core.Resources;
 using DarkSun.Core.Scripting;
 using DarkSun.Core.Text;
 using DarkSun.Core.World.Combat;
-using DarkSun.Core.World.Path;
 
 namespace DarkSun.Core.World.Powers;
 
@@ -120,7 +117,7 @@ public sealed class PowerEngine
     {
         World = world;
         CorePresentation = NullCorePresentation.Instance;
-        _dataSegmentCounter = new RepeatCounter(0);
+        _dataSegmentCounter = new RepeatCounter();
     }
 
     /// <summary>Casts a spell: faces the caster toward the second point and casts at the caster's spell level.</summary>
@@ -2058,7 +2055,7 @@ public sealed class PowerEngine
         int handle = 0;
         // Only the receiver's first contained object is tried, and only when it is a character or
         // a non-character; the template's sign is dropped.
-        if (item != 9999 && objects.Entry(item).Kind is ObjectKind.Character or ObjectKind.NonCharacter)
+        if (item != 9999 && objects.Entry(item).Kind is ObjectKind.Character or ObjectKind.Combatant)
         {
             handle = World.CreateItems(item, Math.Abs((short)template), count, slot);
         }
@@ -2944,7 +2941,7 @@ public sealed class PowerEngine
 
     internal int StatMaxHigh(short actor) => Math.Max(
         Math.Max(StatMaxTop(actor), (sbyte)CombatStats.ClassLevel(World.Objects, actor, 9)),
-        Math.Max((sbyte)CombatStats.ClassLevel(World.Objects, actor, 10), 0));
+        Math.Max((int)(sbyte)CombatStats.ClassLevel(World.Objects, actor, 10), 0));
 
     /// <summary>Adjusts a hit's damage for the target's state, the power and the source's bound effect.</summary>
     /// <param name="damage">The incoming damage.</param>

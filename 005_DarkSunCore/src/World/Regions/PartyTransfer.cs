@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using DarkSun.Core.Combat;
 using DarkSun.Core.Objects;
 
 namespace DarkSun.Core.World.Regions;
@@ -235,9 +234,9 @@ public sealed class PartyTransfer
         public int Region { get; set; }
 
         /// <summary>
-        /// Only graph resources come from the archive, under the region set by Incoming.
+        /// Only the record resources (the party graphs) come from the archive, under the region set by Incoming.
         /// </summary>
         public byte[]? Read(ResourceKind kind, int resource) =>
-            kind == ResourceKind.Graph ? archive.Get("GRPH", Region, resource) : null;
+            kind == ResourceKind.Records ? archive.Get("GRPH", Region, resource) : null;
     }
 }

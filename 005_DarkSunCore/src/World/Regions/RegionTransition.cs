@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DarkSun.Core.Engine;
 using DarkSun.Core.Objects;
-using DarkSun.Core.World.Animation;
 using DarkSun.Core.World.Combat;
-using DarkSun.Core.World.Creation;
 using DarkSun.Core.Scripting;
 namespace DarkSun.Core.World.Regions
 {

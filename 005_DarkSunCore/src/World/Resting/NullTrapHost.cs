@@ -1,6 +1,4 @@
 using DarkSun.Core.World.Combat;
-using DarkSun.Core.World.Effects;
-using DarkSun.Core.World.Items;
 using DarkSun.Core.World.Time;
 
 namespace DarkSun.Core.World.Resting;

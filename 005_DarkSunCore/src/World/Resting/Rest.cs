@@ -3,7 +3,6 @@ using DarkSun.Core.Scripting;
 using DarkSun.Core.Text;
 using DarkSun.Core.World;
 using DarkSun.Core.World.Combat;
-using DarkSun.Core.World.Effects;
 
 namespace DarkSun.Core.World.Resting;
 
@@ -65,7 +64,7 @@ public sealed class Rest
         World.Flow.End.ForgetPowers();
         // Hours are turned into minutes in a short. Past 546 hours (546 × 60 = 32760) the value
         // wraps.
-        World.Time.PassHours((short)(hours * 60));
+        World.Time.Advance((short)(hours * 60));
         // Dispatching after the clock moves fires the events that fell due during the rest.
         World.Time.Dispatch();
     }

@@ -3,7 +3,6 @@ using DarkSun.Core.Objects;
 using DarkSun.Core.Scripting;
 using DarkSun.Core.World;
 using DarkSun.Core.World.Combat;
-using DarkSun.Core.World.Effects;
 
 namespace DarkSun.Core.World.Resting;
 

@@ -58,7 +58,7 @@ public sealed class Traps
         // A passed skill check, or sense-traps on an item without flag 128, returns 1 before
         // Finish, so the actor stays.
         bool bypass = Skills.Check(32766, TrapSkill, 0) == 1 ||
-            (world.Rules.HasEffect(world.Registers.SelectedActor, (int)AbilityEffect.SenseTraps)
+            (world.Rules.HasEffect(world.Registers.SelectedActor, (int)EffectKind.DetectTraps)
                 && (record[15] & BypassItemFlag) == 0);
         if (bypass) return 1;
 
@@ -70,7 +70,7 @@ public sealed class Traps
         var mask = DamageMasks[(b >> 5) & 3];
 
         var victims =
-            world.Combat.Nearby((short)tileX, (short)tileY, PartyMask, area, targetFirst: true);
+            world.Combat.Nearby((short)tileX, (short)tileY, PartyMask, area, needSight: true);
         world.Engine.Animations.SetCommand(actor,
             (byte)world.Engine.Host.AnimationSelector(world.Actors.Animation(actor), AnimationEntry));
         // Host must be set once a trap reaches this point.

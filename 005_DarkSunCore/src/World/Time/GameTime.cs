@@ -76,14 +76,14 @@ public sealed class GameTime
     /// supplies one of the two registered selectors (manual check +
     /// time.cs:3677-3687).</summary>
     public void ScheduleExpiry(int due, short owner, byte serial) =>
-        Queue.Insert(0, due, TimerState.ActorExpiry, Payload(owner, serial));
+        Queue.Insert(0, due, (sbyte)TimedEventQueue.KindRemoveSerial, Payload(owner, serial));
 
     /// <summary>
     /// sub_46506 (0x46506): remove every active timer with the owner's
     /// 16-bit prefix and the supplied keyed component.
     /// </summary>
     public void CancelExpiry(short owner, byte serial) =>
-        Queue.Cancel(owner, TimerState.ActorExpiry, Payload(owner, serial));
+        Queue.Cancel(owner, TimedEventQueue.KindRemoveSerial, Payload(owner, serial), hasPayload: true, flag: 0);
 
     /// <summary>
     /// sub_48719 (0x48719): retargets every timer whose first key equals

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using DarkSun.Core.World.Effects;
 
 namespace DarkSun.Core.World.Time;
 

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using DarkSun.Core.World.Effects;
 using DarkSun.Core.Scripting;
 
 namespace DarkSun.Core.World.Time;

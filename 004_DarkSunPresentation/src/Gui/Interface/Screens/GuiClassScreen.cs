@@ -3,7 +3,6 @@ using DarkSun.Core.Frontend;
 using DarkSun.Core.World;
 using DarkSun.Core.World.Inventory;
 using DarkSun.Core.World.PartyScreens;
-using DarkSun.Core.World.Spells;
 using DarkSun.Presentation.Gui.Inventory;
 
 namespace DarkSun.Presentation.Gui.Interface.Screens;

@@ -64,7 +64,7 @@ public sealed class GuiRosterScreen : IRosterScreen
         _file = characters.File;
         // One export instance serves both the add path and the removal's character export.
         var export = new SlotSpellChunks(world, characters.Chunks);
-        Roster = new CharacterRoster(world, this, characters.File);
+        Roster = new DarkSun.Core.Frontend.CharacterRoster(world, this, characters.File);
         Add = new RosterMemberAdd(world, Roster, this, characters.File, export);
         var placement = characters.Placement;
         // Create and PartyPlace are only assigned when placement is supplied.
@@ -80,7 +80,7 @@ public sealed class GuiRosterScreen : IRosterScreen
     }
 
     /// <summary>The party roster, the sprites, and the frame-art drawing.</summary>
-    public CharacterRoster Roster { get; }
+    public DarkSun.Core.Frontend.CharacterRoster Roster { get; }
 
     /// <summary>The party-roster window operation itself.</summary>
     public RosterWindow Window { get; }

@@ -1,1 +1,0 @@
-namespace DarkSun.Core.Frontend;

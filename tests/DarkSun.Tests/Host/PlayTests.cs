@@ -1,0 +1,104 @@
+using DarkSun.Content.Graphics;
+using DarkSun.Core.Frontend;
+using DarkSun.Host.Sdl;
+
+namespace DarkSun.Tests.Host;
+
+/// <summary>The game in the SDL window, hidden (SDL's dummy drivers), on the test game folder:
+/// `play SAVE` through the program's start, and a new game through the game shell.</summary>
+[Collection("Console")]
+public class PlayTests
+{
+    static PlayTests()
+    {
+        Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "dummy");
+        Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", "dummy");
+    }
+
+    /// <summary>Runs the program's start with the output captured.</summary>
+    private static (int Code, string Output) Main(TestGame game, params string[] args)
+    {
+        var settings = Path.Combine(game.Folder, "settings.json");
+        var output = new StringWriter();
+        var saved = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            return (EntryPoint.Main([.. args, "--game", game.Folder, "--settings", settings, "--no-sound", "--no-music"]),
+                output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(saved);
+        }
+    }
+
+    [Fact]
+    public void PlaySnapshotDrawsTheRegionsTilesAndPrintsTheParty()
+    {
+        using var game = new TestGame();
+        var png = Path.Combine(game.Folder, "shot.png");
+
+        var (code, output) = Main(game, "play", game.SavePath, "--snapshot", png);
+
+        Assert.Equal(0, code);
+        Assert.Contains($"region {TestGame.Region}", output);
+        Assert.Contains($"party 0: pixel ({TestGame.PartyX}, {TestGame.PartyY})", output);
+        var image = LauncherPng.Read(File.ReadAllBytes(png));
+        Assert.Equal((320, 200), (image.Width, image.Height));
+        // Every tile colour shows somewhere on the screen.
+        var shown = new HashSet<uint>();
+        for (var y = 0; y < image.Height; y++)
+            for (var x = 0; x < image.Width; x++)
+                shown.Add(image.At(x, y) | 0xFF000000u);
+        var palette = Palette.Read(TestGame.PaletteBytes());
+        for (var tile = 1; tile <= TestGame.Tiles; tile++)
+        {
+            var colour = palette[TestGame.Colour(tile)];
+            var expected = 0xFF000000u | ((uint)IndexedCanvasColour(colour.Red) << 16)
+                | ((uint)IndexedCanvasColour(colour.Green) << 8) | IndexedCanvasColour(colour.Blue);
+            Assert.Contains(expected, shown);
+        }
+    }
+
+    private static byte IndexedCanvasColour(byte six) => DarkSun.Presentation.IndexedCanvas.Expand(six);
+
+    [Fact]
+    public void PlayWithoutTheSaveEndsWithTwo()
+    {
+        using var game = new TestGame();
+
+        var (code, _) = Main(game, "play", Path.Combine(game.Folder, "SAVE09.SAV"), "--snapshot",
+            Path.Combine(game.Folder, "shot.png"));
+
+        Assert.Equal(2, code);
+    }
+
+    [Fact]
+    public void NewGameReachesTheTitleScreen()
+    {
+        using var game = new TestGame();
+        TitleScreen? reached = null;
+        GameShell.TitleOpened = title =>
+        {
+            reached = title;
+            // Exit ends the title, and the shell with it.
+            title.Callback(GuiMessage.ControlPressed(TitleScreen.ExitButton));
+        };
+        try
+        {
+            var settings = new HostSettings { NoIntro = true, Sound = false, Music = false };
+            settings.Activate();
+
+            Assert.Equal(0, GameShell.Run(game.Folder, settings));
+        }
+        finally
+        {
+            GameShell.TitleOpened = null;
+        }
+
+        Assert.NotNull(reached);
+        Assert.False(reached.IsOpen);
+        Assert.False(reached.Running);
+    }
+}
