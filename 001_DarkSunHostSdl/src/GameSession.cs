@@ -265,6 +265,9 @@ internal sealed class GameSession : IRegionSwitch, IRegionHost
         var played = new LoggedScriptWorld(log);
         var game = GameSetup.Load(folder, bank, save, text, played, regionHost);
         var world = game.World;
+        // The engine's tables out of the game's own executable: powers, spells, the interface's
+        // texts and the creation tables.
+        world.LoadExecutableTables(GameFiles.ReadExecutable(folder));
         var region = game.RegionArchive((int)world.Region);
         // The initializer sets Update, Played, _resource and _script right after construction; the
         // steps below read them.

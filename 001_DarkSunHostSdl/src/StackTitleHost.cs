@@ -24,7 +24,9 @@ internal sealed class StackTitleHost(GuiSession session) : ITitleHost
         CloseWindow();
         // A fresh title starts from an empty screen.
         if (fresh) Array.Clear(stack.Screen.Pixels);
-        _window = stack.OpenWindow(Template, 0, 0, message => Title?.Callback(message) ?? 0);
+        // A folder without the window gets no window; the title still takes its buttons' messages.
+        _window = stack.Resources.Read(Template) is null ? null
+            : stack.OpenWindow(Template, 0, 0, message => Title?.Callback(message) ?? 0);
         if (_window is { } window) stack.WithoutCursor(() => stack.Manager.ShowWindow(window));
         Present();
         return _window?.Controls;

@@ -58,7 +58,7 @@ internal sealed class TextWindowHost : IDisposable, ITextWindowInput, IGuiTextWi
     public uint[] Capture()
     {
         RedrawBehind();
-        _gui.UsePalette(_palette());
+        UsePalette();
         return _gui.Stack.RenderArgb();
     }
 
@@ -66,11 +66,17 @@ internal sealed class TextWindowHost : IDisposable, ITextWindowInput, IGuiTextWi
     public void Show()
     {
         RedrawBehind();
-        _gui.UsePalette(_palette());
+        UsePalette();
         // The region wait took the cursor off; it stays off for this present.
         if (CursorOff?.Invoke() == true && _gui.Stack.Cursor.DrawnKind != -1)
             _gui.Stack.Cursor.Erase();
         _gui.Present();
+    }
+
+    /// <summary>The world's palette, once there is a world; before, the screen keeps the DAC's.</summary>
+    private void UsePalette()
+    {
+        if (_palette() is { } palette) _gui.UsePalette(palette);
     }
 
     void IGuiTextWindowHost.Refresh()

@@ -46,6 +46,9 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
     private volatile bool _endRequested;
     private void DrawWorld(IndexedCanvas canvas)
     {
+        // The opening's text can show before a game is attached: then there is no world to draw.
+        if (_session == null)
+            return;
         var view = Session.World.Engine.View;
         // With no controlled actor, the trace follows actor 0.
         var controlled = Session.Clicks.Controlled is var c && c >= 0 ? c : 0;
@@ -138,7 +141,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
         _ownsGui = gui == null;
         _gui = gui ?? new GuiSession(PlayCommand.Folder, visible);
         // The text windows share the world's palette and draw the world behind them.
-        _text = new TextWindowHost(art, () => Session.View.Palette, _gui, DrawWorld, visible);
+        _text = new TextWindowHost(art, () => _session?.View.Palette, _gui, DrawWorld, visible);
         // The high-resolution timer period is held only for a visible window, and Dispose releases
         // it.
         _timerPeriod = visible ? HighResolutionTimer.Begin() : null;
@@ -748,10 +751,10 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
             case 27:
                 return false;
             case >= '1' and <= '4':
-                // The keys '1'-'4' are members 0-3. A key whose slot holds no character is
+                // The keys '1'-'4' are members 0-3. A key whose slot holds no combatant is
                 // ignored.
                 var member = symbol - '1';
-                if (Session.World.Objects.Entry(member).Item1 == ObjectKind.Character)
+                if (Session.World.Objects.Entry(member).Item1 == ObjectKind.Combatant)
                 {
                     Session.World.Registers.SelectedActor = (short)member;
                     view.CenterOn(member, 1);

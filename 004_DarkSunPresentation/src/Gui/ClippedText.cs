@@ -4,13 +4,15 @@ using DarkSun.Core.Frontend;
 namespace DarkSun.Presentation.Gui;
 
 /// <summary>Text in the context's active (interface) font, in window coordinates: each glyph's pixels
-/// go through the font's colour map, 255 leaving a hole, cut to each clip rectangle and marked dirty.</summary>
+/// go through the font's colour map, cut to each clip rectangle and marked dirty. A pixel mapped to 0
+/// (what GuiDrawText stores in entry 0 for the glyph background) or to the font's transparent 255
+/// leaves a hole.</summary>
 public sealed class ClippedText<T> where T : class
 {
     /// <summary>The font's layout: the colour map from byte 8, the glyph offset table from byte 264;
     /// a glyph is a width word and then its rows of pixel bytes.</summary>
     private const int ColorMapOffset = 8, TableOffset = 264;
-    private const byte Hole = 255;
+    private const byte Background = 0, Hole = Font.Transparent;
 
     private readonly DrawContext _context;
     private readonly SurfacePainter _painter;
@@ -44,7 +46,7 @@ public sealed class ClippedText<T> where T : class
                     for (int column = 0; column < width; column++)
                     {
                         byte color = font.ByteAt(ColorMapOffset + font.ByteAt(glyph + 2 + row * width + column));
-                        if (color != Hole)
+                        if (color is not (Background or Hole))
                         {
                             _painter.PutPixel(window, (short)(pen + column), (short)(top + row), color);
                         }

@@ -6,14 +6,8 @@ namespace DarkSun.Tests.Host;
 
 /// <summary>The `movie` verb, headless on the test game folder (SDL's dummy video driver).</summary>
 [Collection("Console")]
-public partial class MovieCommandTests
+public class MovieCommandTests
 {
-    // SDL reads the process environment itself, so the driver is set natively (a value already set wins).
-    [LibraryImport("libc", StringMarshalling = StringMarshalling.Utf8)]
-    private static partial int setenv(string name, string value, int overwrite);
-
-    static MovieCommandTests() => setenv("SDL_VIDEODRIVER", "dummy", 0);
-
     private static (int Code, string Output) Main(TestGame game, params string[] args)
     {
         var saved = Console.Out;

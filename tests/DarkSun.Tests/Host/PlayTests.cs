@@ -1,20 +1,16 @@
+using DarkSun.Content;
+using DarkSun.Content.Gff;
 using DarkSun.Content.Graphics;
 using DarkSun.Core.Frontend;
 using DarkSun.Host.Sdl;
 
 namespace DarkSun.Tests.Host;
 
-/// <summary>The game in the SDL window, hidden (SDL's dummy drivers), on the test game folder:
+/// <summary>The game in the SDL window (SDL's dummy drivers), on the test game folder:
 /// `play SAVE` through the program's start, and a new game through the game shell.</summary>
 [Collection("Console")]
 public class PlayTests
 {
-    static PlayTests()
-    {
-        Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "dummy");
-        Environment.SetEnvironmentVariable("SDL_AUDIODRIVER", "dummy");
-    }
-
     /// <summary>Runs the program's start with the output captured.</summary>
     private static (int Code, string Output) Main(TestGame game, params string[] args)
     {
@@ -75,9 +71,22 @@ public class PlayTests
     }
 
     [Fact]
+    public void TitleStepPressesTheTitlesButton()
+    {
+        using var game = new TestGame();
+
+        var (code, output) = Main(game, "play", game.SavePath, "--snapshot", Path.Combine(game.Folder, "shot.png"),
+            "--title", "exit");
+
+        Assert.Equal(0, code);
+        Assert.Contains("title exit: window closed, running False", output);
+    }
+
+    [Fact]
     public void NewGameReachesTheTitleScreen()
     {
         using var game = new TestGame();
+        StartInTheTestRegion(game);
         TitleScreen? reached = null;
         GameShell.TitleOpened = title =>
         {
@@ -100,5 +109,24 @@ public class PlayTests
         Assert.NotNull(reached);
         Assert.False(reached.IsOpen);
         Assert.False(reached.Running);
+    }
+
+    /// <summary>Gives the test game the new game's start region: the test region's archive and
+    /// palette written again under the start region's number.</summary>
+    private static void StartInTheTestRegion(TestGame game)
+    {
+        foreach (var (from, to) in new[] { ("GPLDATA.GFF", "GPLDATA.GFF"),
+            (GameFiles.RegionFileName(TestGame.Region), GameFiles.RegionFileName(NewGame.StartRegion)) })
+        {
+            var archive = GffArchive.Parse(File.ReadAllBytes(Path.Combine(game.Folder, from)));
+            var copy = new GffBuilder();
+            foreach (var type in archive.Types)
+                foreach (var chunk in archive.Chunks(type.Tag))
+                {
+                    copy.Add(chunk.Type, chunk.Id == TestGame.Region ? NewGame.StartRegion : chunk.Id, archive.Read(chunk));
+                    if (chunk.Id == TestGame.Region && from == to) copy.Add(chunk.Type, chunk.Id, archive.Read(chunk));
+                }
+            File.WriteAllBytes(Path.Combine(game.Folder, to), copy.Build().ToBytes());
+        }
     }
 }

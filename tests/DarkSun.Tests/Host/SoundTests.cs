@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using DarkSun.Core.Audio;
 using DarkSun.Core.Audio.Fm;
 using DarkSun.Host.Sdl;
@@ -7,14 +6,8 @@ namespace DarkSun.Tests.Host;
 
 /// <summary>The music through the host's synth output, on SDL's dummy audio driver.</summary>
 [Collection("Console")]
-public partial class SoundTests
+public class SoundTests
 {
-    // SDL reads the process environment itself, so the driver is set natively (a value already set wins).
-    [LibraryImport("libc", StringMarshalling = StringMarshalling.Utf8)]
-    private static partial int setenv(string name, string value, int overwrite);
-
-    static SoundTests() => setenv("SDL_AUDIODRIVER", "dummy", 0);
-
     /// <summary>A game folder with STDPATCH.AD: timbre 0 a loud sustained carrier.</summary>
     private static string FolderWithTimbres()
     {
@@ -68,5 +61,24 @@ public partial class SoundTests
         Assert.True(outputs.Fm);
         Assert.IsType<FmMidiPort>(outputs.Midi);
         Assert.Contains(outputs.Notes, note => note.StartsWith("No MT-32"));
+    }
+
+    [Fact]
+    public void AudiblePlaySnapshotPlaysTheSound()
+    {
+        using var game = new TestGame();
+        var output = new StringWriter();
+        var saved = Console.Out;
+        Console.SetOut(output);
+        int code;
+        try
+        {
+            code = EntryPoint.Main(["play", game.SavePath, "--snapshot", Path.Combine(game.Folder, "shot.png"), "--audible",
+                "--sound", "1", "--game", game.Folder, "--settings", Path.Combine(game.Folder, "settings.json")]);
+        }
+        finally { Console.SetOut(saved); }
+
+        Assert.Equal(0, code);
+        Assert.Contains("sound 1: ", output.ToString());
     }
 }

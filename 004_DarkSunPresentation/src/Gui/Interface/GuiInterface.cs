@@ -759,7 +759,7 @@ public sealed class GuiInterface
         if (_world.Objects.Entry(handle).Item1 == ObjectKind.None && _world.ItemTrade.Instantiate is not null)
             _world.ItemTrade.EnsureInstantiated(handle);
         var kind = _world.Objects.Entry(handle).Item1;
-        if (kind != ObjectKind.Item && kind != ObjectKind.Combatant && kind != ObjectKind.Container) return false;
+        if (kind != ObjectKind.Item && kind != ObjectKind.Combatant && kind != ObjectKind.Character) return false;
         var view = _world.Engine.View;
         var (originX, originY) = _world.Actors.SpriteOrigin(handle);
         var shift = Bubbles.DrawnShift?.Invoke(handle) ?? (0, 0);
