@@ -106,25 +106,6 @@ internal static class Mt32Roms
     /// "mt32roms" wins. Unparsable JSON, a missing key, a non-string value or an empty value all
     /// move on to the parent folder.
     /// </summary>
-    private static string? FromLocalSettings(string startFolder)
-    {
-        for (var folder = new DirectoryInfo(startFolder); folder is not null; folder = folder.Parent)
-        {
-            var path = Path.Combine(folder.FullName, "dsun.local.json");
-            if (!File.Exists(path)) continue;
-
-            try
-            {
-                using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path));
-                if (document.RootElement.TryGetProperty("mt32roms", out JsonElement value) &&
-                    value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 } chosen)
-                    return chosen;
-            }
-            catch (JsonException)
-            {
-            }
-        }
-
-        return null;
-    }
+    private static string? FromLocalSettings(string startFolder) =>
+        DarkSun.Content.GameDirectory.LocalSetting(startFolder, "mt32roms");
 }

@@ -12,14 +12,19 @@ public static class GameDirectory
         Environment.GetEnvironmentVariable(Variable) is { Length: > 0 } folder && Directory.Exists(folder)
             ? Path.GetFullPath(folder) : null;
 
+    /// <summary>The "game" value of the nearest <c>dsun.local.json</c> at or above
+    /// <paramref name="programFolder"/> (null: the program's folder).</summary>
+    public static string? FromLocalSettings(string? programFolder) =>
+        LocalSetting(programFolder ?? AppContext.BaseDirectory, "game");
+
     /// <summary>
-    /// The "game" value of the nearest <c>dsun.local.json</c> at or above
-    /// <paramref name="programFolder"/> (null: the program's folder). Unparsable JSON, a missing key,
-    /// a non-string or an empty value move on to the parent folder.
+    /// Walks from the start folder up to the root, and the first <c>dsun.local.json</c> with a
+    /// non-empty string under <paramref name="key"/> wins. Unparsable JSON, a missing key, a
+    /// non-string value or an empty value all move on to the parent folder.
     /// </summary>
-    public static string? FromLocalSettings(string? programFolder)
+    public static string? LocalSetting(string startFolder, string key)
     {
-        for (var folder = new DirectoryInfo(programFolder ?? AppContext.BaseDirectory); folder is not null; folder = folder.Parent)
+        for (var folder = new DirectoryInfo(startFolder); folder is not null; folder = folder.Parent)
         {
             var path = Path.Combine(folder.FullName, "dsun.local.json");
             if (!File.Exists(path)) continue;
@@ -27,7 +32,7 @@ public static class GameDirectory
             try
             {
                 using JsonDocument document = JsonDocument.Parse(File.ReadAllText(path));
-                if (document.RootElement.TryGetProperty("game", out JsonElement value) &&
+                if (document.RootElement.TryGetProperty(key, out JsonElement value) &&
                     value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 } chosen)
                     return chosen;
             }

@@ -16,7 +16,7 @@ namespace DarkSun.Tests;
 /// archive RGN{Region}.GFF with its map and a few solid coloured tiles; and SAVE01.SAV, a save in
 /// that region with one party member. Disposing deletes the folder.
 /// </summary>
-public sealed class TestGame : IDisposable
+public sealed partial class TestGame : IDisposable
 {
     public const int Region = 3;
     public const int Tiles = 4;
