@@ -12,6 +12,9 @@ internal static class GameShell
     /// <summary>Told when the title screen has opened (a replay or a test answers it here).</summary>
     internal static Action<TitleScreen>? TitleOpened { get; set; }
 
+    /// <summary>Told when a game has been attached to the world window (a replay or a test answers it here).</summary>
+    internal static Action<WorldWindow>? Attached { get; set; }
+
     public static int Run(string folder, HostSettings settings) => SdlRuntime.Run(() =>
     {
         PlayCommand.SetFolder(folder);
@@ -34,6 +37,7 @@ internal static class GameShell
             window.Attach(session, art);
             PlayCommand.ConnectEncounters(session, ui);
             session.GameOverRequested = () => new GameOver(session.World) { Host = new StackGameOver(gui) }.Run();
+            Attached?.Invoke(window);
             if (save is null)
             {
                 // The opening and the warning come once a run; a game over goes straight to the title.

@@ -295,7 +295,7 @@ internal static class PlayCommand
         var view = session.World.Engine.View;
         var world = session.World;
         Console.WriteLine($"selected actor {world.Registers.SelectedActor}, " +
-            $"mode {world.Registers.Mode}, region {world.Region}");
+            $"mode {world.Registers.Mode}, region {world.Region}{(world.GameOver ? ", game over" : "")}");
         // Actors 0 to 3 are the party.
         for (var party = 0; party < 4; party++)
         {
@@ -346,7 +346,8 @@ internal static class PlayCommand
                 else
                 {
                     window.Key(key);
-                    Console.WriteLine($"key {step.Name}: {window.Status}");
+                    // A key that opened the map reports the map.
+                    Console.WriteLine($"key {step.Name}: {(window.Automap is { Active: true } opened ? opened.Status : window.Status)}");
                 }
                 Console.WriteLine($"key {step.Name}: {window.Screens?.Status}; " +
                     $"{ScreensSummary(window)}");
@@ -637,8 +638,11 @@ internal static class PlayCommand
             Console.WriteLine($"  actor {actor}: {Encoding.Latin1.GetString(world.Objects.NameString(actor))} " +
                 $"tile ({x >> 4}, {y >> 4}) allegiance {pool[entry * stride + 29]} " +
                 $"status {(sbyte)pool[entry * stride + 28]} order {world.Orders.Kind(actor)} " +
-                $"combat status {world.CombatState.Actions(actor):X}");
+                $"combat status {world.CombatState.Actions(actor):X} hit points {(short)(pool[entry * stride] | pool[entry * stride + 1] << 8)}" +
+                $" effects [{string.Join(",", Enumerable.Range(0, world.Effects.Table.Count).Where(i => world.Effects.Table.Owner(i) == actor).Select(i => world.Effects.Table.Kind(i)))}]");
         }
+        // The game's time in minutes, which the timed effects fall due by.
+        Console.WriteLine($"  time {world.Registers.Time}");
     }
 
     private static void Act(WorldWindow window, GameSession session, (string Name, int X, int Y) action)

@@ -117,14 +117,21 @@ internal sealed class SessionMessages(GuiSession session, Action hiddenWait) : I
 {
  const int IdleMilliseconds = 10;
 
+ /// <summary>The top window the last hidden answer went to.</summary>
+ GuiOpenWindow? _answered;
+
  public GuiMessage Next()
  {
   // A hidden window is never pumped, so a modal is answered at once with HiddenModalAnswer, or
-  // Return when that is null, to keep it from blocking.
+  // Return when that is null, to keep it from blocking; a window Return left open (the class
+  // window closes on Escape only) is answered Escape.
   if (!session.Visible)
   {
    hiddenWait();
-   return session.HiddenModalAnswer?.Invoke() ?? GuiMessage.KeyPressed(BiosKey.Enter);
+   var top = session.Stack.Windows.Windows.FirstOrDefault();
+   var again = top is not null && ReferenceEquals(top, _answered);
+   _answered = top;
+   return session.HiddenModalAnswer?.Invoke() ?? GuiMessage.KeyPressed(again ? BiosKey.Escape : BiosKey.Enter);
   }
   GuiMessage message = default;
   while (true)

@@ -110,6 +110,8 @@ public static class SavedWorld
     {
         ArgumentNullException.ThrowIfNull(resources);
         var world = Read(bank, gplData, region, registers, services);
+        // The engine's first initialisation empties the actor slots; the saved actors then load into them.
+        if (new WorldEngineInit(world).Run() != 0) world.Actors.Load(bank.Blocks[Actors]);
         ActorCreationServices.Attach(world, resources, ObjectReclaimer.For(world), null, out builder);
         LoadRebuild.RestoreBank(world, builder, builderCalls);
         return world;

@@ -87,11 +87,11 @@ public sealed class ObjectGraphs(ObjectStore store, CatalogFreeLists freeLists, 
                 // the stack yields 9999.
                 now = pending.Pop(out int field, out parent);
                 here = field;
-                if (TypeOf(field) == 22)
+                // An empty stack yields 9999, which ends the walk even when slot 0 last held a
+                // next-item link (the last item of a chain).
+                if (TypeOf(field) == 22 && now != NoObjectHandle)
                 {
                     // A pushed next-item link waits as the handle itself and is looked at through the scratch handle.
-                    if (now == NoObjectHandle)
-                        throw new ScriptFatalException("The object graph walk pops an empty stack that last held a next-item link; the original loops forever.");
                     // The scratch handle is rewritten on every next-item pop, so it only describes
                     // the latest one.
                     store.SetEntry(ReservedListHandle, (ObjectKind)(byte)lastType, now);

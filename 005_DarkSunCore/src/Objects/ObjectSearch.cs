@@ -112,7 +112,8 @@ public sealed class ObjectSearch(ObjectStore store)
             ObjectGraph.PushChildren(store, obj, query.PathMode, pending, 0);
             obj = pending.Pop(out int field, out _);
             byte type = store.Layout.Type(field);
-            if (type == 22)
+            // An empty stack pops 9999, which ends the walk whatever field slot 0 still holds.
+            if (type == 22 && obj != 9999)
             {
                 // A next-item link is looked at through the scratch handle with the kind carried
                 // so far.

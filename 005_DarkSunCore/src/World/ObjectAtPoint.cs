@@ -12,8 +12,8 @@ public sealed class ObjectAtPoint
     /// <summary>Nothing.</summary>
     public const int None = -1;
 
-    /// <summary>The visibility the records must have: in the viewport, with a drawable look.</summary>
-    private const byte Drawn = 16;
+    /// <summary>Rec_Visible._flags bit 4: hidden, not drawn (as the renderer and the view caches read it).</summary>
+    private const byte Hidden = 16;
 
     /// <summary>Rec_Visible._flags bit 7: reversed, for the mirrored attributes.</summary>
     private const byte Mirrored = 128;
@@ -73,7 +73,7 @@ public sealed class ObjectAtPoint
                 continue;
             }
             int actor = record.Owner;
-            if ((actors.Flags(actor) & Drawn) == 0 || actors.BitmapSlot(actor) == NoBitmap)
+            if ((record.Flags & Hidden) != 0 || actors.BitmapSlot(actor) == NoBitmap)
             {
                 continue;
             }

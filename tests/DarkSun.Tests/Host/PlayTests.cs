@@ -113,7 +113,7 @@ public class PlayTests
 
     /// <summary>Gives the test game the new game's start region: the test region's archive and
     /// palette written again under the start region's number.</summary>
-    private static void StartInTheTestRegion(TestGame game)
+    internal static void StartInTheTestRegion(TestGame game)
     {
         foreach (var (from, to) in new[] { ("GPLDATA.GFF", "GPLDATA.GFF"),
             (GameFiles.RegionFileName(TestGame.Region), GameFiles.RegionFileName(NewGame.StartRegion)) })

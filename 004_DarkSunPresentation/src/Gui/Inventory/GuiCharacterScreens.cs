@@ -565,6 +565,15 @@ public sealed class GuiCharacterScreens
     /// </summary>
     public int StatisticsMessage(GuiMessage message)
     {
+        // With no scene (the title's Create) the close button leaves through the HUD's strip,
+        // which goes back to the title.
+        if (message[0] == 2 && message.ControlId == 10308 && _world.SceneMode == 0 && Hud is { } strip)
+        {
+            _world.Screens.CloseStatistics();
+            strip.Strip(message, CloseWindow);
+            return -1;
+        }
+
         // Word 0 of 1 is a status message, which returns the core callback's status. The close
         // button 10308 returns -1.
         if (message[0] == 1 || (message[0] == 2 && message.ControlId == 10308))

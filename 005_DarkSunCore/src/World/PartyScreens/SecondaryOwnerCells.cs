@@ -67,7 +67,7 @@ public sealed class SecondaryOwnerCells
     private CombatRecords Records => World.CombatRecords;
     public short[] CellNodes { get; } = new short[Cells];
     public ushort Page { get; set; }
-    public byte[] Graph { get; set; } = null!;
+    public byte[] Graph { get; set; } = new byte[800];
     public int OwnerCombatant { get; set; }
 
     public GuiControls? Window { get; set; }
