@@ -386,6 +386,9 @@ internal static class PlayCommand
             // A screen's own buttons, through the pointer.
             case StepKind.GuiClick:
             case StepKind.GuiRightClick:
+                // A modal the press opens (the quick spells) is saved as it happens.
+                if (window.Interface is GuiWorldInterface modal)
+                    modal.ModalSnapshot = Path.ChangeExtension(output, null) + "-modal.png";
                 window.PointerClick(step.A, step.B, step.Kind == StepKind.GuiRightClick);
                 frame();
                 Console.WriteLine($"{step.Word} at ({step.A}, {step.B}): {window.Status}; {Summary(session)}");

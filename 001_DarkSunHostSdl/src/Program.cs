@@ -117,21 +117,24 @@ internal sealed class SessionMessages(GuiSession session, Action hiddenWait) : I
 {
  const int IdleMilliseconds = 10;
 
- /// <summary>The top window the last hidden answer went to.</summary>
+ /// <summary>The top window the last hidden answer went to, and how many answers before it went there too.</summary>
  GuiOpenWindow? _answered;
+ int _again;
 
  public GuiMessage Next()
  {
   // A hidden window is never pumped, so a modal is answered at once with HiddenModalAnswer, or
   // Return when that is null, to keep it from blocking; a window Return left open (the class
-  // window closes on Escape only) is answered Escape.
+  // window closes on Escape only) is answered Escape; one Escape left open too (the quick spells
+  // close on a control or the manager's close only) gets the close.
   if (!session.Visible)
   {
    hiddenWait();
    var top = session.Stack.Windows.Windows.FirstOrDefault();
-   var again = top is not null && ReferenceEquals(top, _answered);
+   _again = top is not null && ReferenceEquals(top, _answered) ? _again + 1 : 0;
    _answered = top;
-   return session.HiddenModalAnswer?.Invoke() ?? GuiMessage.KeyPressed(again ? BiosKey.Escape : BiosKey.Enter);
+   return session.HiddenModalAnswer?.Invoke() ?? (_again > 1 ? GuiMessage.CloseRequest()
+    : GuiMessage.KeyPressed(_again == 1 ? BiosKey.Escape : BiosKey.Enter));
   }
   GuiMessage message = default;
   while (true)

@@ -3,14 +3,15 @@ using DarkSun.Core.Scripting;
 
 namespace DarkSun.Tests;
 
-/// <summary>The game shell's windows for the test game: the title, game over and the save menu.</summary>
+/// <summary>What the game shell needs in the test game: the title, game over, save menu and creation
+/// windows, the saved characters' seed and a region master script.</summary>
 public sealed partial class TestGame
 {
     /// <summary>Where the save menu's window sits on the screen (SaveMenuWindow places it at 0,10).</summary>
     public const int SaveMenuTop = 10;
 
-    /// <summary>The save menu's first slot row, its Confirm button and its caption box, in the window.</summary>
-    public static readonly (int X, int Y) FirstSlot = (20, 20), Confirm = (250, 60);
+    /// <summary>The save menu's first slot row and its Confirm and Cancel buttons, in the window.</summary>
+    public static readonly (int X, int Y) FirstSlot = (20, 20), Confirm = (250, 60), Cancel = (250, 90);
 
     /// <summary>Adds the title (WIND 3000: Start, Create, Load, Exit), game over (WIND 3004: its
     /// OK button 2099 centred on 159,99) and the save menu (WIND 3009: ten slot rows 2059-2068,

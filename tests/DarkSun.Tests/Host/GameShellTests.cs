@@ -4,6 +4,7 @@ using DarkSun.Core.Frontend;
 using DarkSun.Core.Objects;
 using DarkSun.Core.World;
 using DarkSun.Host.Sdl;
+using DarkSun.Persistence;
 
 namespace DarkSun.Tests.Host;
 
@@ -12,11 +13,10 @@ namespace DarkSun.Tests.Host;
 [Collection("Console")]
 public class GameShellTests
 {
-    /// <summary>Runs the shell on a new test game whose saves go to its "saves" folder; the title's
+    /// <summary>Runs the shell on the test game, started in the test region, whose saves go to its "saves" folder; the title's
     /// and each attached game's hooks get the window the game is attached to.</summary>
     private static int Run(TestGame game, Action<TitleScreen, WorldWindow> title, Action<WorldWindow, int>? attached = null)
     {
-        game.AddShellWindows();
         PlayTests.StartInTheTestRegion(game);
         game.AddMasterScript(NewGame.StartRegion);
         var saves = Environment.GetEnvironmentVariable("DSUN_SAVES");
@@ -29,6 +29,14 @@ public class GameShellTests
             attached?.Invoke(w, games++);
         };
         GameShell.TitleOpened = t => title(t, window!);
+        // A flow left waiting for input is closed after a minute, as a player closes the window.
+        var done = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            if (done.Wait(60000)) return;
+            var quit = new SdlNative.SdlEvent { Type = SdlNative.EventQuit };
+            SdlNative.SDL_PushEvent(ref quit);
+        }) { IsBackground = true }.Start();
         try
         {
             var settings = new HostSettings { NoIntro = true, Sound = false, Music = false };
@@ -37,6 +45,7 @@ public class GameShellTests
         }
         finally
         {
+            done.Set();
             GameShell.Attached = null;
             GameShell.TitleOpened = null;
             Environment.SetEnvironmentVariable("DSUN_SAVES", saves);
@@ -149,6 +158,39 @@ public class GameShellTests
         Assert.Equal(saved, loaded);
         Assert.Equal(NewGame.StartRegion, savedRegion);
         Assert.Equal(savedRegion, loadedRegion);
+    }
+
+    [Fact]
+    public void TheTitlesLoadOpensTheChosenSaveAndACancelGoesBackToTheTitle()
+    {
+        using var game = Game();
+        // The test save, with the caption the menu lists it by, in the saves folder.
+        var save = TestGame.Save();
+        Directory.CreateDirectory(Path.Combine(game.Folder, "saves"));
+        File.WriteAllBytes(Path.Combine(game.Folder, "saves", TestGame.SaveName), new SaveGame(save.Banks, "camp"u8.ToArray(),
+            save.Others, save.TypeOrder, save.HeaderFlags, save.HeaderExtra).ToArchive().ToBytes());
+        var backAtTitle = false;
+        string? loaded = null;
+        (int X, int Y) slot = (TestGame.FirstSlot.X + 4, TestGame.SaveMenuTop + TestGame.FirstSlot.Y + 4);
+
+        var code = Run(game, (title, window) =>
+        {
+            Press(title, TitleScreen.LoadButton);
+            window.SaveMenu.Click(TestGame.Cancel.X, TestGame.SaveMenuTop + TestGame.Cancel.Y, false);
+            backAtTitle = title.IsOpen;
+            Press(title, TitleScreen.LoadButton);
+            window.SaveMenu.Click(slot.X, slot.Y, false);
+            window.SaveMenu.Click(TestGame.Confirm.X, TestGame.SaveMenuTop + TestGame.Confirm.Y, false);
+        }, (window, games) =>
+        {
+            if (games == 0) return;
+            loaded = $"region {window.Session.World.Region}, {Party(window)}";
+            window.RequestEnd();
+        });
+
+        Assert.Equal(0, code);
+        Assert.True(backAtTitle);
+        Assert.StartsWith($"region {TestGame.Region}, Combatant ({TestGame.PartyX}, {TestGame.PartyY})", loaded);
     }
 
     [Fact]

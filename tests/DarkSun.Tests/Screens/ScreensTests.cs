@@ -125,6 +125,28 @@ public class ScreensTests
         Assert.Contains(second, clicks[2]);
     }
 
+    [Theory]
+    // A rest memorises the book's spell, the spell screen's row ('c' opens it) casts it, and the
+    // quick-spell list (a right press on the frame) shows its icon in the first slot. Unrested
+    // nothing is cast, and the empty list gives way to the spell screen.
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ASpellMemorisedAndCastShowsInTheQuickSpellList(bool rest)
+    {
+        using var game = new TestGame();
+        game.AddSpellToMemorise();
+        string[] memorise = rest ? ["--act", "Rest", "180", "108"] : [];
+
+        var (output, _) = Play(game, "quick", [.. memorise, "--word", "0063", "--gclick", "12", "113",
+            "--word", "011B", "--grclick", "20", "15"]);
+
+        // The list is a modal: its window is saved as it waits.
+        var modal = Path.Combine(game.Folder, "quick-modal.png");
+        Assert.Equal(rest, output.Contains("modal wait: windows [14002@0,0]"));
+        Assert.Equal(rest, File.Exists(modal) && (LauncherPng.Read(File.ReadAllBytes(modal))
+            .At(TestGame.QuickSlotX + 8, TestGame.QuickSlotY + 8) & 0xFFFFFF) == IndexedCanvasColour(TestGame.SpellIconColour));
+    }
+
     private static uint IndexedCanvasColour(byte index)
     {
         var colour = DarkSun.Content.Graphics.Palette.Read(TestGame.PaletteBytes())[index];
