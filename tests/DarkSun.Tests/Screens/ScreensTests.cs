@@ -147,6 +147,29 @@ public class ScreensTests
             .At(TestGame.QuickSlotX + 8, TestGame.QuickSlotY + 8) & 0xFFFFFF) == IndexedCanvasColour(TestGame.SpellIconColour));
     }
 
+    [Fact]
+    public void TheRosterListsACharacterTheEditSaved()
+    {
+        using var game = new TestGame();
+        game.AddScreenWindows();
+        game.ReadyToSaveTheMember();
+        var saves = Environment.GetEnvironmentVariable("DSUN_SAVES");
+        Environment.SetEnvironmentVariable("DSUN_SAVES", Path.Combine(game.Folder, "saves"));
+        try
+        {
+            // The accepted edit writes the member to saves/CHARSAVE.GFF; the roster on slot 1 loads it.
+            Play(game, "edit", "--open", "edit", "0", "--click", $"{TestGame.DoneX + 5}", $"{TestGame.DoneY + 5}");
+            var (output, _) = Play(game, "roster", "--open", "roster", "1");
+
+            Assert.Contains("3024@", output);
+            Assert.DoesNotContain("919", output);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DSUN_SAVES", saves);
+        }
+    }
+
     private static uint IndexedCanvasColour(byte index)
     {
         var colour = DarkSun.Content.Graphics.Palette.Read(TestGame.PaletteBytes())[index];
