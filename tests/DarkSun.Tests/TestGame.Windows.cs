@@ -43,19 +43,7 @@ public sealed partial class TestGame
     }
 
     /// <summary>Adds (or replaces) chunks of RESOURCE.GFF, e.g. a "BMP " or "ICON" picture.</summary>
-    public void AddResources(params (string Tag, int Id, byte[] Bytes)[] chunks)
-    {
-        var path = Path.Combine(Folder, "RESOURCE.GFF");
-        var archive = GffArchive.Parse(File.ReadAllBytes(path));
-        var copy = new GffBuilder();
-        foreach (var type in archive.Types)
-            foreach (var chunk in archive.Chunks(type.Tag))
-                if (!chunks.Any(c => GffTag.Parse(c.Tag) == chunk.Type && c.Id == chunk.Id))
-                    copy.Add(chunk.Type, chunk.Id, archive.Read(chunk));
-        foreach (var (tag, id, bytes) in chunks)
-            copy.Add(GffTag.Parse(tag), id, bytes);
-        File.WriteAllBytes(path, copy.Build().ToBytes());
-    }
+    public void AddResources(params (string Tag, int Id, byte[] Bytes)[] chunks) => AddChunks("RESOURCE.GFF", chunks);
 
     /// <summary>A BUTN or APFM record: no bitmaps, caption, icon or label.</summary>
     private static byte[] Control(string tag, int id, int width, int height)

@@ -118,6 +118,24 @@ public sealed partial class TestGame : IDisposable
         return layout;
     }
 
+    /// <summary>Runs the program's start on this folder (its own settings file, no sound or music),
+    /// with the output captured.</summary>
+    public (int Code, string Output) Main(params string[] args)
+    {
+        var output = new StringWriter();
+        var saved = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            return (DarkSun.Host.Sdl.EntryPoint.Main([.. args, "--game", Folder, "--settings",
+                Path.Combine(Folder, "settings.json"), "--no-sound", "--no-music"]), output.ToString());
+        }
+        finally
+        {
+            Console.SetOut(saved);
+        }
+    }
+
     private void Write(string name, GffBuilder archive) =>
         File.WriteAllBytes(Path.Combine(Folder, name), archive.Build().ToBytes());
 

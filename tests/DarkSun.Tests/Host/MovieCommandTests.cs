@@ -8,15 +8,6 @@ namespace DarkSun.Tests.Host;
 [Collection("Console")]
 public class MovieCommandTests
 {
-    private static (int Code, string Output) Main(TestGame game, params string[] args)
-    {
-        var saved = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        try { return (EntryPoint.Main([.. args, "--game", game.Folder, "--settings", Path.Combine(game.Folder, "settings.json")]), output.ToString()); }
-        finally { Console.SetOut(saved); }
-    }
-
     [Fact]
     public void SceneDrawsItsPaletteAndBitmap()
     {
@@ -32,7 +23,7 @@ public class MovieCommandTests
             .Build().ToBytes());
         string png = Path.Combine(game.Folder, "movie.png");
 
-        var (code, output) = Main(game, "movie", "--scene", "1", "--hidden", "--snapshot", png);
+        var (code, output) = game.Main("movie", "--scene", "1", "--hidden", "--snapshot", png);
 
         Assert.Equal(0, code);
         Assert.Contains("scene 1: played", output);
@@ -44,6 +35,6 @@ public class MovieCommandTests
     public void FolderWithoutCineExitsTwo()
     {
         using var game = new TestGame();
-        Assert.Equal(2, Main(game, "movie", "--hidden").Code);
+        Assert.Equal(2, game.Main("movie", "--hidden").Code);
     }
 }

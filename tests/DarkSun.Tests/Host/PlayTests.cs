@@ -11,31 +11,13 @@ namespace DarkSun.Tests.Host;
 [Collection("Console")]
 public class PlayTests
 {
-    /// <summary>Runs the program's start with the output captured.</summary>
-    private static (int Code, string Output) Main(TestGame game, params string[] args)
-    {
-        var settings = Path.Combine(game.Folder, "settings.json");
-        var output = new StringWriter();
-        var saved = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            return (EntryPoint.Main([.. args, "--game", game.Folder, "--settings", settings, "--no-sound", "--no-music"]),
-                output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(saved);
-        }
-    }
-
     [Fact]
     public void PlaySnapshotDrawsTheRegionsTilesAndPrintsTheParty()
     {
         using var game = new TestGame();
         var png = Path.Combine(game.Folder, "shot.png");
 
-        var (code, output) = Main(game, "play", game.SavePath, "--snapshot", png);
+        var (code, output) = game.Main("play", game.SavePath, "--snapshot", png);
 
         Assert.Equal(0, code);
         Assert.Contains($"region {TestGame.Region}", output);
@@ -64,7 +46,7 @@ public class PlayTests
     {
         using var game = new TestGame();
 
-        var (code, _) = Main(game, "play", Path.Combine(game.Folder, "SAVE09.SAV"), "--snapshot",
+        var (code, _) = game.Main("play", Path.Combine(game.Folder, "SAVE09.SAV"), "--snapshot",
             Path.Combine(game.Folder, "shot.png"));
 
         Assert.Equal(2, code);
@@ -75,7 +57,7 @@ public class PlayTests
     {
         using var game = new TestGame();
 
-        var (code, output) = Main(game, "play", game.SavePath, "--snapshot", Path.Combine(game.Folder, "shot.png"),
+        var (code, output) = game.Main("play", game.SavePath, "--snapshot", Path.Combine(game.Folder, "shot.png"),
             "--title", "exit");
 
         Assert.Equal(0, code);

@@ -14,20 +14,9 @@ public class WorldPlayTests(ITestOutputHelper log)
     /// <summary>Runs the program's start with the output captured.</summary>
     private (int Code, string Output) Play(TestGame game, params string[] steps)
     {
-        var output = new StringWriter();
-        var saved = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            return (EntryPoint.Main(["play", game.SavePath, "--snapshot", Path.Combine(game.Folder, "shot.png"),
-                .. steps, "--game", game.Folder, "--settings", Path.Combine(game.Folder, "settings.json"),
-                "--no-sound", "--no-music"]), output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(saved);
-            log.WriteLine(output.ToString());
-        }
+        var run = game.Main(["play", game.SavePath, "--snapshot", Path.Combine(game.Folder, "shot.png"), .. steps]);
+        log.WriteLine(run.Output);
+        return run;
     }
 
     [Fact]
