@@ -7,29 +7,11 @@ namespace DarkSun.Tests.Screens;
 [Collection("Console")]
 public class ScreensTests
 {
-    /// <summary>Runs the program's start with the output captured.</summary>
-    private static (int Code, string Output) Main(TestGame game, params string[] args)
-    {
-        var settings = Path.Combine(game.Folder, "settings.json");
-        var output = new StringWriter();
-        var saved = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-            return (EntryPoint.Main([.. args, "--game", game.Folder, "--settings", settings, "--no-sound", "--no-music"]),
-                output.ToString());
-        }
-        finally
-        {
-            Console.SetOut(saved);
-        }
-    }
-
     /// <summary>Plays the save with the steps and returns the output and the snapshot's pixels.</summary>
     private static (string Output, uint[] Pixels) Play(TestGame game, string name, params string[] steps)
     {
         var png = Path.Combine(game.Folder, name + ".png");
-        var (code, output) = Main(game, ["play", game.SavePath, "--snapshot", png, .. steps]);
+        var (code, output) = game.Main(["play", game.SavePath, "--snapshot", png, .. steps]);
         Assert.True(code == 0, output);
         var image = LauncherPng.Read(File.ReadAllBytes(png));
         return (output, [.. Enumerable.Range(0, image.Width * image.Height).Select(i => image.At(i % image.Width, i / image.Width))]);
@@ -37,7 +19,7 @@ public class ScreensTests
 
     [Theory]
     [InlineData("16500@", "--open", "options", "0")]
-    [InlineData("3024@", "--open", "roster", "0")]
+    [InlineData("3024@", "--open", "roster", "1")]
     [InlineData("17502@", "--open", "class", "0")]
     [InlineData("17500@", "--open", "spells", "0")]
     [InlineData("17501@", "--open", "powers", "0")]
@@ -161,8 +143,9 @@ public class ScreensTests
             Play(game, "edit", "--open", "edit", "0", "--click", $"{TestGame.DoneX + 5}", $"{TestGame.DoneY + 5}");
             var (output, _) = Play(game, "roster", "--open", "roster", "1");
 
-            Assert.Contains("3024@", output);
-            Assert.DoesNotContain("919", output);
+            // The roster stays open over the world, with no "no characters" notice (10501) before it.
+            Assert.Contains("open roster 1: windows [3024@", output);
+            Assert.DoesNotContain("10501@", output);
         }
         finally
         {
