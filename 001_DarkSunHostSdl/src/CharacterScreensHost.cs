@@ -11,8 +11,6 @@ namespace DarkSun.Host.Sdl;
 /// the window's own stack.</summary>
 internal sealed class CharacterScreensHost
 {
-    // The screens' buttons the keys press.
-    private const int FirstPortrait = CharacterScreens.FirstPortrait;
     private readonly GameSession _session;
     private readonly GuiArt _art;
     private readonly GuiSession _gui;
@@ -128,7 +126,7 @@ internal sealed class CharacterScreensHost
         var control = symbol switch
         {
             27 => CharacterScreens.ExitButton,
-            >= '1' and <= '4' => FirstPortrait + symbol - '1',
+            >= '1' and <= '4' => CharacterScreens.FirstPortrait + symbol - '1',
             'i' => CharacterScreens.InventoryButton,
             'v' => CharacterScreens.StatisticsButton,
             'e' => CharacterScreens.EffectsButton,

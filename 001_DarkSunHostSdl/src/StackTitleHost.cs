@@ -15,9 +15,6 @@ internal sealed class StackTitleHost(GuiSession session) : ITitleHost
     /// <summary>The title screen the window's messages go to.</summary>
     public TitleScreen? Title { get; set; }
 
-    /// <summary>Whether the window is open.</summary>
-    public bool Open => _window is not null;
-
     GuiControls? ITitleHost.OpenWindow(bool fresh)
     {
         var stack = session.Stack;

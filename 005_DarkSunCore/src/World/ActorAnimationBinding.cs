@@ -7,8 +7,6 @@ namespace DarkSun.Core.World;
 /// </summary>
 public sealed class ActorAnimationBinding(ActorTable actors, AnimationCache cache, ActorAnimations animations, ActorBitmaps bitmaps)
 {
-    private const byte AlternateFlag = 4;
-
     public void Bind(int actor, int template)
     {
         // The animation resource shares the template's number; held negated until it loads.
@@ -16,6 +14,6 @@ public sealed class ActorAnimationBinding(ActorTable actors, AnimationCache cach
         animations.Materialize(actor);
         short slot = actors.Animation(actor);
         if (slot >= 0) animations.SetCommand(actor, (byte)cache.Selector(slot, 0));
-        bitmaps.Prepare(actor, false, actors.Flags(actor) & AlternateFlag);
+        bitmaps.Prepare(actor, false, actors.Flags(actor) & ActorFlags.Alternate);
     }
 }

@@ -10,7 +10,6 @@ public sealed class ActorBitmaps(ActorTable actors, Func<IBitmapSizes> sizes, Fu
     : IActorBitmaps
 {
     private const short NoSlot = -1;
-    private const byte AlternateFlag = 4;
     private readonly List<int> _bitmaps = [];
     private int _walls = NoSlot;
 
@@ -67,7 +66,7 @@ public sealed class ActorBitmaps(ActorTable actors, Func<IBitmapSizes> sizes, Fu
             if (owner >= ActorTable.Capacity) continue;
             if (owner >= 0)
             {
-                if (actors.BitmapSlot(owner) == NoSlot) Prepare(owner, false, actors.Flags(owner) & AlternateFlag);
+                if (actors.BitmapSlot(owner) == NoSlot) Prepare(owner, false, actors.Flags(owner) & ActorFlags.Alternate);
             }
             else if (resourcesEnabled() && templateBitmap(-owner) is { } bitmap) Load(bitmap);
         }

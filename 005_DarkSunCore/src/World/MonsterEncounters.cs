@@ -30,6 +30,6 @@ public sealed class MonsterEncounters(ObjectStore objects, byte[] encounters, Fu
             candidates.Add(BinaryPrimitives.ReadInt16LittleEndian(row[4..]));
         }
         // The stream's 0..32767 scaled to the candidates, as every other pick does.
-        return candidates.Count == 0 ? 0 : candidates[random() * candidates.Count / 32768];
+        return candidates.Count == 0 ? 0 : candidates[Dice.Scaled(random, candidates.Count)];
     }
 }

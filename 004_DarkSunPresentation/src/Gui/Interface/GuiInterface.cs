@@ -284,8 +284,9 @@ public sealed class GuiInterface
         _quickSpells = new QuickSpellWindow(world, Services, _popups, Poll, _spellOpener);
         kit.Handles.Register(350844, _quickSpells.Callback);
         var windowPictures = new WindowPictures(world, kit.Pieces);
-        var details = new ItemDetailsPanel(world, new GuiItemDetailsHost(kit, world)) { Pieces = kit.Pieces };
-        world.ItemDescriptionWindow = new ItemDescription(world, new GuiItemDetailsHost(kit, world));
+        var detailsHost = new GuiItemDetailsHost(kit, world);
+        var details = new ItemDetailsPanel(world, detailsHost) { Pieces = kit.Pieces };
+        world.ItemDescriptionWindow = new ItemDescription(world, detailsHost);
         var look = new CreatureLook(world, new SliderBar(kit.Resources, kit.Bars));
         _actionMenu = new ActionMenu(world, new ActionMenuServices(
             Services,

@@ -694,7 +694,7 @@ public sealed class GuiCharacterScreens
             return;
         }
 
-        // Results other than Redraw leave an open window as it is.
+        // Results other than Handled leave an open window as it is.
         if (result == ScreenResult.Handled)
         {
             // The inventory redraws in place only while it is the screen presented. Otherwise the

@@ -3,18 +3,11 @@ using DarkSun.Core.World.Combat;
 
 namespace DarkSun.Core.World.Powers;
 
-/// <summary>Recalculation of the attributes with their item bonuses.</summary>
+/// <summary>Recalculation of the attributes with their effects' changes.</summary>
 public static class AttributeRecalculation
 {
     private const int Attributes = 6;
-    /// <summary>
-    /// If stored one per slot from offset 27, the six attributes fill offsets 27 to 32.
-    /// </summary>
-    private const int BaseAttributeOffset = 27;
     private const int Cap = 25;
-    private const int BonusItemFirst = 250;
-    private const int ItemBonusSmall = 16;
-    private const int ItemBonusLarge = 32;
     /// <summary>The strength effects (63 enhanced to 68 weakened); each carries its signed change in the auxiliary byte.</summary>
     private const int FirstStrengthKind = (int)EffectKind.StrengthEnhanced, LastStrengthKind = (int)EffectKind.Weakened;
 
@@ -48,7 +41,7 @@ public static class AttributeRecalculation
         Span<byte> character = records.CharacterOf(actor);
         for (int attribute = 0; attribute < Attributes; attribute++)
         {
-            int value = (sbyte)character[BaseAttributeOffset + attribute] + (attribute == 0 ? strength : 0);
+            int value = (sbyte)character[CombatRecords.BaseStrength + attribute] + (attribute == 0 ? strength : 0);
             combatant[CombatRecords.Abilities + attribute] = (byte)Math.Min(value, Cap);
         }
     }
