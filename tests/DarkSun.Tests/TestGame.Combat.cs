@@ -25,14 +25,17 @@ public sealed partial class TestGame
     /// <paramref name="memberHitPoints"/> now, and adds <see cref="Foe"/>, a hostile creature the
     /// computer runs, with <see cref="FoeHitPoints"/> and a to-hit of <paramref name="foeToHit"/>
     /// (0 always hits, 20 hits only on a natural 20), at tile (<paramref name="tileX"/>,
-    /// <paramref name="tileY"/>). Both strike one blow of 1d4+2; the member's to-hit is 0.
+    /// <paramref name="tileY"/>). Both strike one blow of 1d4+2; the member's to-hit is 0 and its
+    /// strength <paramref name="memberStrength"/>.
     /// </summary>
-    public void AddFoe(int tileX = 14, int tileY = 7, short memberHitPoints = MemberHitPoints, byte foeToHit = 20)
+    public void AddFoe(int tileX = 14, int tileY = 7, short memberHitPoints = MemberHitPoints, byte foeToHit = 20,
+        byte memberStrength = 10)
     {
         AddChunks("SEGOBJEX.GFF", ("BMP ", FoeBitmap, TileImage(FoeColour)));
         EditSave(blocks =>
         {
             ReadyToFight(blocks, memberHitPoints);
+            blocks[SavedObjects.Combatants][CombatRecords.Abilities] = memberStrength;
             Fighter(blocks, 1, 2, FoeHitPoints, FoeHitPoints, foeToHit);
             "Foe"u8.CopyTo(blocks[SavedObjects.Combatants].AsSpan(58 + CombatRecords.NameOffset));
             Place(blocks, Foe, 2, 1, tileX, tileY, FoeBitmap, 0);

@@ -56,13 +56,15 @@ public sealed partial class TestGame
         return record;
     }
 
-    /// <summary>An EBOX record whose inclusive bounds are the box at 0,0; its text area is derived.</summary>
+    /// <summary>An EBOX record whose inclusive bounds are the box at 0,0; its text area is derived.
+    /// It takes typing, as the game's edit boxes do (the selectable flag in the word at 150).</summary>
     private static byte[] EditBox(int id, int width, int height)
     {
         var record = new byte[152];
         Encoding.Latin1.GetBytes("EBOX", record);
         Write32(record, 8, id);
-        foreach (var (at, value) in new[] { (16, 8), (18, 8), (20, 8), (22, 64), (34, width - 1), (36, height - 1) })
+        foreach (var (at, value) in new[] { (16, 8), (18, 8), (20, 8), (22, 64), (34, width - 1), (36, height - 1),
+            (150, DarkSun.Core.Frontend.GuiEbox.SelectableFlag) })
             Write16(record, at, value);
         return record;
     }

@@ -47,6 +47,24 @@ public class CombatPlayTests(ITestOutputHelper log)
     }
 
     [Fact]
+    public void StrengthAddsItsDamageBonusToTheBlow()
+    {
+        // The same random stream rolls the same 1d4+2 for both: strength 18 adds 2, strength 10 nothing.
+        int Damage(byte strength)
+        {
+            using var game = new TestGame();
+            game.AddFoe(memberStrength: strength);
+            var (code, output) = Play(game, [.. PlaceFoe, .. Strike, .. StrikeAgain]);
+            Assert.Equal(0, code);
+            return TestGame.FoeHitPoints - HitPoints(output, TestGame.Foe)[1];
+        }
+
+        int roll = Damage(10);
+        Assert.InRange(roll, 3, 6);
+        Assert.Equal(roll + 2, Damage(18));
+    }
+
+    [Fact]
     public void ACreatureAtZeroHitPointsIsRemovedAndTheFightEnds()
     {
         using var game = new TestGame();

@@ -158,6 +158,9 @@ public class GameShellTests
         Assert.Equal(saved, loaded);
         Assert.Equal(NewGame.StartRegion, savedRegion);
         Assert.Equal(savedRegion, loadedRegion);
+        // The save carries the caption typed into the menu's edit box.
+        var file = Directory.GetFiles(Path.Combine(game.Folder, "saves"), "SAVE??.SAV").Single();
+        Assert.Equal("camp", SaveGame.Read(GffArchive.Parse(File.ReadAllBytes(file))).CaptionText);
     }
 
     [Fact]
