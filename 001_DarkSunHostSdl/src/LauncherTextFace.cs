@@ -175,7 +175,7 @@ internal sealed class LauncherTextFace
             var (owner, glyph) = Of(text[i]);
             // stb's OffsetY is measured from the baseline and is negative above it, so this face's
             // baseline lies Ascent below y.
-            var top = y + Ascent + glyph.OffsetY + (owner == this ? 0 : Ascent - owner.Ascent);
+            var top = y + Ascent + glyph.OffsetY + (owner == this ? 0 : owner.Ascent - Ascent);
             for (var row = 0; row < glyph.Height; row++)
             {
                 for (var column = 0; column < glyph.Width; column++)
