@@ -181,11 +181,11 @@ internal static class ProblemReport
         var candidates = new List<FileInfo>();
         // The current save counts only while it still exists and has the .SAV ending.
         if (context.CurrentSave is { Length: > 0 } current && File.Exists(current) && current.EndsWith(".SAV", StringComparison.OrdinalIgnoreCase))
-            candidates.Add(new FileInfo(current));
+            return new FileInfo(current).FullName;
         if (Directory.Exists(context.SavesFolder))
             candidates.AddRange(new DirectoryInfo(context.SavesFolder!).EnumerateFiles("*.SAV"));
         // The newest write wins, and full names break ties, so the same files always give the same
-        // answer. The current save is chosen only when nothing in the folder was written later.
+        // answer. The folder is searched only when there is no current save to report.
         return candidates.OrderByDescending(f => f.LastWriteTimeUtc).ThenBy(f => f.FullName, StringComparer.Ordinal).FirstOrDefault()?.FullName;
     }
 
