@@ -132,7 +132,7 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
             (_, path) => { LoadRequested?.Invoke(path); return true; }, PathPrefix,
             session is { } live ? System.IO.Path.Combine(live.Folder, "CHARSAVE.GFF") : null);
         var window = _stack.Resources.Read(Template);
-        if (window is null) { Status = "the game has no window 3009"; return false; }
+        if (window is null) { Abandon(); Status = "the game has no window 3009"; return false; }
         // The menu exists before the window's callback is set, since the callback forwards to it.
         _menu = new SaveMenu(backend, this, this);
         _stack.SetInputMode(InputMode);
@@ -140,7 +140,7 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
         _frame = (WindowX, WindowY, window.Body.Width, window.Body.Height);
         // Both calls return zero on success.
         if (_stack.Opener.Place(window, WindowX, WindowY) != 0 || GuiWindowCallbacks.SetMessageCallback(window, Callback) != 0)
-        { Status = "the window could not be built"; return false; }
+        { Abandon(); Status = "the window could not be built"; return false; }
         _window = window;
         // Keys are routed only once the window is built.
         RouteKeys();
@@ -156,6 +156,12 @@ internal sealed class SaveMenuWindow : ISaveMenuScreen, ISaveMenuServices
         _stack.CursorImages.Select(6001, 1);
         Status = load ? "load: pick a game" : "save: pick a slot and type a caption";
         return true;
+    }
+
+    /// <summary>Resumes the scene a failed open suspended.</summary>
+    private void Abandon()
+    {
+        if (_suspended is { } session) { _suspended = null; session.World.ResumeScene(); }
     }
 
     /// <summary>Moves the pointer, finishing the hover.</summary>
