@@ -57,7 +57,7 @@ public sealed class GffArchiveSet
         {
             return ReferenceEquals(cursor.Previous, Active) ? null : cursor.Previous;
         }
-        return ReferenceEquals(Head, Active) ? null : Head;
+        return Active == null || ReferenceEquals(Head, Active) ? null : Head;
     }
 
     /// <summary>
@@ -127,6 +127,7 @@ public sealed class GffArchiveSet
         uint growth = 12;
         while (true)
         {
+            growth = 12;
             int type = active.FindType(tag);
             if (type < 0)
             {
@@ -154,24 +155,24 @@ public sealed class GffArchiveSet
             {
                 return Fail(ErrorNoRoom);
             }
+            long position = type < 0 ? 0 : active.FindInsertPosition(type, id);
+            if (position < 0)
+            {
+                return Fail(ErrorDuplicateId);
+            }
+            if (!active.WriteData(fit.Offset, bytes))
+            {
+                return Fail(ErrorWrite);
+            }
             if (type < 0)
             {
                 active.InsertTypeRecord(tag, id, fit.Offset, need);
             }
             else
             {
-                long position = active.FindInsertPosition(type, id);
-                if (position < 0)
-                {
-                    return Fail(ErrorDuplicateId);
-                }
                 active.InsertChunkRecord(type, position, id, fit.Offset, need);
             }
             active.MarkChanged();
-            if (!active.WriteData(fit.Offset, bytes))
-            {
-                return Fail(ErrorWrite);
-            }
             // The range leaves the free list only after the data has been written.
             active.TakeRange(fit, need);
             if ((active.Header.Flags & 8u) != 0)
