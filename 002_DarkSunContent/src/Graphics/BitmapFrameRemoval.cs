@@ -61,7 +61,11 @@ public static class BitmapFrameRemoval
         Move(resource, slot, slot + SlotSize, total - (slot + SlotSize));
         var declared = Word(resource, 0);
         var remainder = (ushort)(declared - SlotSize);
-        SetWord(resource, 0, declared < SlotSize ? (ushort)(remainder - 1) : remainder);
+        SetWord(resource, 0, remainder);
+        if (declared < SlotSize)
+        {
+            SetWord(resource, 2, (ushort)(Word(resource, 2) - 1));
+        }
     }
 
     private static int SlotAt(int slot) => TableAt + SlotSize * slot;
