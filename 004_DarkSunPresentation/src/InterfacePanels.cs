@@ -142,6 +142,7 @@ public sealed class InterfacePanels(GraphicsSurfaces surfaces, ISurfaceCopy copy
 			copy.Copy(backgroundArea, pageArea);
 			surfaces.Release(pageArea);
 			surfaces.Release(backgroundArea);
+			pageArea = backgroundArea = None;
 		}
 
 		if (!HasPlate)
