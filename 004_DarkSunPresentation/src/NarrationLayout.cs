@@ -87,6 +87,8 @@ public static class NarrationLayout
                 {
                     CloseLine([]);
                 }
+                if (c == ' ' && line.Count == 0)
+                    continue;
             }
 
             line.Add(c);
@@ -108,7 +110,7 @@ public static class NarrationLayout
             lines.Add(new NarrationLine([.. line], line.Exists(c => Printable(font, c)) ? LineHeight : EmptyLineHeight));
             line = next;
             // Break bytes carried to the new line count as zero width.
-            x = next.Sum(b => b is (byte)'\n' or (byte)'\r' ? 0 : font.Width(b));
+            x = Measure(font, next);
             wordStart = 0;
             wordBefore = false;
         }
@@ -128,6 +130,18 @@ public static class NarrationLayout
             else if (line[i] is not ((byte)'\n' or (byte)'\r')) visible.Add(line[i]);
         }
         return [.. visible];
+    }
+
+    /// <summary>The width of carried bytes, with break bytes and embedded codes taking none.</summary>
+    private static int Measure(Font font, List<byte> bytes)
+    {
+        var w = 0;
+        for (var i = 0; i < bytes.Count; i++)
+        {
+            if (bytes[i] == '%' && i + 1 < bytes.Count) i++;
+            else if (bytes[i] is not ((byte)'\n' or (byte)'\r')) w += font.Width(bytes[i]);
+        }
+        return w;
     }
 
     /// <summary>A glyph that takes space and has a shape — what makes a line's text height (<c>TableEntryRow</c>).</summary>
