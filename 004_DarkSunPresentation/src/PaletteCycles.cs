@@ -106,7 +106,7 @@ public sealed class PaletteCycles : IColourCycleService
 
             var colours = new (byte Red, byte Green, byte Blue)[count];
             for (var i = 0; i < count; i++)
-                colours[(i + 1) % count] = dac.Read(slot.First + i & 255); // entry 0 rotates round to count-1
+                colours[(i + count - 1) % count] = dac.Read(slot.First + i & 255); // entry 0 rotates round to count-1
 
             for (var i = 0; i < count; i++)
                 dac.Write(slot.First + i & 255, colours[i].Red, colours[i].Green, colours[i].Blue);
