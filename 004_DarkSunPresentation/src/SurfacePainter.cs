@@ -324,6 +324,7 @@ public sealed class SurfacePainter
         if (num11 > 0)
         {
             num2 = line.Rows;
+            num = line.Columns - num10;
             (int num14, int num15) = MulDiv(num10, line.Rows, line.Columns, 0);
             int num16 = num14 + ((num15 + divisor >= line.Rows) ? 1 : 0);
             int num17 = MulDiv(num16, line.Columns, line.Rows, divisor).Item2;
