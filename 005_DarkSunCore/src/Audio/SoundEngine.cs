@@ -320,8 +320,8 @@ public sealed class SoundEngine
         // A failed load returns before ActiveSequence changes.
         if (!LoadMusic(sound)) return false;                             // Music.c:131
         Device.StartSequence(ActiveHandle);                              // Music.c:136
-        SetMusicVolume(MusicVolume);                                     // Music.c:140
         ActiveSequence = ActiveHandle;                                   // Music.c:143
+        SetMusicVolume(MusicVolume);                                     // Music.c:140
         Music.QueueMirror = 1;
         // Marked as borrowed, so FreeSequenceBuffer leaves it in place.
         SequenceBufferOwned = false;                                     // Music.c:146
@@ -565,9 +565,9 @@ public sealed class SoundEngine
         }
     }
 
-    // FM.C:367, the FM path family's own close tests: type 0 is Adlib and
-    // type 3 is Roland. Every other type falls through.
-    private bool FmPathOpen() => Info.Type is 0 or RolandDeviceType;
+    // FM.C:367, the FM path family's own close tests: type 0 (the PC speaker)
+    // and type 3 (Roland) close it. Every other type falls through.
+    private bool FmPathOpen() => Info.Type is not (0 or RolandDeviceType);
 
     // Sfx.c:166, kind 4.
     private void StartVoice(int sound, int volume, int pan, SoundDescriptor descriptor, SoundSlot slot)
