@@ -868,6 +868,7 @@ public sealed class Movie
     {
         MovieState state = _state;
         int drawn = 0;
+        int chunkFirst = 0;
         if (!state.StreamRegistered)
         {
             return ReportError(0x110007);
@@ -912,6 +913,7 @@ public sealed class Movie
                     break;
                 }
 
+                chunkFirst = drawn;
                 state.StreamOffset += chunks.Size(state.CurrentChunk);
                 state.CurrentChunk++;
             }
@@ -935,7 +937,7 @@ public sealed class Movie
         }
 
         byte[] buffer = state.Buffer ?? throw new InvalidOperationException("the movie is not initialised");
-        _host.DrawBitmap(1, 0, 0, 0, buffer, (ushort)(frame - 1));
+        _host.DrawBitmap(1, 0, 0, 0, buffer, (ushort)(frame - 1 - chunkFirst));
         // Only these five fields are put back. The buffer, Consumed and Remaining keep the chunk
         // that was read for this frame.
         state.CurrentChunk = savedChunk;
