@@ -254,10 +254,18 @@ public sealed class MovieTransition
         int src = _video.CreateSubSurface(source, fromRect);
         int dst = _video.CreateSubSurface(destination, fromRect);
 
-        // Whole-surface copy, and nothing is freed on that path.
+        // Whole-surface copy; only the sub-surface that was made is freed.
         if (src == -1 || dst == -1)
         {
             _video.CopySurface(source, destination);
+            if (dst != -1)
+            {
+                _video.ReleaseSurface(dst);
+            }
+            if (src != -1)
+            {
+                _video.ReleaseSurface(src);
+            }
             return;
         }
 

@@ -106,6 +106,18 @@ public sealed class Transition
     }
 
 
+    private void ReleaseCreated(params int[] handles)
+    {
+        foreach (int handle in handles)
+        {
+            if (handle != -1)
+            {
+                _video.ReleaseSurface(handle);
+            }
+        }
+    }
+
+
     public void CopyTwoRectangles(int source, int destination,
         ScreenRect first, ScreenRect second)
     {
@@ -120,6 +132,7 @@ public sealed class Transition
             || secondSource == -1 || secondDestination == -1)
         {
             _video.CopySurface(source, destination);
+            ReleaseCreated(secondDestination, secondSource, firstDestination, firstSource);
             return;
         }
 
@@ -151,6 +164,7 @@ public sealed class Transition
             s3 == -1 || d3 == -1 || s4 == -1 || d4 == -1)
         {
             _video.CopySurface(source, destination);
+            ReleaseCreated(d4, s4, d3, s3, d2, s2, d1, s1);
             return;
         }
 
@@ -769,11 +783,11 @@ public sealed class Transition
             return movie.ReportError(code | 0x00000C);
         }
 
-        //- The table has one entry more than there are bands; a count that
-        //- wraps to zero entries is refused.
+        //- The table has one entry more than there are bands; a count of
+        //- zero bands, or one that wraps to zero entries, is refused.
 
         ushort entries = (ushort)(number + 1);
-        if (entries == 0)
+        if (entries == 0 || number == 0)
         {
             return movie.ReportError(code | 0x000005);
         }
@@ -1391,6 +1405,7 @@ public sealed class Transition
         if (previous.Left == -1 || previous.Right == -1 || previous.Top == -1)
         {
             //- Nothing has been copied before this step.
+            _state.Previous = current;
             return;
         }
 
