@@ -171,7 +171,7 @@ public sealed class CharacterCreation
                 ushort identification = message[1];
                 // Controls from 2001 to 2009 cover the picture arrow and the eight class buttons.
                 // The gate runs after Activate, so it sees the new classes.
-                if (identification >= PictureArrow && identification <= Thief) DoneGate();
+                if (identification >= PictureArrow && identification <= Thief || identification == SecondPictureArrow) DoneGate();
                 return 0;
         }
         return 0;
