@@ -200,7 +200,7 @@ public sealed class CharacterRoster
         _file.Open();
         // With no selection the entry is Empty. Its id 0 never matches, because stored id 0 is
         // skipped below.
-        var entry = (uint)Selected < Capacity ? Entries[Selected] : RosterEntry.Empty;
+        var entry = (uint)Selected < Capacity ? Entry(Selected) : RosterEntry.Empty;
         // With Mode 0, the id comes from byte 6 of the combatant record indexed by the entry's
         // resource.
         var id = Mode != 0
@@ -216,6 +216,7 @@ public sealed class CharacterRoster
 
         if (slot == -1)
         {
+            _file.Close();
             return;
         }
 

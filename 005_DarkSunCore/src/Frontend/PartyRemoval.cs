@@ -59,7 +59,7 @@ public sealed class PartyRemoval
             // A selection outside 0..19 falls back to RosterEntry.Empty, so Entries is never
             // indexed out of range; the name field and export slot then come from that empty
             // entry.
-            var entry = _roster.Selected >= 0 && _roster.Selected < 20 ? _roster.Entries[_roster.Selected] : RosterEntry.Empty;
+            var entry = _roster.Selected >= 0 && _roster.Selected < 20 ? _roster.Entry(_roster.Selected) : RosterEntry.Empty;
             _screen.SetNameField(entry.Name);
             exportedIn = entry.Resource;
         }
