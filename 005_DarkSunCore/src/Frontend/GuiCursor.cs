@@ -445,7 +445,7 @@ namespace DarkSun.Core.Frontend
                     short right;
                     // The rectangle is rebuilt from the recorded position, not the current X and
                     // Y.
-                    if (DragStartX < DrawnMouseX)
+                    if (DragStartX < DrawnX)
                     {
                         left = DragStartX;
                         right = DrawnX;
@@ -458,7 +458,7 @@ namespace DarkSun.Core.Frontend
 
                     short top;
                     short bottom;
-                    if (DragStartY < DrawnMouseY)
+                    if (DragStartY < DrawnY)
                     {
                         top = DragStartY;
                         bottom = DrawnY;
@@ -500,7 +500,10 @@ namespace DarkSun.Core.Frontend
             short shown = Surfaces.CreateSubSurface(
                 ShownPage, DrawnX, DrawnY,
                 (short)(DrawnX + width), (short)(DrawnY + height));
-            Surfaces.CopyPixels(work, shown);
+            if (work is not -1 && shown is not -1)
+            {
+                Surfaces.CopyPixels(work, shown);
+            }
 
             // Handles below 2 are left alone.
             if (work >= FirstReleasableHandle)
