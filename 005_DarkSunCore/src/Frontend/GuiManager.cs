@@ -1044,7 +1044,10 @@ public sealed class GuiManager
             windows.Insert(0, window);
         }
 
-        Services.Windows.Active = window;
+        if ((Interaction.Flags & 1024) == 0)
+        {
+            Services.Windows.Active = window;
+        }
 
         // The draw context is switched to the window's clip and origin, and restored once the
         // window is drawn.
@@ -1180,6 +1183,7 @@ public sealed class GuiManager
             GuiOpenWindow window = Services.Windows.Windows[position];
             if ((window.Flags & 4) == 0 && ShowWindow(window) != 0)
             {
+                Interaction.Flags &= 64511;
                 return NoEntry;
             }
         }
@@ -1203,6 +1207,8 @@ public sealed class GuiManager
 
         if (RedrawWindows() == NoEntry)
         {
+            GuiRegion.Copy(saved, Services.ClipState.Desktop);
+            Services.Clips.Recompute(Interaction.Flags);
             return NoEntry;
         }
 
