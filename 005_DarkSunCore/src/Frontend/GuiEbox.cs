@@ -222,6 +222,7 @@ public int Redraw(GuiDrawServices draw, GuiEboxHighlight highlight, int page, Gu
 					GapTransfer transfer = new(start, length, new byte[length + 1]);
 					if (Text.Command(5, InsertCharacterOperation, transfer) != 0)
 					{
+						draw.Context.Restore(save);
 						return -1;
 					}
 

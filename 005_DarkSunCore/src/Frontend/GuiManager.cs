@@ -1063,6 +1063,7 @@ public sealed class GuiManager
 
         if (window.BeforeControlsCallback is { } before && before(window) != 0)
         {
+            Draw.Context.Restore(saved);
             return NoEntry;
         }
 
@@ -1074,6 +1075,7 @@ public sealed class GuiManager
         window.Body = body;
         if (frameResult != 0)
         {
+            Draw.Context.Restore(saved);
             return NoEntry;
         }
 
@@ -1126,6 +1128,7 @@ public sealed class GuiManager
 
         if (window.AfterControlsCallback is { } after && after(window) != 0)
         {
+            Draw.Context.Restore(saved);
             return NoEntry;
         }
 

@@ -116,6 +116,7 @@ public sealed class GuiOpenWindow
         if (button is null)
         {
             errors.ReportMissingButton(id);
+            draw.Context.Restore(saved);
             return -1;
         }
 
@@ -126,7 +127,10 @@ public sealed class GuiOpenWindow
             copied = copied[..terminator];
         button = Controls.Update(button, record => record with { Label = copied.PadRight(width, '\0') });
         if ((Flags & RedrawStates) != 0 && Controls.DrawButton(button, ButtonDrawMode, underMouse, draw) != 0)
+        {
+            draw.Context.Restore(saved);
             return -1;
+        }
         draw.Context.Restore(saved);
         return 0;
     }
