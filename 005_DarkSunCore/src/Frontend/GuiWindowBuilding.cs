@@ -243,7 +243,7 @@ public sealed class GuiWindowList
 
     public int State(int id)
     {
-        GuiOpenWindow? window = Find(null, id);
+        GuiOpenWindow? window = Find(Windows.FirstOrDefault(), id);
         if (window is null)
             return 1;
 
