@@ -289,7 +289,7 @@ public sealed class RecordPools(ObjectStore store)
             var index = BinaryPrimitives.ReadInt16LittleEndian(Record(ObjectKind.Character, candidate, CharacterSize)[16..]);
             if (index == descriptor)
                 slot = candidate;
-            else if (index == 0)
+            else if (index == 0 && spare == None)
                 spare = candidate;
         }
         if (slot != None)
