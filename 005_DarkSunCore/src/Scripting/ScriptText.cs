@@ -50,7 +50,7 @@ public static class ScriptText
 
     /// <summary>The transform applied to each byte <see cref="ReadBytes"/> reads.</summary>
     internal static byte Transform(byte value) =>
-        (byte)(value << 2 | (value & 0x03) >> 6);
+        (byte)(value << 2 | (value & 0xC0) >> 6);
 
     /// <summary>Reads transformed bytes up to and including the terminator, at most
     /// <see cref="MaxLength"/>, and ends the buffer with a NUL.</summary>
