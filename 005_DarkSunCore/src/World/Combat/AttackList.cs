@@ -136,6 +136,7 @@ public sealed class AttackList
 				if (use && ammo > 0)
 				{
 					ammo = Consume(world, index, j, 1);
+					break;
 				}
 			}
 		}
