@@ -268,6 +268,7 @@ public sealed class AttackResolver
             if (weapon < 0)
             {
                 item = -1;
+                hitBonus = 0;
                 attackFlags = 8;
                 byte worn = characterRecord[24];
                 if (worn == 0 || worn >= 9)
