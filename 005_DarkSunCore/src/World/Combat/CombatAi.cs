@@ -776,7 +776,7 @@ public sealed class CombatAi
         sbyte cost = (sbyte)Tables.SpecialCost(id);
         // The signed cost is compared against combat word 2, the same word the cast reduces.
         if (GameWorld.Distance(TileX(actor), TileY(actor), TileX(target), TileY(target),
-                world.DistanceCells) > Links.PowerRange(actor, id + FirstSpecialPower) ||
+                world.DistanceCells) > Links.PowerRange(actor, id + FirstSpecialPower) / 16 ||
             cost > CombatWord(world, pool, 2))
         {
             return false;
