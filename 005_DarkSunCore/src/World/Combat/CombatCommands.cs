@@ -275,7 +275,7 @@ public sealed class CombatCommands
             return ClickResult.Ignored;
         }
 
-        var (activeX, activeY) = TileOf(_world.Registers.SelectedActor);
+        var (activeX, activeY) = TileOf(active);
         var (hitX, hitY) = TileOf(HitActor);
         // A blocked line drops the click before any actions are granted or any attitude is
         // changed.
