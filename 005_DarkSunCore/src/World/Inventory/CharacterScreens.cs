@@ -217,7 +217,7 @@ public sealed class CharacterScreens : IInventoryPresentation
         State.CellMapPresent = true;
         World.Inventory.SelectActor(actor);
         RebuildCells(actor);
-        if (State.SecondaryOwner < NoSecondary)
+        if ((ushort)State.SecondaryOwner < NoSecondary)
         {
             // The external container filled on the right: its combatant, its name, its links.
             var cells = World.SecondaryCells;
