@@ -126,9 +126,11 @@ public sealed class NoncombatWalk
                 world.Placer.ClearFootprint(slot, (x, y));
             }
             byte step = paths.Direction(slot);
+            // Any other direction outside 0 to 7 falls back to 0, as the step below does.
+            int stepIndex = (sbyte)step < 0 || (sbyte)step > 7 ? 0 : (sbyte)step;
             // A direction of 0xFF counts as not blocked, which ends the loop; the check below then
             // returns.
-            blocked = step != 0xFF && builder.Fit(x + StepX[(sbyte)step], y + StepY[(sbyte)step]) == -1; // sub_37019
+            blocked = step != 0xFF && builder.Fit(x + StepX[stepIndex], y + StepY[stepIndex]) == -1; // sub_37019
             if (blocked)
             {
                 // The path is rebuilt, so the next attempt tests the new direction.
