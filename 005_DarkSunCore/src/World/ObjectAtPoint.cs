@@ -105,15 +105,16 @@ public sealed class ObjectAtPoint
                 return None;
             }
             // bMirageSet: mirror the pixel before the hit test.
+            short testX = pointX;
             if ((record.Flags & Mirrored) != 0)
             {
                 // The point is mirrored about the sprite's center; for example, spriteX 100 and
                 // width 20 give center 110, and point 105 becomes 114.
                 short center = (short)(spriteX + width / 2);
-                pointX = (short)(center + (short)(center - pointX) - 1);
+                testX = (short)(center + (short)(center - pointX) - 1);
             }
             if (SpriteHit.Test(data, actors.BitmapFrame(actor), spriteX, spriteY,
-                pointX, pointY))
+                testX, pointY))
             {
                 return actor;
             }
