@@ -268,7 +268,7 @@ public sealed class ObjectContents
                 case 22:
                 {
                     CopyToReference(source[entry.Parent]);
-                    store.WriteField(520, 1, next);
+                    store.WriteField(520, entry.Field, next);
                     break;
                 }
             }
