@@ -253,9 +253,8 @@ private const int WaterText = 12476;
         for (var cls = FirstClass; cls < ClassLimit; cls += 1)
         {
             var ok = services.CanTake(member, cls);
-            // A group's flag is written once for each of its classes, and a later class replaces
-            // an earlier one.
-            groups[Group(cls)] = ok;
+            // A group's flag is set when any of its classes may be taken.
+            groups[Group(cls)] |= ok;
             any |= ok;
         }
 
