@@ -270,7 +270,7 @@ public sealed class SpellListButton
         GameWorld world = _world;
         _services.SelectCursor(6001, 1);
         byte casterLevel = (byte)new PowerEffects(world).CasterLevel(
-           member, world.ItemUse.PendingDescriptor);
+           member, power);
         world.Powers.Cast(new(member, member, power, casterLevel, 0, 0,
            default, default, new(), 0, 0));
         world.ItemUse.Finalize(1);
