@@ -89,20 +89,20 @@ public sealed class Portals
         if (pair < 320)
             ItemRecord(pair)[StateOffset] = record[StateOffset];
 
-        // This compares the requested open bit with the byte as it was before the write, so
+        // This compares the open bit as written with the byte as it was before the write, so
         // animation and footprint follow only a change.
-        if (((state ^ flags) & OpenBit) == 0)
+        if (((opened ^ flags) & OpenBit) == 0)
             return;
 
         // Either open bit requests animation 3, otherwise 2.
         int requested = (state & (OpenBit | OpenWithPairBit)) != 0 ? OpenAnimation : ClosedAnimation;
-        // The footprint follows the raw state, not the merged flags.
-        Footprint(map, actor, state);
+        // The footprint follows the open bit as written.
+        Footprint(map, actor, opened);
         _animations.SetCommand(actor, (byte)_host.AnimationSelector(_actors.Animation(actor), requested));
         if (pair < 320)
         {
             _animations.SetCommand(pair, (byte)_host.AnimationSelector(_actors.Animation(pair), requested));
-            Footprint(map, pair, state);
+            Footprint(map, pair, opened);
         }
     }
 
