@@ -117,12 +117,13 @@ public sealed partial class TestGame
         });
     }
 
-    /// <summary>Puts a condition of <paramref name="kind"/> on actor 0, from actor 0: the save's
-    /// effect list (block 23) and its count (block 25).</summary>
-    public void Afflict(EffectKind kind) => EditSave(blocks =>
+    /// <summary>Puts a condition of <paramref name="kind"/> on actor 0, from party slot
+    /// <paramref name="source"/> by <paramref name="power"/>, lasting <paramref name="countdown"/>
+    /// ticks (0 for ever): the save's effect list (block 23) and its count (block 25).</summary>
+    public void Afflict(EffectKind kind, byte source = 0, byte power = 0, byte countdown = 0) => EditSave(blocks =>
     {
         var list = new byte[EffectTable.BlockSize];
-        list[6] = (byte)kind;
+        (list[2], list[4], list[6], list[8]) = (source, power, (byte)kind, countdown);
         blocks[SavedWorld.EffectList] = list;
         blocks[SavedWorld.EffectCount] = [1, 0];
     });

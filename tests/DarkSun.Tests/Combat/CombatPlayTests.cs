@@ -47,6 +47,21 @@ public class CombatPlayTests(ITestOutputHelper log)
     }
 
     [Fact]
+    public void ABlowEndsTheStrikersInvisibilityWhateverPowerGaveIt()
+    {
+        using var game = new TestGame();
+        game.AddFoe();
+        // Power 190 is not one of the 34 spells a party slot marks, so its end clears no spell mark.
+        game.Afflict(DarkSun.Core.World.EffectKind.Invisible, source: 3, power: 190, countdown: 1);
+
+        var (code, output) = Play(game, [.. PlaceFoe, "--dump", .. Strike]);
+
+        Assert.Equal(0, code);
+        var effects = Regex.Matches(output, @"actor 0: .*(effects \[.*\])").Select(m => m.Groups[1].Value).ToArray();
+        Assert.Equal(["effects [23]", "effects []"], effects);
+    }
+
+    [Fact]
     public void StrengthAddsItsDamageBonusToTheBlow()
     {
         // The same random stream rolls the same 1d4+2 for both: strength 18 adds 2, strength 10 nothing.

@@ -45,7 +45,7 @@ namespace DarkSun.Core.World.Powers
                 short source = effects.Source(index);
                 // Clears bit 0x02 of a spell's flag only for sources 0 to 3, each owning 34 slots.
                 // For example, source 2 with power 140 clears index 2*34+2 = 70.
-                if (power >= FirstSpellPower && source < 4) _world.CombatState.PowerFlags[source * SpellSlotsPerMember + power - FirstSpellPower] &= 0xFD;
+                if (power >= FirstSpellPower && power < FirstSpellPower + SpellSlotsPerMember && source < 4) _world.CombatState.PowerFlags[source * SpellSlotsPerMember + power - FirstSpellPower] &= 0xFD;
                 // The index is not advanced after removal, so the same position is examined again.
                 actorEffects.RemoveSerial((short)actor, effects.Serial(index));
             }
