@@ -351,7 +351,23 @@ public sealed class EffectServices : IEffectServices
     {
         EffectTable table = Effects.Table;
         Span<byte> record = stackalloc byte[10];
-        table.Record(kind).CopyTo(record);
+
+        // The entry of the effect being removed: the one of this kind held by this actor.
+        short entry = -1;
+        for (int i = 0; i < table.Count && entry == -1; i++)
+        {
+            if (table.Kind(i) == kind && table.Owner(i) == actor)
+            {
+                entry = (short)i;
+            }
+        }
+
+        if (entry == -1)
+        {
+            return;
+        }
+
+        table.Record(entry).CopyTo(record);
 
         // Read signed, so a zero count or a byte of 0x80 or above ends the renewals.
         sbyte count = (sbyte)record[9];
@@ -363,9 +379,9 @@ public sealed class EffectServices : IEffectServices
         record[9] = (byte)(count - 1);
 
         // Read before the record is stored back.
-        short source = table.Source(kind);
-        short amount = table.Parameter(kind);
-        table.Store(kind, record);
+        short source = table.Source(entry);
+        short amount = table.Parameter(entry);
+        table.Store(entry, record);
 
         Effects.ApplyChecked(actor, source, amount, 69, RenewDuration, (byte)count);
     }
