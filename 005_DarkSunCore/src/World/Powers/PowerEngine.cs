@@ -144,7 +144,7 @@ public sealed class PowerEngine
         IPowerTable table = World.PowerTable
             ?? throw new ScriptUnsupportedException("The power descriptor table is not loaded.");
         IPowerPresentation present = Presentation;
-        int cost = y1;
+        int cost = 0;
         // Only the first pass of a cast (no counter, or a counter at zero) checks, and only for a
         // power that can start. Repeats reuse the last PsionicRoll.
         if (!(counter != null && counter.Value != 0) && World.Psionics.CanStart(source, index))
@@ -584,7 +584,7 @@ public sealed class PowerEngine
     /// <summary>The presentation casts draw through; null falls back to the silent one.</summary>
     public IPowerPresentation Presentation
     {
-        get => _presentation;
+        get => _presentation ?? NullPowerPresentation.Instance;
         set
         {
             // Setting this also replaces CorePresentation.
@@ -1137,6 +1137,7 @@ public sealed class PowerEngine
             return;
         }
 
+        _deferredTags[_deferredTop] = 0;
         // Bytes 6-11 and 13 keep what the slot held before; only a tag-1 slot reads them.
         Span<byte> record = Slot(_deferredTop);
         BinaryPrimitives.WriteInt16LittleEndian(record, target);
@@ -1157,6 +1158,7 @@ public sealed class PowerEngine
             return;
         }
 
+        _deferredTags[_deferredTop] = 1;
         // Layout: target at 0, source at 2, descriptor at 4, mask at 6, damage at 8, distance at
         // 10, level at 12, allegiance at 13.
         Span<byte> record = Slot(_deferredTop);
@@ -1188,10 +1190,10 @@ public sealed class PowerEngine
     /// <summary>Runs the queued calls from the top of the stack down.</summary>
     public void DrainDeferred()
     {
-        // Slots run newest first; the loop's decrement pops each slot after its call returns.
-        for (; _deferredTop > -1; _deferredTop--)
+        // Slots run newest first; each slot is popped before its call, so calls it queues run next.
+        while (_deferredTop > -1)
         {
-            sbyte slot = _deferredTop;
+            sbyte slot = _deferredTop--;
             Span<byte> seed = Slot(slot);
             short target = BinaryPrimitives.ReadInt16LittleEndian(seed);
             short source = BinaryPrimitives.ReadInt16LittleEndian(seed[2..]);
@@ -1199,8 +1201,8 @@ public sealed class PowerEngine
             byte level = seed[PsionicDiscipline];
             (ushort targetX, ushort targetY) = World.Actors.CachedPosition(target);
 
-            // The Enqueue methods never set the tag, so a slot runs under whatever SetDeferredTag
-            // last stored there. Tag 0 casts, tag 1 resolves a hit, and any other tag is skipped.
+            // EnqueueCast tags a slot 0 and EnqueueCore tags it 1; SetDeferredTag may change it
+            // afterwards. Tag 0 casts, tag 1 resolves a hit, and any other tag is skipped.
             if (_deferredTags[slot] == 0)
             {
                 // A queued cast aims both points at the target's cached position, always shows its
@@ -1225,8 +1227,12 @@ public sealed class PowerEngine
                 FirstCostlessMark, level, allegiance, false);
             Resolve(in hit, ref damage);
             // Resolve may change the damage, so the adjusted value is written back into bytes 8-9
-            // of the slot, where DeferredRecord shows it.
-            BinaryPrimitives.WriteUInt16LittleEndian(DeferredSlot(slot)[8..], damage);
+            // of the slot, where DeferredRecord shows it, unless a call queued during Resolve now
+            // holds the slot.
+            if (_deferredTop < slot)
+            {
+                BinaryPrimitives.WriteUInt16LittleEndian(DeferredSlot(slot)[8..], damage);
+            }
         }
     }
 
@@ -3644,6 +3650,7 @@ public sealed class PowerEngine
             {
                 list.RemoveAt(memory);
                 size--;
+                memory--;
             }
         }
 
