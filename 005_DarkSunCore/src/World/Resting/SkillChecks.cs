@@ -133,7 +133,7 @@ public sealed class SkillChecks
         // 30.
         T.SetWord(26, 2005);
         T.SetWord(30, 6);
-        if (HasEquipment(actor, 26, 30))
+        if (HasEquipment(actor, 30, 26))
         {
             if (skill == 3) { bonus += Lucky; return; }
             if (skill == 5) { bonus += Unlucky; return; }
