@@ -252,7 +252,7 @@ public sealed class RouteBuilder
                     if (mw.Plan(links, link) != -1)
                     {
                         mw.Plan(links, link) = (short)Step(ref prevDirection[side], ref previous[side], ref prevY[side], Turns[side], out _);
-                        if (mw.Plan(links, link) != 0)
+                        if (mw.Plan(links, link) > 0)
                         {
                             short reached = (short)(mw.Plan(links, link) - 1);
                             // Back at the node it left, this side has gone round in a loop and is
@@ -308,7 +308,7 @@ public sealed class RouteBuilder
                 mw.Plan(links, 8) = -1;
                 int parent = mw.Plan(links, 7);
                 // With both sides dead and no parent to fall back on, the plan fails.
-                if (parent == -1 || parent == 0)
+                if (parent == -1)
                 {
                     status = -1;
                     continue;
