@@ -84,6 +84,7 @@ public sealed class VisibleObjects {
     /// Reads the current screen's placements, which are stored already in order.
     /// </summary>
     public void ReadPlacements(ReadOnlySpan<byte> placements) {
+        _records.AsSpan().Clear();
         placements[..Math.Min(placements.Length, _records.Length)].CopyTo(_records);
         RecountFromRecords();
     }
