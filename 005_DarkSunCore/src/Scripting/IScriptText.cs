@@ -3,7 +3,6 @@ namespace DarkSun.Core.Scripting;
 /// <summary>
 /// The script's window on the player: what it prints, shows and asks. The opcodes govern
 /// what the player can see, so none of it may be dropped silently.
-/// Issue: #10.
 /// </summary>
 public interface IScriptText
 {

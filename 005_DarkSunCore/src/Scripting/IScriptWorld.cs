@@ -4,7 +4,7 @@ namespace DarkSun.Core.Scripting;
 
 /// <summary>
 /// Everything outside the script that only a loaded game can supply: the party, the actors
-/// standing around it, and the engine globals a script reads and writes. Issue: #10.
+/// standing around it, and the engine globals a script reads and writes.
 /// </summary>
 public interface IScriptWorld
 {
@@ -107,7 +107,7 @@ public interface IScriptWorld
 
     /// <summary>Open a loaded game's own screen for a dialog kind — an item, readable or not, with
     /// its picture, or a container's contents, or a character's sheet — and wait until the player
-    /// has dealt with it. A bare world shows nothing. Issue: #11.</summary>
+    /// has dealt with it. A bare world shows nothing.</summary>
     public void OpenDialog(DialogKind kind)
     {
     }
@@ -123,7 +123,7 @@ public interface IScriptWorld
     /// <summary>Record a script opcode just dispatched. A diagnostic outside the
     /// game's own observable state, so — like <see cref="CloseDialog"/>'s screen-teardown word
     /// — it defaults to doing nothing: only a loaded game's host traces, because a bare world
-    /// has no script to be inside of. Issue: #11.</summary>
+    /// has no script to be inside of.</summary>
     public void TraceOpcode(byte opcode)
     {
     }

@@ -68,11 +68,11 @@ public sealed class LoggedScriptWorld : IScriptWorld
         throw new ScriptUnsupportedException("Teleport needs the actors of a loaded game.");
 
     /// <summary>The engine's own Sound service, wired by a scripted game: what a script
-    /// strikes reaches the speaker as well as the log (issue #51).</summary>
+    /// strikes reaches the speaker as well as the log.</summary>
     public Action<int>? SoundOut { get; set; }
 
     /// <summary>The engine's Music service, wired likewise; without it a song is only
-    /// logged (issue #151).</summary>
+    /// logged.</summary>
     public Action<int>? MusicOut { get; set; }
 
     public void Sound(int sound)

@@ -57,12 +57,11 @@ public sealed class ScriptBoot(ScriptMachine machine)
     }
 
     /// <summary>What <see cref="Session"/> answered the first time it ran the boot;
-    /// 0 until the first session question. Issue #125.</summary>
+    /// 0 until the first session question.</summary>
     public short SessionResult { get; private set; }
 
     /// <summary>QBasic's <c>GetGDSBoot</c> (DS Prog:5849): <see cref="Initialize"/> under
-    /// its fixed sizes — 200 triggers, a 10000-byte arena — asked once and remembered
-    /// (issue #100).</summary>
+    /// its fixed sizes — 200 triggers, a 10000-byte arena — asked once and remembered.</summary>
     public short Session()
     {
         // Initialize answers only 2 or -1, never 0, so the first answer sticks. Unlike Initialize,
