@@ -70,20 +70,20 @@ public sealed class ItemRows
         // A template bonus of 1 and an enchantment of 2 give 3. Melee strength and the size
         // modifier are added below, all kept in 16 bits.
         short bonus = (short)((sbyte)rule[14] + (sbyte)record[20]);
-        int dieCount;
+        int blows;
         if (melee)
         {
             bonus = (short)(bonus + World.Objects.StrengthDamage(actor));
-            // For melee the die count comes from the holder's character byte 42, not from the
+            // For melee the blows come from the holder's character record, not from the
             // template's byte 11.
-            dieCount = (sbyte)Records.CharacterOf(actor)[42];     // strength at 42
+            blows = (sbyte)Records.CharacterOf(actor)[CombatRecords.Blows];
         }
         else
-            dieCount = (sbyte)rule[11];
+            blows = (sbyte)rule[11];
 
         // 2720 – the relative size modifier is added (ITEM.C:sub_3B631).
         bonus = (short)(bonus + World.Objects.DamageSizeModifier(item, template));
-        window.DrawText(DiceText.Format(Data, dieCount, (sbyte)rule[13], (sbyte)rule[12], bonus), x, y, foreground, background);
+        window.DrawText(DiceText.Format(Data, blows, (sbyte)rule[13], (sbyte)rule[12], bonus), x, y, foreground, background);
         // The name row, if one was drawn, plus the damage row.
         return rows + 1;
     }

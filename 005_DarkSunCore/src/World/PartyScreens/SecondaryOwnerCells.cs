@@ -187,15 +187,15 @@ public sealed class SecondaryOwnerCells
         }
 
         held = supply.Gather(State.HeldOwner, State.HeldGraph);
-        int item2 = 0;
+        int row = 0;
         // HeldNode becomes the first item row of the held container, or the row count when there
         // is none.
-        while (item2 < held.Count && ObjectGraphs.Node(State.HeldGraph, item2).Kind != ItemKind)
+        while (row < held.Count && ObjectGraphs.Node(State.HeldGraph, row).Kind != ItemKind)
         {
-            item2++;
+            row++;
         }
 
-        State.HeldNode = (short)item2;
+        State.HeldNode = (short)row;
         // The move shifted the owner's rows, so the cells are rebuilt before an item is added and
         // again afterwards.
         Renumber(OwnerCombatant, State.SecondaryOwner);
