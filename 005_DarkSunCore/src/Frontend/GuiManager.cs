@@ -1036,7 +1036,7 @@ public sealed class GuiManager
 
         // Reordering is skipped while RedrawWindows holds flag 1024, so a full redraw keeps the
         // stacking order.
-        if ((Interaction.Flags & 1024) == 0
+        if ((Interaction.Flags & GuiInteraction.ChainRedrawFlag) == 0
             && windows.Count > 0
             && !ReferenceEquals(windows[0], window)
             && windows.Remove(window))
@@ -1044,7 +1044,7 @@ public sealed class GuiManager
             windows.Insert(0, window);
         }
 
-        if ((Interaction.Flags & 1024) == 0)
+        if ((Interaction.Flags & GuiInteraction.ChainRedrawFlag) == 0)
         {
             Services.Windows.Active = window;
         }
@@ -1179,7 +1179,7 @@ public sealed class GuiManager
     {
         // Flag 1024 stops ShowWindow from moving each window to the front. Without it, this loop
         // would reorder the list it is walking. 64511 clears only that bit afterwards.
-        Interaction.Flags |= 1024;
+        Interaction.Flags |= GuiInteraction.ChainRedrawFlag;
 
         for (int position = 0; position < Services.Windows.Windows.Count; position++)
         {
