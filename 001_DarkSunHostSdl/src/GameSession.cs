@@ -268,7 +268,7 @@ internal sealed class GameSession : IRegionSwitch, IRegionHost
         // The engine's tables out of the game's own executable: powers, spells, the interface's
         // texts and the creation tables.
         world.LoadExecutableTables(GameFiles.ReadExecutable(folder));
-        var region = game.RegionArchive((int)world.Region);
+        var region = game.RegionArchive(world.Region);
         // The initializer sets Update, Played, _resource and _script right after construction; the
         // steps below read them.
         session = new GameSession(folder, game.Shared, game.Objects, world, game.Machine, game.Events, viewFactory(region, game.Shared, game.Objects), viewFactory, log, region)
@@ -402,7 +402,7 @@ internal sealed class GameSession : IRegionSwitch, IRegionHost
         {
             // The current region's scene is called once before the restore and once after it, with
             // different arguments.
-            World.Regions.Scene((int)World.Region, 0, 1, 0);
+            World.Regions.Scene(World.Region, 0, 1, 0);
             if (!regions.RestoreGame(World, save))
             {
                 // Thrown inside Guard, so the load returns false; by then the first scene call has
@@ -410,7 +410,7 @@ internal sealed class GameSession : IRegionSwitch, IRegionHost
                 throw new ScriptUnsupportedException("The saved game has no bank 0.");
             }
 
-            World.Regions.Scene((int)World.Region, 0, 0, 0);
+            World.Regions.Scene(World.Region, 0, 0, 0);
         });
 
         // The clock's first reading is the restored clock.

@@ -83,7 +83,7 @@ internal static class LauncherColours
             (((under >> shift) & 0xFF) * inverse + ((over >> shift) & 0xFF) * a + 127) / 255;
 
         // The result is always opaque; the alpha bytes of both inputs are ignored.
-        return (uint)((Channel(16) << 16) | (Channel(8) << 8) | Channel(0)) | 0xFF000000;
+        return (Channel(16) << 16) | (Channel(8) << 8) | Channel(0) | 0xFF000000;
     }
 
     /// <summary>

@@ -234,7 +234,7 @@ internal sealed class LauncherForm
             case 13: Play(); break;
             case 27: Quit(); break;
 
-            case (int)'v':
+            case 'v':
                 // On the Sound tab a pasted path goes to the ROM folder, elsewhere to the game
                 // folder. A 'v' without Control does nothing.
                 if ((modifiers & Ctrl) != 0 && CurrentTab == LauncherTab.Sound) SetRomFolder(_clipboard());
@@ -989,7 +989,7 @@ internal sealed class LauncherForm
         };
         // Shade runs from 0.1 at the top to 0.1 - 0.18 = -0.08 at the bottom, lighter above and
         // darker below.
-        canvas.Round(r, radius, y => LauncherColours.Shade(colour, 0.1 - 0.18 * y / (double)r.Height));
+        canvas.Round(r, radius, y => LauncherColours.Shade(colour, 0.1 - 0.18 * y / r.Height));
         canvas.Round(r, radius, state == State.Disabled ? 0xFFA89472 : edge, 1);
     }
 

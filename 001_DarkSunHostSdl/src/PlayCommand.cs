@@ -403,7 +403,7 @@ internal static class PlayCommand
             case StepKind.RightButton:
                 var changed = false;
                 session.Guard("right click", () =>
-                    changed = session.World.CombatInput.CycleMode((int)session.Update.SceneMode));
+                    changed = session.World.CombatInput.CycleMode(session.Update.SceneMode));
                 Console.WriteLine($"right button: {(changed ? "mode changed" : "not accepted")}; {Summary(session)}");
                 break;
             // A save edit, for preparing a scenario: drop an actor at a tile

@@ -278,7 +278,7 @@ internal sealed class SdlInput
             SdlNative.ButtonLeft => down ? LeftPress : LeftRelease,
             SdlNative.ButtonRight => down ? RightPress : RightRelease,
             SdlNative.ButtonMiddle => down ? MiddlePress : MiddleRelease,
-            _ => (ushort)0,
+            _ => 0,
         };
         return condition != 0 && Mouse(condition, x, y);
     }

@@ -19,7 +19,7 @@ internal sealed class SdlLineTracer : ILineTracer
         short capacity = (short)capacityBytes;  // the block's header is a word
         // Two words per point plus two. A capacity of 40 gives 22 words, room for 11 points.
         var buffer = new ushort[Math.Max(2, (ushort)capacity / 2 + 2)];
-        _line.SetBuffer(buffer, (int)capacity);
+        _line.SetBuffer(buffer, capacity);
         _line.Generate(x1, y1, x2, y2);
         // A first word of 999 gives null instead of a trace.
         if (buffer[0] == 999) return null;

@@ -47,7 +47,7 @@ internal sealed class SdlScreen
 			table[i] = 0xff000000
 				| (uint)IndexedCanvas.Expand((byte)(dac[3 * i] & 0x3f))         << 16
 				| (uint)IndexedCanvas.Expand((byte)(dac[3 * i + 1] & 0x3f))     <<  8
-				| (uint)IndexedCanvas.Expand((byte)(dac[3 * i + 2] & 0x3f));
+				| IndexedCanvas.Expand((byte)(dac[3 * i + 2] & 0x3f));
 	}
 
 	/// <summary>One page, converted, one pixel per byte of the page.</summary>

@@ -23,7 +23,7 @@ internal sealed class TickPacer(Func<long>? clock)
     public long NextDeadline(uint clock)
     {
         if (!_anchored) Reset(clock);
-        return _anchor + (long)(clock + 1 - _anchorClock) * Stopwatch.Frequency / GameSession.TicksPerSecond;
+        return _anchor + (clock + 1 - _anchorClock) * Stopwatch.Frequency / GameSession.TicksPerSecond;
     }
 
     /// <summary>Whether the tick after <paramref name="clock"/> is due now.</summary>

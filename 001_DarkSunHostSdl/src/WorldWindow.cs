@@ -601,7 +601,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
         var report = word & 0xFF;
         if (report != 0)
         {
-            return report is >= (int)'A' and <= (int)'Z' ? report + 32 : report;
+            return report is >= 'A' and <= 'Z' ? report + 32 : report;
         }
         return (word >> 8) switch
         {
@@ -733,7 +733,7 @@ internal sealed class WorldWindow : IDisposable, IReplaySeam<ITextWindowInput>
     {
         TrackTargeting();
         // The interface ticks only in DriveMode or while the update is not running.
-        if ((int)Session.World.Engine.Input.UpdateMode == DriveMode || !Session.Update.Running)
+        if (Session.World.Engine.Input.UpdateMode == DriveMode || !Session.Update.Running)
         {
             Interface?.Tick();
         }

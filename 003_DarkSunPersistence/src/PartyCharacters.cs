@@ -74,7 +74,7 @@ public sealed class PartyCharacters : ICreationServices
     /// <summary>
     /// Null when the chunk holds no id.
     /// </summary>
-    public int? SavedCharacterId(int chunk) => File.ReadId(chunk) is { } id ? (int)id : null;
+    public int? SavedCharacterId(int chunk) => File.ReadId(chunk) is { } id ? id : null;
 
     public string? NameText(int id)
     {

@@ -136,7 +136,7 @@ public sealed class RegionBanks : IRegionBanks
         });
         world.Objects.FreeItemRecord = read.Objects.FreeItemRecord;
         world.Actors.Load(read.Actors.Records);
-        world.Orders.Load(read.Orders.Records, (int)read.Orders.Head);
+        world.Orders.Load(read.Orders.Records, read.Orders.Head);
         world.Paths.Load(read.Paths.Records);
         world.Resolver.Visible.Load(read.Resolver.Visible.Records);
         var f = read.Resolver.FreeLists;

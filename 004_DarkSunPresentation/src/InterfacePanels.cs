@@ -116,20 +116,20 @@ public sealed class InterfacePanels(GraphicsSurfaces surfaces, ISurfaceCopy copy
 		// left becomes 0 and the first 5 background columns are skipped.
 		short fl = (short)(FrameLeft - x), fll = 0;
 		if (fl < 0)
-			(fll, fl) = ((short)-fl, (short)0);
+			(fll, fl) = ((short)-fl, 0);
 
 		short ft = (short)(FrameTop - y), flt = 0;
 		if (ft < 0)
-			(flt, ft) = ((short)-ft, (short)0);
+			(flt, ft) = ((short)-ft, 0);
 
 		short fr = (short)(FrameRight - x), frr = 27;
 		// When fr = 330, the background right becomes 28 - 330 + 319 = 17.
 		if (fr > ScreenRight)
-			(frr, fr) = ((short)(28 - fr + ScreenRight), (short)0);
+			(frr, fr) = ((short)(28 - fr + ScreenRight), 0);
 
 		short fb = (short)(FrameBottom - y), frb = 15;
 		if (fb > ScreenBottom)
-			(frb, fb) = ((short)(16 - fb + ScreenBottom), (short)0);
+			(frb, fb) = ((short)(16 - fb + ScreenBottom), 0);
 
 		// A frame shifted fully off the top or left is skipped. If a frame sub-surface fails, the
 		// plate is not restored either.
@@ -150,11 +150,11 @@ public sealed class InterfacePanels(GraphicsSurfaces surfaces, ISurfaceCopy copy
 
 		short pl = (short)(PlateLeft - x), pll = 0;
 		if (pl < 0)
-			(pll, pl) = ((short)-pl, (short)0);
+			(pll, pl) = ((short)-pl, 0);
 
 		short pt = (short)(PlateTop - y), plt = 0;
 		if (pt < 0)
-			(plt, pt) = ((short)-pt, (short)0);
+			(plt, pt) = ((short)-pt, 0);
 
 		// For example, x = -10 gives prr = 325. The page right clamps to 319 and the background
 		// right to 100 - 325 + 319 = 94.

@@ -15,7 +15,7 @@ public sealed class SurfacePageCopy(GraphicsSurfaces surfaces,SurfaceCanvases ca
         {
             // Each side splits the offset by its own pitch; with pitch 80, offset 81 is row 1,
             // column 1.
-            int row=Math.DivRem(offset,(int)sourceView.Pitch,out int sourceColumn),destinationRow=Math.DivRem(offset,(int)destinationView.Pitch,out int destinationColumn);
+            int row=Math.DivRem(offset, sourceView.Pitch, out int sourceColumn),destinationRow=Math.DivRem(offset, destinationView.Pitch, out int destinationColumn);
             for(int plane=0;plane<Planes;plane++)
             {
                 // A byte column holds four pixels, one per plane: column 1 maps to x 4 to 7.

@@ -104,7 +104,7 @@ public sealed class WorldRenderer
     public int? ObjectAt(VisibleObjects visible, ActorTable actors, RegionGrid? map,
         int viewX, int viewY, int screenX, int screenY)
     {
-        if ((uint)screenX >= (uint)ViewWidth || (uint)screenY >= (uint)ViewHeight)
+        if ((uint)screenX >= ViewWidth || (uint)screenY >= ViewHeight)
         {
             return null;
         }
@@ -378,12 +378,12 @@ public sealed class WorldRenderer
         // The frame byte stays 0, so such objects draw frame 0. A definition whose flags set 0x80
         // is hidden.
         byte[] bytes = new byte[32];
-        bytes[ActorFlagsOffset] = (byte)definition.Flags;
+        bytes[ActorFlagsOffset] = definition.Flags;
         BitConverter.TryWriteBytes(bytes.AsSpan(ActorBitmapIdOffset), definition.BitmapId);
         BitConverter.TryWriteBytes(bytes.AsSpan(ActorXOffset), (short)(record.X - definition.XOffset));
         BitConverter.TryWriteBytes(bytes.AsSpan(ActorYOffset), (short)(record.Y - definition.YOffset - definition.Z));
-        bytes[ActorAnchorXOffset] = (byte)definition.XOffset;
-        bytes[ActorAnchorYOffset] = (byte)definition.YOffset;
+        bytes[ActorAnchorXOffset] = definition.XOffset;
+        bytes[ActorAnchorYOffset] = definition.YOffset;
         return bytes;
     }
 

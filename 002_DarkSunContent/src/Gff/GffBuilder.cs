@@ -37,7 +37,7 @@ public sealed class GffBuilder
         const int headerSize = GffHeader.Size;
 
         // Offsets are assigned in the order the chunks were added.
-        uint cursor = (uint)headerSize;
+        uint cursor = headerSize;
         var entries = new Dictionary<GffTag, List<GffEntry>>();
         var order = new List<GffTag>();
         foreach ((GffTag type, int id, byte[] bytes) in _chunks)
@@ -68,7 +68,7 @@ public sealed class GffBuilder
         // Header, data and directory, with no gaps between them.
         byte[] file = new byte[headerSize + dataLength + directory.Length];
         Span<byte> span = file;
-        new GffHeader(GffHeader.ArchiveMagic, Version, (uint)headerSize,
+        new GffHeader(GffHeader.ArchiveMagic, Version, headerSize,
                 cursor, (uint)directory.Length, flags, extra)
             .Write(span);
         int at = headerSize;

@@ -118,7 +118,7 @@ internal sealed class GffDirectory
         }
 
         // Bytes between the end of the type list and the free list are kept as the trailing gap.
-        if (at > (long)freeListOffset)
+        if (at > freeListOffset)
         {
             throw new InvalidDataException("GFF type list overlaps the free list.");
         }
@@ -190,7 +190,7 @@ internal sealed class GffDirectory
             : throw new ArgumentException("New archives hold ordinary types only.", nameof(types)));
         int freeListOffset = 8 + typeBytes;
         // The type list comes straight after the two offsets, so both gaps are empty.
-        return new GffDirectory((uint)8, (uint)freeListOffset, [], types, [], new byte[2]);
+        return new GffDirectory(8, (uint)freeListOffset, [], types, [], new byte[2]);
     }
 
     /// <summary>

@@ -95,8 +95,8 @@ public sealed class OpenGffArchive
         if (header.DirectoryLength > int.MaxValue ||
             (long)header.DirectoryOffset + header.DirectoryLength > file.Length)
             throw new InvalidDataException("The archive directory lies outside the file.");
-        var directory = new byte[(long)header.DirectoryLength + capacity];
-        file.Seek((long)header.DirectoryOffset, SeekOrigin.Begin);
+        var directory = new byte[header.DirectoryLength + capacity];
+        file.Seek(header.DirectoryOffset, SeekOrigin.Begin);
         file.ReadExactly(directory.AsSpan(0, (int)header.DirectoryLength));
 
         return new OpenGffArchive(file, header, directory, capacity, flags);
@@ -203,7 +203,7 @@ public sealed class OpenGffArchive
                 int destination = list + (ushort)(index << 3) + 2;
                 int source = destination + FreeEntrySize;
                 if (remaining > int.MaxValue ||
-                    source + (long)remaining > DirectoryBuffer.Length)
+                    source + remaining > DirectoryBuffer.Length)
                     throw new InvalidDataException(
                         "The free list entry lies outside the directory buffer.");
                 Array.Copy(DirectoryBuffer, source, DirectoryBuffer, destination, (int)remaining);
@@ -233,7 +233,7 @@ public sealed class OpenGffArchive
                 _file.Write(header);
                 // The directory goes to the current DirectoryOffset, which ReleaseRange or
                 // TakeRange may have moved.
-                _file.Seek((long)Header.DirectoryOffset, SeekOrigin.Begin);
+                _file.Seek(Header.DirectoryOffset, SeekOrigin.Begin);
                 _file.Write(DirectoryBuffer, 0, (int)Header.DirectoryLength);
                 _file.Flush();
             }
@@ -263,7 +263,7 @@ public sealed class OpenGffArchive
         var directory = new byte[(int)Header.DirectoryLength + SpareAfterReload];
         try
         {
-            _file.Seek((long)Header.DirectoryOffset, SeekOrigin.Begin);
+            _file.Seek(Header.DirectoryOffset, SeekOrigin.Begin);
             _file.ReadExactly(directory.AsSpan(0, (int)Header.DirectoryLength));
         }
         catch (Exception error) when (error is IOException || error is NotSupportedException)
@@ -397,7 +397,7 @@ public sealed class OpenGffArchive
         int count = directory + 2;
         var header = Header;
         uint remaining = header.DirectoryLength - 10;
-        if (remaining > int.MaxValue || count + (long)remaining + TypeRecordSize + ChunkRecordSize > DirectoryBuffer.Length)
+        if (remaining > int.MaxValue || count + remaining + TypeRecordSize + ChunkRecordSize > DirectoryBuffer.Length)
             throw new InvalidDataException("The directory has no room for a type record.");
 
         Array.Copy(DirectoryBuffer, count, DirectoryBuffer, count + TypeRecordSize + ChunkRecordSize, (int)remaining);
@@ -419,7 +419,7 @@ public sealed class OpenGffArchive
     {
         int start = checked(typeAt + 8 + (int)index * ChunkRecordSize);
         uint moved = Header.DirectoryLength - (uint)start;
-        if ((long)start > Header.DirectoryLength || moved > int.MaxValue || start + (long)moved +
+        if (start > Header.DirectoryLength || moved > int.MaxValue || start + moved +
             ChunkRecordSize > DirectoryBuffer.Length)
             throw new InvalidDataException("The directory has no room for a chunk record.");
 

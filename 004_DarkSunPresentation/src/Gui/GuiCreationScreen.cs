@@ -325,7 +325,7 @@ public sealed class GuiCreationScreen : ICreationScreen
     /// <summary>The class-group marker the engine redraws on class 2042.</summary>
     public void DrawClassMark(int cls, int y)
     {
-        GuiBitmap? bitmap = _stack.Resources.LoadGuiBitmap("BMP ", (uint)ClassMarker);
+        GuiBitmap? bitmap = _stack.Resources.LoadGuiBitmap("BMP ", ClassMarker);
         if (bitmap != null)
         {
             Page(() => _stack.Drawing.DrawBitmap(_stack.Inventory.Page, ClassMarkX, y, 0, bitmap, 1));

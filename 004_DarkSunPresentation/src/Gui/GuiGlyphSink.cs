@@ -42,7 +42,7 @@ public sealed class GuiGlyphSink(
         // Characters past the end of the glyph table are dropped without advancing or waiting.
         if (character >= font.Glyphs.Count)
             return;
-        var glyph = font.Glyphs[(int)character];
+        var glyph = font.Glyphs[character];
         int width = glyph.Width;
         if (width == 0)
             return;

@@ -115,7 +115,7 @@ public static class GuiResourceRecords
         var window = new GuiOpenWindow(new GuiControls(Array.Empty<GuiControlRecord>())) { Id = (uint)Dword(resource, 8), Flags = (ushort)Word(resource, flags), Title = Encoding.Latin1.GetString(resource.Slice(name, textLength)) };
         window.Body = new GuiControlRecord(
             "WIND", Dword(resource, 8), 0, 0,
-            Word(resource, body + Width), Word(resource, body + Height), (ushort)Word(resource, body + Flags), (ushort)0, (uint)0, null,
+            Word(resource, body + Width), Word(resource, body + Height), (ushort)Word(resource, body + Flags), 0, 0, null,
             (ushort)Word(resource, body + DrawFlags), "", 0, (uint)Dword(resource, body + BitmapId), null, (uint)Dword(resource, body + SecondBitmapId), null,
             default, 0, false, "", 0, null, 0, 0, 0, 0, 0, 0, null);
         for (int i = 0; i < entries; i++)

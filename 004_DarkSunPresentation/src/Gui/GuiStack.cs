@@ -113,7 +113,7 @@ public sealed class GuiStack : IGuiMessageSource
             options.LoadPieces ?? Inventory.LoadPiece,
             () => Display.Enabled = 1,
             options.ModeButton ?? (() => SelectedMember?.Invoke() ?? 0),
-            options.PartyMode ?? (() => (short)0),
+            options.PartyMode ?? (() => 0),
             options.Fatal);
         // Dac has to be set before UsePalette below writes into it.
         Dac = options.Dac ?? new PaletteRegisters();

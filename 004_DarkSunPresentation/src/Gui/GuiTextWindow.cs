@@ -610,7 +610,7 @@ public sealed class GuiTextWindow
             count,
             _stack.Services.Draw,
             _stack.Highlight,
-            (int)_stack.Cursor.Page,
+            _stack.Cursor.Page,
             _stack.Errors);
     }
 

@@ -80,7 +80,7 @@ public sealed class StartingEquipmentPass {
             } else {
                 MakeRoom();
                 var held = _world.Inventory.State;
-                contents.Move(list, i, NoPosition, contents.Gather((int)held.HeldOwner, held.HeldGraph), HeldLink, 0);
+                contents.Move(list, i, NoPosition, contents.Gather(held.HeldOwner, held.HeldGraph), HeldLink, 0);
                 _world.ItemTrade.GiveHeldToMember(0);
             }
 
@@ -102,7 +102,7 @@ public sealed class StartingEquipmentPass {
             trade.DropHeld((short)x, (short)y, false);
         } else {
             var store = _world.Inventory.State;
-            _world.Contents.Graphs.Release(store.HeldGraph, (int)store.HeldNode);
+            _world.Contents.Graphs.Release(store.HeldGraph, store.HeldNode);
         }
     }
 }

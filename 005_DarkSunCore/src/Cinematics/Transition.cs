@@ -717,7 +717,7 @@ public sealed class Transition
         }
 
         // A corner outside 1 to 4 ends the effect with 0 and no error report.
-        byte wipe = CornerDirection((int)direction) ?? 0;
+        byte wipe = CornerDirection(direction) ?? 0;
         if (wipe == 0)
         {
             return 0;
@@ -792,8 +792,8 @@ public sealed class Transition
             return movie.ReportError(code | 0x000005);
         }
 
-        var table1 = new EdgeTable((int)entries);
-        var table2 = new EdgeTable((int)entries);
+        var table1 = new EdgeTable(entries);
+        var table2 = new EdgeTable(entries);
 
         ushort band = (ushort)(extent / number);
 
@@ -874,7 +874,7 @@ public sealed class Transition
             return movie.ReportError(0x0034000C);
         }
 
-        byte screenDirection = CornerDirection((int)direction) ?? 0;
+        byte screenDirection = CornerDirection(direction) ?? 0;
         if (screenDirection == 0)
         {
             return 0;

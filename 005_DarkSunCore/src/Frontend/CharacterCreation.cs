@@ -1159,7 +1159,7 @@ public sealed class CharacterCreation
         }
         // A kept score is clamped between the class minimum and ScoreMaximum, with the minimum
         // checked first.
-        return value < ScoreMinimum ? ScoreMinimum : Math.Min(value, (int)ScoreMaximum);
+        return value < ScoreMinimum ? ScoreMinimum : Math.Min(value, ScoreMaximum);
     }
 
     /// <summary>Score one ability and refresh its sheet part.</summary>

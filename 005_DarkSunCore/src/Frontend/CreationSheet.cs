@@ -66,7 +66,7 @@ public static class CreationSheet
             var shadowTop = (short)(y + shadow + RowHeight * row);
             // The shadow is filled after the bullet, so where the two overlap, ink 31 wins.
             fill((short)(x + shadow), shadowTop, (short)(x + shadow + BulletSize),
-                (short)(shadowTop + BulletSize), (short)ShadowInk);
+                (short)(shadowTop + BulletSize), ShadowInk);
         }
     }
 }

@@ -924,7 +924,7 @@ public int PlaceCaretAt(int x, int y, IGuiFontMetrics font, GuiDrawServices draw
 				Mode = 0;
 				Box = null;
 				Target = null;
-				box.Flags &= unchecked((ushort)ClearActive);
+				box.Flags &= unchecked(ClearActive);
 			}
 			return 0;
 		}

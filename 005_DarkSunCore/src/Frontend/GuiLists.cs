@@ -80,7 +80,7 @@ public static class GuiLists
     {
         // The sums wrap at 16 bits. Capacity 10 gives 9 × 14 + 18 = 144 bytes, and capacity 0
         // wraps to 4.
-        uint size = (uint)((ushort)((ushort)(capacity - 1) * 14 + 18));
+        uint size = (ushort)((ushort)(capacity - 1) * 14 + 18);
         list = Allocate(size, allocate) ? new RecordList(capacity, size) : null;
         return 0;
     }
@@ -88,7 +88,7 @@ public static class GuiLists
     public static int CreatePointList(out PointList? list, ushort capacity, Func<uint, bool>? allocate = null)
     {
         // Capacity 10 gives 9 × 4 + 8 = 44 bytes, and capacity 0 wraps to 4.
-        uint size = (uint)((ushort)((ushort)(capacity - 1) * 4 + 8));
+        uint size = (ushort)((ushort)(capacity - 1) * 4 + 8);
         list = Allocate(size, allocate) ? new PointList(capacity, size) : null;
         return 0;
     }

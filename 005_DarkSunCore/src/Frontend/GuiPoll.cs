@@ -190,7 +190,7 @@ public sealed class GuiPoll
 
         // The highlight box sees the key first, but only while a mode is set and either no filter
         // is given or the box targets the filter window.
-        if (highlight.Mode != 0 && (filter is null || highlight.Target == (object)filter))
+        if (highlight.Mode != 0 && (filter is null || highlight.Target == filter))
         {
             GuiEbox? box = highlight.Box;
             if (box is not null)

@@ -44,7 +44,7 @@ public static class GuiShortcuts
             {
                 result = request.WithWord(
                     1,
-                    (ushort)(record.RecordId ?? (ushort)record.Id));
+                    record.RecordId ?? (ushort)record.Id);
                 // The target is written only on a match; a miss leaves it as it was.
                 target.Window = window;
                 return true;
@@ -86,7 +86,7 @@ public static class GuiShortcuts
                 {
                     result = request.WithWord(
                         1,
-                        unchecked((ushort)(short)entry.Command));
+                        unchecked((ushort)entry.Command));
                     target.Window = window;
                     return true;
                 }

@@ -80,7 +80,7 @@ public sealed class PartyRemoval
             // the member being released.
             for (int slot = 0; slot < 4; slot++)
             {
-                if ((byte)_world.Objects.Entry(slot).Item1 != 0 && _world.Registers.SelectedActor != (short)slot)
+                if (_world.Objects.Entry(slot).Item1 != 0 && _world.Registers.SelectedActor != (short)slot)
                 {
                     _world.Flow.End.SelectMember(slot, false);
                     break;

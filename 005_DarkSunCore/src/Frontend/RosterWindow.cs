@@ -59,7 +59,7 @@ public sealed class RosterWindow(GameWorld world, CharacterRoster roster, IRoste
         screen.SetPaintCallback();
         screen.RedrawWindow();
         screen.Refresh(1);
-        world.ItemUse.Presentation.SetPrompt(6001, (short)1);
+        world.ItemUse.Presentation.SetPrompt(6001, 1);
         // -1 means there is no character to offer, so the window gives the notice and leaves right
         // after opening.
         if (roster.Selected == -1)

@@ -122,7 +122,7 @@ public sealed class ObjectGraphs(ObjectStore store, CatalogFreeLists freeLists, 
     public void Free(int handle)
     {
         // The ushort cast rejects negative handles as well.
-        if ((ushort)handle >= NoObjectHandle || (byte)store.Entry(handle).Kind == 0) return;
+        if ((ushort)handle >= NoObjectHandle || store.Entry(handle).Kind == 0) return;
         // 800 bytes are 80 ten-byte nodes.
         Span<byte> graph = stackalloc byte[BufferSize];
         Collect(handle, graph);
@@ -222,7 +222,7 @@ public sealed class ObjectGraphs(ObjectStore store, CatalogFreeLists freeLists, 
             // Only live next-item children move up to the released record's parent and field, so a
             // chain of items stays attached after its head is removed.
             if (pending.Parent != entry || TypeOf(pending.Property) != 22 || handles[child] == NoObjectHandle
-                || reverse < 0 || handles[reverse] == NoObjectHandle || (byte)store.Entry(ReservedListHandle).Kind == 0) continue;
+                || reverse < 0 || handles[reverse] == NoObjectHandle || store.Entry(ReservedListHandle).Kind == 0) continue;
             Relink(pending, child, property, handles);
             // Reparented, the successor no longer counts as this entry's child, so the loop below
             // does not release it.

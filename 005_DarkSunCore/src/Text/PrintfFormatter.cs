@@ -427,7 +427,7 @@ public static class PrintfFormatter
     private static uint Unsigned(Spec spec, ReadOnlySpan<FormatArgument> arguments, ref int next)
     {
         var value = spec.Long ? Take(arguments, ref next).AsDoubleWord() : (uint)Take(arguments, ref next).AsWord();
-        return spec.Short ? (ushort)(uint)value : value;
+        return spec.Short ? (ushort)value : value;
     }
 
     private static void DecimalDigits(List<byte> reversed, ref int count, Spec spec, uint magnitude, bool signed)

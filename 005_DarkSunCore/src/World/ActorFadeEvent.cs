@@ -110,8 +110,8 @@ public sealed class ActorFadeEvent
         byte[] payload = [(byte)actor, (byte)(actor >> 8), PayloadSecondWord, 0];
 
         // The next pass is queued at the divided clock, under kind 3.
-        queue.Insert((sbyte)Repaint, clock,
-                     (sbyte)FadeKind, payload);
+        queue.Insert(Repaint, clock,
+                     FadeKind, payload);
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ public static class ActorFootprint
         ArgumentNullException.ThrowIfNull(objects);
         return Character(objects, actor) is int character
             ? objects.Pool(ObjectKind.Character)![character * objects.Layout.Stride(ObjectKind.Character) + SizeOffset]
-            : (byte?)null;
+            : null;
     }
 
     public static int Size(ObjectStore objects, int actor) => SizeByte(objects, actor) is { } size ? unchecked((sbyte)size) : 0;

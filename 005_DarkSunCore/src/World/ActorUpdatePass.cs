@@ -236,7 +236,7 @@ public sealed class ActorUpdatePass
         // Only actors 0 to 3 take a place in the formation.
         for (int actor = 0; actor < 4; actor++)
         {
-            if (selected != actor && (byte)objects.Entry(actor).Item1 != 0 &&
+            if (selected != actor && objects.Entry(actor).Item1 != 0 &&
                 CombatByte(objects.Entry(actor).Item2, 0x1C) == 1 && (world.Actors.Flags(actor) & Hidden) == 0)
             {
                 // The first three companions use offsets 3, 5 and 4 added to the leader's

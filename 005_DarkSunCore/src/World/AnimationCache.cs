@@ -81,7 +81,7 @@ public sealed class AnimationCache
         // Bytes past the last whole record are dropped; for example, 72 + 85 bytes gives 10
         // commands.
         _commandCount[slot] = (ushort)((bytes.Length - HeaderSize) >> 3);
-        return (short)slot;
+        return slot;
     }
     // Empties the whole table.
     public void Clear()

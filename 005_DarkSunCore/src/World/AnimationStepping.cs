@@ -269,7 +269,7 @@ public sealed class AnimationStepping
         if (!anims.CommandsEnabled) return;
         if (c[0] != 0xFF)
         {
-            short cachedSlot = visible.Owner((short)Table.VisibleIndex(actor));
+            short cachedSlot = visible.Owner(Table.VisibleIndex(actor));
             byte flags = Table.Flags(actor);
             // Bit 5 selects the large bitmap (flag 4); a bitmap is prepared only when that choice
             // changes.

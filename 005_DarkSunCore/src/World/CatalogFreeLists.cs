@@ -109,7 +109,7 @@ public sealed class CatalogFreeLists(DarkSun.Core.Objects.ObjectStore objects)
                 ? CatalogList.OrderSlots
                 : (handle < FirstReserved ? CatalogList.Actors : CatalogList.Reserved);
 
-            if ((byte)this.objects.Entry(handle).Kind != 0)
+            if (objects.Entry(handle).Kind != 0)
             {
                 this._counts[(int)list]++;
                 continue;

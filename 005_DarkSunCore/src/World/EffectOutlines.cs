@@ -284,5 +284,5 @@ public sealed class EffectOutlines(GameWorld world, PointRotation rotate, Func<i
 
     /// <summary>The points buffer cut to the room given, within its length.</summary>
     private static Span<OutlinePoint> Room(Span<OutlinePoint> points, short room)
-        => points[..Math.Clamp((int)room, 0, points.Length)];
+        => points[..Math.Clamp(room, 0, points.Length)];
 }

@@ -235,7 +235,7 @@ public sealed class GameWorld : IScriptWorld
         // and the receiver gets freshly made items.
         if (charges > count && charges > 1)
         {
-            int made = CreateItems(receiver, Math.Abs((int)item), count, -2);
+            int made = CreateItems(receiver, Math.Abs(item), count, -2);
             Objects.SetRecordValue(ObjectKind.Item, entry, 82, (short)(charges - count));
             return (made, false);
         }

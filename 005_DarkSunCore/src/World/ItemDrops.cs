@@ -149,7 +149,7 @@ public sealed class ItemDrops
 
         // A created object of kind 0 counts as a failure and is removed again, so no half-made
         // item stays.
-        if (dropped == -1 || (byte)Objects.Entry(dropped).Item1 == 0)
+        if (dropped == -1 || Objects.Entry(dropped).Item1 == 0)
         {
             if (dropped != -1)
             {

@@ -153,7 +153,7 @@ public sealed class ObjectFlight
 
     private static int Hold(short value, int last)
     {
-        return System.Math.Clamp((int)value, 0, last);      // 2E8A/2E94
+        return System.Math.Clamp(value, 0, last);      // 2E8A/2E94
     }
 
     private static bool Within(short originX, short originY, int extentX, int extentY, Viewport view)

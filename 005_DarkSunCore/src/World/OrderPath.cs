@@ -104,7 +104,7 @@ public sealed class OrderPath
                 ? registers.SelectedActor != slot ? 1 : 0
                 : MovedDefault;
             registers.Target = (short)slot;
-            host().Moved(slot, (short)x, (short)y, moved);
+            host().Moved(slot, x, y, moved);
             snapshot = Snapshot(slot, x, y);
             // A free attack ends the move. Outcome 9999 is handed back as is instead of going
             // through Leave; any other outcome is the slot.
@@ -120,7 +120,7 @@ public sealed class OrderPath
         if (NextStep(slot))
             return Leave(slot, snapshot, true);
 
-        Plan(slot, (short)x, (short)y);
+        Plan(slot, x, y);
         return Leave(slot, snapshot, true);
     }
 

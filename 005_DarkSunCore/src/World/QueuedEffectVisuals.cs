@@ -147,7 +147,7 @@ public sealed class QueuedEffectVisuals
         }
         int half = (sbyte)other[HalfWidth], depth = (sbyte)other[HalfHeight];
         int px = BinaryPrimitives.ReadInt16LittleEndian(effect);
-        short py = (short)(BinaryPrimitives.ReadInt16LittleEndian(effect[2..]));
+        short py = BinaryPrimitives.ReadInt16LittleEndian(effect[2..]);
         short x = (short)(px - half), y = (short)(py - depth);
         int reach = Math.Min(half, depth) / 2;
         var found = mu.Areas.Rectangle(
@@ -172,7 +172,7 @@ public sealed class QueuedEffectVisuals
             {
                 // Queues event type 5 one tick after the current divided clock. The target number
                 // is the payload, low byte first.
-                mu.Time.Queue.Insert(1, mu.Time.DividedClock(1) + 1, (sbyte)5, [(byte)target, (byte)(target >> 8)]);
+                mu.Time.Queue.Insert(1, mu.Time.DividedClock(1) + 1, 5, [(byte)target, (byte)(target >> 8)]);
             }
             else if (Pool.Find((short)target, (byte)kind) == -1)
             {

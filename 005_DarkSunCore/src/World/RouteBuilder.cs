@@ -424,7 +424,7 @@ public sealed class RouteBuilder
             {
                 Advance(direction, ref x, ref y);
                 // On a straight stretch, each step re-aims at the requested destination.
-                direction = (short)Direction(x, y, finalX, finalY);
+                direction = Direction(x, y, finalX, finalY);
             }
             else if (Step(ref direction, ref x, ref y, turn, out _) == -1)
             {
@@ -448,7 +448,7 @@ public sealed class RouteBuilder
         // Heading 0 is up, 2 right, 4 down and 6 left. A point off both axes always gets a
         // diagonal. For example, dx 3 and dy -3 give sector 13, which is heading 1.
         short dx = (short)(toX - fromX), dy = (short)(toY - fromY);
-        short ax = (short)Math.Abs(dx), ay = (short)Math.Abs(dy);
+        short ax = Math.Abs(dx), ay = Math.Abs(dy);
         // With Diagonal other than 1, only the four axis headings are used.
         if (Diagonal != 1)
         {
@@ -482,7 +482,7 @@ public sealed class RouteBuilder
     /// </summary>
     public int Shorten(int x, int y)
     {
-        (mw.Output(0, 0), mw.Output(0, 1), mw.Output(0, 2)) = ((short)x, (short)y, (short)0);
+        (mw.Output(0, 0), mw.Output(0, 1), mw.Output(0, 2)) = ((short)x, (short)y, 0);
         for (int index = RouteLength() - 1; index >= 0; index--)
         {
             short fromX = mw.Route(index, 0), fromY = mw.Route(index, 1);
@@ -511,7 +511,7 @@ public sealed class RouteBuilder
             {
                 return false;
             }
-            (mw.Output(1 + count, 0), mw.Output(1 + count, 1), mw.Output(1 + count, 2)) = (x, y, (short)0);
+            (mw.Output(1 + count, 0), mw.Output(1 + count, 1), mw.Output(1 + count, 2)) = (x, y, 0);
             count++;
         }
         while (x != targetX || y != targetY);

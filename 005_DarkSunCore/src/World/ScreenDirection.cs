@@ -25,7 +25,7 @@ public static class ScreenDirection
         }
         // Quadrants 0 to 3 are up-left, down-left, down-right and up-right, giving 7, 5, 3 and 1.
         int quadrant = dx > 0 ? (dy > 0 ? 2 : 3) : (dy > 0 ? 1 : 0);
-        short absX = (short)Math.Abs(dx), absY = (short)Math.Abs(dy);
+        short absX = Math.Abs(dx), absY = Math.Abs(dy);
         short scaledX = (short)((short)(absX << 7) / CentreX);
         short scaledY = (short)((short)((short)((short)(absY << 7) / CentreY) * 80) >> 7);
         // At dx 100 and dy 10, scaledX is 80 and the threshold 31, so the answer is right (2). At

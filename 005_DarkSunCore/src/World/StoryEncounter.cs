@@ -54,7 +54,7 @@ public sealed class StoryEncounter(GameWorld world, StoryActors spawns) {
 			int search = 0, found;
 			// Remove is called for each copy found. Its default throws, so End fails as soon as
 			// any spawned copy exists and no remover has been set.
-			while ((found = world.Objects.Next(ref search, template)) != 9999) { Remove((int)world.Actors.VisibleIndex(found), 1, 1u); }   // every copy (0x28D8A loop)
+			while ((found = world.Objects.Next(ref search, template)) != 9999) { Remove(world.Actors.VisibleIndex(found), 1, 1u); }   // every copy (0x28D8A loop)
 		}
 	}
 

@@ -196,7 +196,7 @@ public sealed class GuiInterface
             ForceLevels,
             slot => Highlight.Update(slot),
             FreeMemory,
-            () => ((int)stack.Cursor.MouseX, (int)stack.Cursor.MouseY),
+            () => (stack.Cursor.MouseX, stack.Cursor.MouseY),
             message => CharacterScreens.StatisticsMessage(message),
             message => _spellMessage!.Message(message),
             message => world.EffectScreen.Message(message, Hud, flush),
@@ -474,7 +474,7 @@ public sealed class GuiInterface
         // With no view redraw supplied, the redraw does nothing and returns 0.
         HoverRedraw = new HoverRedraw(Panels, PanelDraw, host.RedrawView ?? ((_, _) => 0), 0);
         Highlight = new HoverHighlight(world, host.Stepping, host.ObjectAt,
-            () => ((int)stack.Cursor.MouseX, (int)stack.Cursor.MouseY), HoverRedraw);
+            () => (stack.Cursor.MouseX, stack.Cursor.MouseY), HoverRedraw);
         Bubbles = new CombatBubbles(world, stack.Surfaces, stack.Canvases,
             new CombatBackground(stack.Surfaces, stack.Canvases), art,
             () => stack.Display.Present(),

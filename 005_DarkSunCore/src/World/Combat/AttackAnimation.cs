@@ -24,9 +24,9 @@ public sealed class AttackAnimation : IAttackPresentation
 		ActorTable actors = world.Actors;
 		ICombatHost host = world.CombatHost;
 		// Outside update mode 1, a hidden attacker is revealed and animated once before posing.
-		if (world.Engine.Input.UpdateMode != 1 && (actors.Flags(attacker) & (int)ActorFlags.Hidden) != 0)
+		if (world.Engine.Input.UpdateMode != 1 && (actors.Flags(attacker) & ActorFlags.Hidden) != 0)
 		{
-			actors.SetFlags(attacker, (byte)(actors.Flags(attacker) & ~(int)ActorFlags.Hidden));
+			actors.SetFlags(attacker, (byte)(actors.Flags(attacker) & ~ActorFlags.Hidden));
 			host.Animate(attacker, 1);
 		}
 

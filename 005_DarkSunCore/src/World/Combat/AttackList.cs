@@ -149,7 +149,7 @@ public sealed class AttackList
 	{
 		CombatRecords records = world.CombatRecords;
 		var record = records.Item(item);
-		if ((records.Template(CombatRecords.Word(record, 10))[15] & (int)ItemTemplateFlags.Quantity) != 0) // stacks
+		if ((records.Template(CombatRecords.Word(record, 10))[15] & ItemTemplateFlags.Quantity) != 0) // stacks
 		{
 			short amount2 = CombatRecords.Word(record, 2);
 			// A stack of 0 is returned as 0 and is neither written nor released. Otherwise, 3 less

@@ -954,7 +954,7 @@ public sealed class CombatAi
     }
 
     private void Order(int actor, short x, short y, int kind) =>
-        Order(actor, (int)x, (int?)y, kind);
+        Order(actor, x, (int?)y, kind);
 
     /// <summary>
     /// A combatant's pool slot and character handle, or false when the actor

@@ -244,7 +244,7 @@ public sealed class CombatCommands
         }
         else
         {
-            _world.Orders.Issue(actor, (int)OrderKind.Coordinate, unchecked((short)tileX), unchecked((short)tileY));
+            _world.Orders.Issue(actor, OrderKind.Coordinate, unchecked((short)tileX), unchecked((short)tileY));
         }
         // The path runs at once, so the step check below reads the new path.
         _world.PathService.Run(actor, true);

@@ -168,7 +168,7 @@ public sealed class CombatEnd
         var (walkX, walkY) = _world.Actors.CachedPosition(member);
         // The member's current tile becomes its Walk order, so the path service holds an order for
         // it.
-        _world.Orders.Issue(member, (int)OrderKind.Coordinate, unchecked((short)(walkX >> 4)), unchecked((short)(walkY >> 4)));
+        _world.Orders.Issue(member, OrderKind.Coordinate, unchecked((short)(walkX >> 4)), unchecked((short)(walkY >> 4)));
         _world.PathService.Run(member, true);
         if (redraw)
         {

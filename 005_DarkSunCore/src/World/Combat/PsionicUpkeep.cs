@@ -34,7 +34,7 @@ public sealed class PsionicUpkeep
         {
             // Checked for every power, not once, since each cast takes its cost from the same
             // pool, so later powers see what earlier ones left.
-            if ((byte)_world.Objects.Entry(handle).Kind == 0 || (sbyte)Record(handle)[28] >= DownStatus || !CanPay(handle, power))
+            if (_world.Objects.Entry(handle).Kind == 0 || (sbyte)Record(handle)[28] >= DownStatus || !CanPay(handle, power))
             {
                 // Only a power with the prepared flag, bit 1, is forgotten.
                 if ((Flags(handle, power) >> 1 & PreparedBit) != 0) _world.Flow.End.ForgetPower(handle, power);

@@ -193,7 +193,7 @@ public sealed class Targeting
             4 =>
                 (byte)(opposite | 4),
             _ =>
-                (byte)7,
+                7,
         };
     }
 

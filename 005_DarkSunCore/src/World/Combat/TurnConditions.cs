@@ -227,8 +227,8 @@ public sealed class TurnConditions(GameWorld world)
             if (handle < 4)
             {
                 // Kinds 10 and 51 are dropped from every party member.
-                world.Effects?.RemoveKind((short)handle, (byte)10);
-                world.Effects?.RemoveKind((short)handle, (byte)51);
+                world.Effects?.RemoveKind((short)handle, 10);
+                world.Effects?.RemoveKind((short)handle, 51);
                 continue;
             }
 
@@ -254,7 +254,7 @@ public sealed class TurnConditions(GameWorld world)
 
             if (ActorConditions.Test(conditions, EffectKind.Charmed))
             {
-                world.Effects?.RemoveKind((short)handle, (byte)10);
+                world.Effects?.RemoveKind((short)handle, 10);
             }
         }
     }

@@ -90,7 +90,7 @@ public sealed class TurnOrder(GameWorld world)
                         state.SetMoves(index, (short)(state.Moves(index) / 2));
                         break;
                     case 0 or 5:
-                        state.SetMoves(index, (short)0);
+                        state.SetMoves(index, 0);
                         break;
                 }
             }
@@ -99,7 +99,7 @@ public sealed class TurnOrder(GameWorld world)
                 // Non-participants get -1 so the pick loop skips them, yet their per-round state
                 // below is still reset.
                 state.Initiative[index] = -1;
-                state.SetMoves(index, (short)0);
+                state.SetMoves(index, 0);
             }
 
             state.TargetFound[index] = 0xFF;
@@ -234,7 +234,7 @@ public sealed class TurnOrder(GameWorld world)
 
             // If the start-of-turn rules removed the actor or cleared its initiative, the scan
             // starts over.
-            if ((byte)world.Objects.Entry(bestHandle).Kind != 0 && state.Initiative[pool] != -1)
+            if (world.Objects.Entry(bestHandle).Kind != 0 && state.Initiative[pool] != -1)
             {
                 break;
             }

@@ -163,7 +163,7 @@ public sealed class ActionMenu
     /// </summary>
     private void Body(GuiMessage message)
     {
-        switch ((ushort)message[2])
+        switch (message[2])
         {
             case 2:
                 Caption();

@@ -614,17 +614,17 @@ public sealed class HudCallbacks(GameWorld world, HudServices services) : IHudCa
                 if (!Do.RosterComplete())
                 {
                     close?.Invoke();
-                    Do.CreateCharacter((int)member);
+                    Do.CreateCharacter(member);
                 }
                 else if (_services.Menu(MenuPlaceX, MenuPlaceY, this.Text(FullTitle), 1, [this.Text(FullLabel), this.Text(CancelLabelOffset), null]) == 1)
                 {
                     close?.Invoke();
-                    Do.AddFromRoster((int)member);
+                    Do.AddFromRoster(member);
                 }
                 break;
             case 2:
                 close?.Invoke();
-                Do.AddFromRoster((int)member);
+                Do.AddFromRoster(member);
                 break;
             // Cancelling must restore the help idle callback and the scene input mode that the
             // menu replaced.
@@ -657,7 +657,7 @@ public sealed class HudCallbacks(GameWorld world, HudServices services) : IHudCa
                 if ((sbyte)combat[28] == 0)
                 {
                     close?.Invoke();
-                    Do.EditCharacter((int)member);
+                    Do.EditCharacter(member);
                 }
                 else
                 {

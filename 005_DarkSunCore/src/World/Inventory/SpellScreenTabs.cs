@@ -51,7 +51,7 @@ public sealed class SpellScreenTabs
                     (byte)World.SpellScreens.FirstCastableLevel(member, WizardKind, 0);
                 state.PriestLevel[member] =
                     (byte)World.SpellScreens.FirstCastableLevel(member, PriestKind, 0);
-                state.PowerGroup[member] = (byte)_groups.NextWithPowers(-1);
+                state.PowerGroup[member] = _groups.NextWithPowers(-1);
             }
             else
             {

@@ -369,7 +369,7 @@ public sealed class EffectScreen
     {
         ArgumentNullException.ThrowIfNull(hud);
         ArgumentNullException.ThrowIfNull(flush);
-        switch ((int)message.Event)
+        switch (message.Event)
         {
             case 1:
                 Close();

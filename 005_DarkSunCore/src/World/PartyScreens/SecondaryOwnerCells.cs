@@ -206,7 +206,7 @@ public sealed class SecondaryOwnerCells
             World.CreateItems(
                 State.SecondaryOwner,
                 (short)(template2 < 0 ? -template2 : template2),
-                (short)CombatRecords.Word(record, 2),
+                CombatRecords.Word(record, 2),
                 -2,
                 Graph,
                 new byte[5 * 160]);
@@ -237,7 +237,7 @@ public sealed class SecondaryOwnerCells
 
     public void RedrawCell(int cell)
     {
-        if ((uint)cell >= (uint)Cells)
+        if ((uint)cell >= Cells)
         {
             return;
         }
@@ -447,7 +447,7 @@ public sealed class SecondaryOwnerCells
     {
         short controlId = (short)(message.ControlId - ControlBase);
         int cell = controlId - FirstDisplayCell;
-        if ((uint)cell >= (uint)Cells)
+        if ((uint)cell >= Cells)
         {
             return 0;
         }

@@ -72,7 +72,7 @@ public sealed class StatisticsLines
             if (icon == 0)
             {
                 icon = (short)World.Containers.ItemIcon(item);
-                CombatRecords.SetWord(record, ItemPicture, (short)icon);
+                CombatRecords.SetWord(record, ItemPicture, icon);
             }
             var bitmap = icon != 0 ? Presentation.LoadBitmap(icon) : null;
             if (bitmap is null) continue;

@@ -248,7 +248,7 @@ public sealed class EffectServices : IEffectServices
     /// </summary>
     private int? Combatant(int actor)
         => ActorFootprint.Character(World.Objects, actor) is null
-            ? (int?)null
+            ? null
             : World.Objects.Entry(actor).Index;
 
     /// <summary>

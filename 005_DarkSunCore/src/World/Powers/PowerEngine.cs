@@ -405,7 +405,7 @@ public sealed class PowerEngine
         present.FlagVisual(descriptor, x1, y1, allegiance);
         // There is one summon handle; while it is occupied the summoning fails with a notice and
         // nothing is placed.
-        if ((byte)World.Objects.Entry(SummonHandle).Kind != 0)
+        if (World.Objects.Entry(SummonHandle).Kind != 0)
         {
             World.Notice(OriginalText.Get(OriginalMessage.SummoningUnanswered));
             return;
@@ -492,7 +492,7 @@ public sealed class PowerEngine
         (short width, short length, short offsetX, short offsetY) = AreaOffsets(descriptor, size);
         short turn = (short)angle;
         // The room is clamped to the list, so a negative or oversized room cannot overrun it.
-        int limit = Math.Clamp((int)room, 0, list.Length);
+        int limit = Math.Clamp(room, 0, list.Length);
         int count;
         if (record[23] == NoMarkerKind)
         {
@@ -1321,17 +1321,17 @@ public sealed class PowerEngine
         switch ((PowerId)frame.Descriptor)
         {
             case PowerId.RemoveInvisibility:
-                Effects().RemoveKind(frame.Target, (byte)23);
+                Effects().RemoveKind(frame.Target, 23);
                 frame.Result |= PowerResult.Effect;
                 break;
             case PowerId.FreeMovement20:
             case PowerId.FreeMovement105:
             case PowerId.FreeMovement117:
-                Effects().RemoveKind(frame.Target, (byte)47);
+                Effects().RemoveKind(frame.Target, 47);
                 // Condition 47 is always removed; 34 is kept while the snapshot holds 35.
                 if (!frame.Snapshot.Has(35))
                 {
-                    Effects().RemoveKind(frame.Target, (byte)34);
+                    Effects().RemoveKind(frame.Target, 34);
                 }
 
                 frame.Result |= PowerResult.Effect;
@@ -1346,7 +1346,7 @@ public sealed class PowerEngine
                 if (frame.Snapshot.Has(13))
                 {
                     Effects().ApplyChecked(frame.Source, frame.Target, frame.Descriptor, 13, frame.Duration, 0);
-                    Effects().RemoveKind(frame.Target, (byte)13);
+                    Effects().RemoveKind(frame.Target, 13);
                     frame.Result |= PowerResult.Effect;
                 }
 
@@ -1563,7 +1563,7 @@ public sealed class PowerEngine
 
         // The cap is combat byte 0x1b × 20, so a byte of 6 caps at 120. The doubled moves are
         // written first, then lowered to the cap.
-        short cap = (short)((int)((sbyte)TargetCombat(in frame)[0x1b] << 1) * 10);
+        short cap = (short)(((sbyte)TargetCombat(in frame)[0x1b] << 1) * 10);
         short twice = (short)(state.Moves(index) * 2);
         state.SetMoves(index, twice);
         if (cap < twice)
@@ -2732,7 +2732,7 @@ public sealed class PowerEngine
         }
 
         Span<byte> combatStats = Records.CombatantOf(target);
-        if (conditions.Has((int)EffectKind.Paralyzed) || (byte)combatStats[28] == 3)
+        if (conditions.Has((int)EffectKind.Paralyzed) || combatStats[28] == 3)
         {
             return false;
         }
@@ -2969,7 +2969,7 @@ public sealed class PowerEngine
 
         // A paralysed or state-3 target takes the auxiliary amount instead, before the other
         // adjustments.
-        if (targetConditions.Has((int)EffectKind.Paralyzed) || (byte)targetStats[28] == 3)
+        if (targetConditions.Has((int)EffectKind.Paralyzed) || targetStats[28] == 3)
         {
             result = (short)auxiliary;
         }
@@ -3064,7 +3064,7 @@ public sealed class PowerEngine
             {
                 if (objectX >= x && objectX <= x2B && objectY >= y && objectY <= y2B)
                 {
-                    list.Add(((int)owner, 0));
+                    list.Add((owner, 0));
                     // The list holds at most 64 entries.
                     if (list.Count >= ListLimit)
                     {
@@ -3633,7 +3633,7 @@ public sealed class PowerEngine
             short owner = BinaryPrimitives.ReadInt16LittleEndian(record[6..]);
             if (VisibleObjectFits(list, owner, damageBit, out short objectX, out short objectY, record) && inside(objectX, objectY))
             {
-                list.Add(((int)owner, 0));
+                list.Add((owner, 0));
             }
         }
 

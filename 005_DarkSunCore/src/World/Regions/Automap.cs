@@ -108,7 +108,7 @@ public sealed class Automap
         // This is the inverse of the marker scaling: screen x 117 gives (117-67)*11 = 550. The
         // division in Markers drops up to 10 pixels, so the camera lands on a multiple of 11.
         world.Engine.View.SetCamera((screenX - MapLeft) * Scale, (screenY - MapTop) * Scale,
-            (sbyte)1);
+            1);
     }
 
     public void Close()

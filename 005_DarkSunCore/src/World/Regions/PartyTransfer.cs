@@ -126,7 +126,7 @@ public sealed class PartyTransfer
                     // Word 15 of the copied record is set to -1 before the visible object is
                     // built.
                     BinaryPrimitives.WriteInt16LittleEndian(live[15..],
-                        (short)-1);
+                        -1);
                     var instance = Add(placed);
                     // Without a free visible slot the party cannot go on; a guest is released.
                     if (instance < 0)

@@ -385,7 +385,7 @@ namespace DarkSun.Core.World.Regions
                 var kept = visible.Get(world.Actors.VisibleIndex(slot));
                 // Sets the class bits to 7.
                 visible.Set(world.Actors.VisibleIndex(slot),
-                    kept with { Flags = (byte)((byte)kept.Flags | 7) });
+                    kept with { Flags = (byte)(kept.Flags | 7) });
                 byte moved = world.Actors.Flags(slot);
                 // Bit 7 is cleared for the selected member, or for everyone when followers are
                 // placed, and set for the rest.

@@ -87,7 +87,7 @@ public sealed class GuiOptionsScreen
     {
         // A negative sequence volume falls back to the stored MusicVolume. A non-negative one is
         // cast to byte, so 300 would become 44.
-        int volume = sound.Device.SequenceVolume((int)sound.ActiveSequence);
+        int volume = sound.Device.SequenceVolume(sound.ActiveSequence);
         return volume < 0 ? sound.MusicVolume : (byte)volume;
     }
 

@@ -111,7 +111,7 @@ public sealed class GuiRosterScreen : IRosterScreen
             {
                 var id = _file.ReadId(slot);
                 // A null or zero id counts as an empty slot.
-                if (id is not null and not (short)0) present++;
+                if (id is not null and not 0) present++;
             }
             // Complete only when all nineteen are present; 18 present returns false.
             return present == 19;
