@@ -49,89 +49,89 @@ public sealed class SurfaceScroll
         surfaces.Select(surface);
         GraphicsSurfaces.SurfaceView active = surfaces.Active;
         // Branch-free absolute value. For -5, value >> 15 is -1, -5 ^ -1 is 4, and 4 - (-1) is 5.
-        short num = Abs(dx);
-        short num2;
-        short num3 = Abs(dy);
-        num2 = num;
+        short absDx = Abs(dx);
+        short moveX;
+        short moveY = Abs(dy);
+        moveX = absDx;
         // A zero move on both axes returns here, which also keeps the Plans index below within
         // 0..7.
-        if ((num2 | num3) == 0)
+        if ((moveX | moveY) == 0)
         {
             return;
         }
-        short num4 = active.Left;
-        short num5 = active.Top;
-        short num6 = active.Right;
-        short num7 = active.Bottom;
-        short num8 = num6;
-        short num9 = num5;
-        short num10 = num4;
+        short activeLeft = active.Left;
+        short activeTop = active.Top;
+        short activeRight = active.Right;
+        short windowBottom = active.Bottom;
+        short windowRight = activeRight;
+        short windowTop = activeTop;
+        short windowLeft = activeLeft;
         // Entries 1 to 8 are band edges, and index 0 is a placeholder no plan uses. With Left 0,
-        // Right 319 and |dx| 8, entry 3 starts a band at column 312, and entry 1 of array3 ends
+        // Right 319 and |dx| 8, entry 3 starts a band at column 312, and entry 1 of bandRights ends
         // one at column 7.
-        short[] array = new short[9] { 0, num10, (short)(num10 + num2), (short)(num8 - num2 + 1), (short)(num8 - num2 + 1), (short)(num8 - num2 + 1), (short)(num10 + num2), num10, num10 };
-        short[] array2 = new short[9] { 0, num9, num9, num9, (short)(num9 + num3), (short)(num7 - num3 + 1), (short)(num7 - num3 + 1), (short)(num7 - num3 + 1), (short)(num9 + num3) };
-        short[] array3 = new short[9] { 0, (short)(num10 + num2 - 1), (short)(num8 - num2), num8, num8, num8, (short)(num8 - num2), (short)(num10 + num2 - 1), (short)(num10 + num2 - 1) };
-        short[] array4 = new short[9] { 0, (short)(num9 + num3 - 1), (short)(num9 + num3 - 1), (short)(num9 + num3 - 1), (short)(num7 - num3), num7, num7, num7, (short)(num7 - num3) };
-        (int, short, short) tuple = Axis(dx, num10);
-        int item = tuple.Item1;
-        short item2 = tuple.Item2;
-        short item3 = tuple.Item3;
-        (int, short, short) tuple2 = Axis(dy, num9);
-        int item4 = tuple2.Item1;
-        short item5 = tuple2.Item2;
-        short item6 = tuple2.Item3;
+        short[] bandLefts = new short[9] { 0, windowLeft, (short)(windowLeft + moveX), (short)(windowRight - moveX + 1), (short)(windowRight - moveX + 1), (short)(windowRight - moveX + 1), (short)(windowLeft + moveX), windowLeft, windowLeft };
+        short[] bandTops = new short[9] { 0, windowTop, windowTop, windowTop, (short)(windowTop + moveY), (short)(windowBottom - moveY + 1), (short)(windowBottom - moveY + 1), (short)(windowBottom - moveY + 1), (short)(windowTop + moveY) };
+        short[] bandRights = new short[9] { 0, (short)(windowLeft + moveX - 1), (short)(windowRight - moveX), windowRight, windowRight, windowRight, (short)(windowRight - moveX), (short)(windowLeft + moveX - 1), (short)(windowLeft + moveX - 1) };
+        short[] bandBottoms = new short[9] { 0, (short)(windowTop + moveY - 1), (short)(windowTop + moveY - 1), (short)(windowTop + moveY - 1), (short)(windowBottom - moveY), windowBottom, windowBottom, windowBottom, (short)(windowBottom - moveY) };
+        (int, short, short) horizontal = Axis(dx, windowLeft);
+        int caseX = horizontal.Item1;
+        short sourceX = horizontal.Item2;
+        short destinationX = horizontal.Item3;
+        (int, short, short) vertical = Axis(dy, windowTop);
+        int caseY = vertical.Item1;
+        short sourceY = vertical.Item2;
+        short destinationY = vertical.Item3;
         // Both subs extend to the window's Right and Bottom, so source and destination start
         // |move| apart on each moved axis.
-        ushort num11 = surfaces.CreateSub(surface, item2, item5, num8, num7);
-        ushort num12 = surfaces.CreateSub(surface, item3, item6, num8, num7);
-        (int, int)[] array5 = Plans[item + 3 * item4 - 1];
+        ushort sourceSub = surfaces.CreateSub(surface, sourceX, sourceY, windowRight, windowBottom);
+        ushort destinationSub = surfaces.CreateSub(surface, destinationX, destinationY, windowRight, windowBottom);
+        (int, int)[] plan = Plans[caseX + 3 * caseY - 1];
         // In each pair, the first number picks the left and top edges and the second the right and
         // bottom edges. The first pair is the band saved, and the second is the band it is written
         // back into.
-        ushort num13 = Temporary(array5[0], array, array2, array3, array4);
-        ushort handle = Sub(surface, array5[0], array, array2, array3, array4);
-        ushort handle2 = Sub(surface, array5[1], array, array2, array3, array4);
-        ushort handle3 = ushort.MaxValue;
-        ushort handle4 = ushort.MaxValue;
-        ushort handle5 = ushort.MaxValue;
-        ushort handle6 = ushort.MaxValue;
-        ushort handle7 = ushort.MaxValue;
-        ushort handle8 = ushort.MaxValue;
-        bool flag = array5.Length > 2;
-        if (flag)
+        ushort firstTemporary = Temporary(plan[0], bandLefts, bandTops, bandRights, bandBottoms);
+        ushort firstSaved = Sub(surface, plan[0], bandLefts, bandTops, bandRights, bandBottoms);
+        ushort firstVacated = Sub(surface, plan[1], bandLefts, bandTops, bandRights, bandBottoms);
+        ushort secondTemporary = ushort.MaxValue;
+        ushort secondSaved = ushort.MaxValue;
+        ushort secondVacated = ushort.MaxValue;
+        ushort thirdTemporary = ushort.MaxValue;
+        ushort thirdSaved = ushort.MaxValue;
+        ushort thirdVacated = ushort.MaxValue;
+        bool hasThreeBands = plan.Length > 2;
+        if (hasThreeBands)
         {
-            handle3 = Temporary(array5[2], array, array2, array3, array4);
-            handle4 = Sub(surface, array5[2], array, array2, array3, array4);
-            handle5 = Sub(surface, array5[3], array, array2, array3, array4);
-            handle6 = Temporary(array5[4], array, array2, array3, array4);
-            handle7 = Sub(surface, array5[4], array, array2, array3, array4);
-            handle8 = Sub(surface, array5[5], array, array2, array3, array4);
+            secondTemporary = Temporary(plan[2], bandLefts, bandTops, bandRights, bandBottoms);
+            secondSaved = Sub(surface, plan[2], bandLefts, bandTops, bandRights, bandBottoms);
+            secondVacated = Sub(surface, plan[3], bandLefts, bandTops, bandRights, bandBottoms);
+            thirdTemporary = Temporary(plan[4], bandLefts, bandTops, bandRights, bandBottoms);
+            thirdSaved = Sub(surface, plan[4], bandLefts, bandTops, bandRights, bandBottoms);
+            thirdVacated = Sub(surface, plan[5], bandLefts, bandTops, bandRights, bandBottoms);
         }
         // Bands are saved into temporaries before the main copy, because that copy overwrites
         // them.
         if (wrap)
         {
-            if (flag)
+            if (hasThreeBands)
             {
-                canvases.CopyPixels((short)handle7, (short)handle6);
-                canvases.CopyPixels((short)handle4, (short)handle3);
+                canvases.CopyPixels((short)thirdSaved, (short)thirdTemporary);
+                canvases.CopyPixels((short)secondSaved, (short)secondTemporary);
             }
-            canvases.CopyPixels((short)handle, (short)num13);
+            canvases.CopyPixels((short)firstSaved, (short)firstTemporary);
         }
         // The main move always happens; only the refilling of vacated bands depends on wrap.
-        canvases.CopyPixels((short)num11, (short)num12);
-        if (flag)
+        canvases.CopyPixels((short)sourceSub, (short)destinationSub);
+        if (hasThreeBands)
         {
-            Refill(wrap, handle6, handle8, colour);
-            Release(handle8, handle7, handle6);
-            Refill(wrap, handle3, handle5, colour);
-            Release(handle5, handle4, handle3);
+            Refill(wrap, thirdTemporary, thirdVacated, colour);
+            Release(thirdVacated, thirdSaved, thirdTemporary);
+            Refill(wrap, secondTemporary, secondVacated, colour);
+            Release(secondVacated, secondSaved, secondTemporary);
         }
-        Refill(wrap, num13, handle2, colour);
+        Refill(wrap, firstTemporary, firstVacated, colour);
         // Handles are released newest first, the reverse of creation order, and slots left at
         // 65535 are skipped.
-        Release(handle2, handle, num13, num12, num11);
+        Release(firstVacated, firstSaved, firstTemporary, destinationSub, sourceSub);
     }
 
     private static short Abs(short value)
@@ -189,11 +189,11 @@ public sealed class SurfaceScroll
     /// <summary>Deletes each handle that is in use.</summary>
     private void Release(params ushort[] handles)
     {
-        foreach (ushort num in handles)
+        foreach (ushort handle in handles)
         {
-            if (num != ushort.MaxValue)
+            if (handle != ushort.MaxValue)
             {
-                surfaces.Delete(num);
+                surfaces.Delete(handle);
             }
         }
     }
