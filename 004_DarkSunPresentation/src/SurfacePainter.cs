@@ -342,8 +342,8 @@ public sealed class SurfacePainter
             }
             x = ((line.Delta < 0) ? ((int)target.Left) : ((int)target.Right));
         }
-        // endOverhang is zero or negative: it counts the columns by which the end point lies beyond the
-        // window, and these come off the column budget columnBudget.
+        // endOverhang is zero or negative: it counts the columns by which the end point lies
+        // beyond the window, and these come off columnBudget.
         int endOverhang = line.XEnd - (int)target.Left;
         if (endOverhang >= 0)
         {
@@ -389,8 +389,8 @@ public sealed class SurfacePainter
         int x;
         int y = line.YStart;
         x = startX;
-        // entryColumns is the number of columns before the window is reached from the start, on the side
-        // the line approaches from.
+        // entryColumns is the number of columns before the window is reached from the start, on the
+        // side the line approaches from.
         int entryColumns = (line.Leftward ? (x - (int)target.Right) : ((int)target.Left - x));
         if (entryColumns > 0)
         {
