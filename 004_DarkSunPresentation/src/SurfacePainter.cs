@@ -22,7 +22,7 @@ public sealed class SurfacePainter
     public void PutPixel(short surface, short x, short y, ushort colour)
     {
         Target target = Begin(surface);
-        if (x < (int)target.Left || x > (int)target.Right || y < (int)target.Top || y > (int)target.Bottom)
+        if (x < target.Left || x > target.Right || y < target.Top || y > target.Bottom)
         {
             return;
         }
@@ -32,15 +32,15 @@ public sealed class SurfacePainter
     public int GetPixel(short surface, short x, short y)
     {
         Target target = Begin(surface);
-        if (x < (int)target.Left || x > (int)target.Right || y < (int)target.Top || y > (int)target.Bottom)
+        if (x < target.Left || x > target.Right || y < target.Top || y > target.Bottom)
         {
             // Outside the window the result is 65535. Inside the window but off the canvas it is
             // 0. A stored pixel is a byte, so it can never equal 65535.
             return 65535;
         }
-        int offsetX = x - (int)target.OriginX;
+        int offsetX = x - target.OriginX;
         int column;
-        int canvasY = y - (int)target.OriginY;
+        int canvasY = y - target.OriginY;
         column = offsetX;
         int canvasX = column;
         // Casting to uint turns a negative offset into a huge value, so one comparison per axis
@@ -55,13 +55,13 @@ public sealed class SurfacePainter
     public void XorPixel(short surface, short x, short y, ushort value)
     {
         Target target = Begin(surface);
-        if (x < (int)target.Left || x > (int)target.Right || y < (int)target.Top || y > (int)target.Bottom)
+        if (x < target.Left || x > target.Right || y < target.Top || y > target.Bottom)
         {
             return;
         }
-        int offsetX = x - (int)target.OriginX;
+        int offsetX = x - target.OriginX;
         int column;
-        int canvasY = y - (int)target.OriginY;
+        int canvasY = y - target.OriginY;
         column = offsetX;
         int canvasX = column;
         if ((uint)canvasX >= (uint)target.Canvas.Width || (uint)canvasY >= (uint)target.Canvas.Height)
@@ -78,21 +78,21 @@ public sealed class SurfacePainter
     public void FillRect(short surface, short left, short top, short right, short bottom, ushort colour)
     {
         Target target = Begin(surface);
-        if (right < (int)target.Left)
+        if (right < target.Left)
         {
             return;
         }
         // Right is clamped to the window here and top two lines down; bottom is clamped only in
         // the loop condition. If the clamped left exceeds the clamped right, Row draws nothing.
         // With a window of 0..319, left -10 and right 400 fill columns 0 through 319.
-        int clippedRight = ((right < (int)target.Right) ? right : target.Right);
-        if (left > (int)target.Right)
+        int clippedRight = ((right < target.Right) ? right : target.Right);
+        if (left > target.Right)
         {
             return;
         }
-        int clippedLeft = ((left > (int)target.Left) ? left : target.Left);
-        int y = ((top > (int)target.Top) ? top : target.Top);
-        while (y <= (int)target.Bottom && y <= (int)bottom)
+        int clippedLeft = ((left > target.Left) ? left : target.Left);
+        int y = ((top > target.Top) ? top : target.Top);
+        while (y <= target.Bottom && y <= bottom)
         {
             Row(target, clippedLeft, clippedRight, y, (byte)colour);
             y++;
@@ -132,9 +132,9 @@ public sealed class SurfacePainter
     /// <summary>Plot one pixel, clipped to the surface's canvas.</summary>
     private static void Plot(Target target, int x, int y, byte colour)
     {
-        int offsetX = x - (int)target.OriginX;
+        int offsetX = x - target.OriginX;
         int column;
-        int canvasY = y - (int)target.OriginY;
+        int canvasY = y - target.OriginY;
         column = offsetX;
         int canvasX = column;
         if ((uint)canvasX >= (uint)target.Canvas.Width || (uint)canvasY >= (uint)target.Canvas.Height)
@@ -196,7 +196,7 @@ public sealed class SurfacePainter
             toY = fromY;
             fromY = oldToY;
         }
-        if (fromY > (int)target.Bottom || toY < (int)target.Top)
+        if (fromY > target.Bottom || toY < target.Top)
         {
             return;
         }
@@ -219,7 +219,7 @@ public sealed class SurfacePainter
         }
         // width holds the larger x and spanLeft the smaller; a span wholly outside the window draws
         // nothing.
-        if (width < (int)target.Left || spanLeft > (int)target.Right)
+        if (width < target.Left || spanLeft > target.Right)
         {
             return;
         }
@@ -277,7 +277,7 @@ public sealed class SurfacePainter
         // Rows above the window are skipped arithmetically. x advances by skipped × Columns /
         // Rows, the remainder joins the accumulator, and one more step is taken if the accumulator
         // wraps.
-        if (y < (int)target.Top)
+        if (y < target.Top)
         {
             int skippedRows = target.Top - y;
             rowsLeft -= skippedRows;
@@ -297,7 +297,7 @@ public sealed class SurfacePainter
             }
             y = target.Top;
             // If x has already passed the window's far edge, no visible pixel remains.
-            if (line.Leftward ? (x < (int)target.Left) : (x > (int)target.Right))
+            if (line.Leftward ? (x < target.Left) : (x > target.Right))
             {
                 return;
             }
@@ -306,15 +306,15 @@ public sealed class SurfacePainter
         int columnsOutside;
         if (!line.Leftward)
         {
-            int startOutside = (int)target.Left - (int)line.XStart;
-            entryColumns = (int)target.Left - x;
+            int startOutside = target.Left - line.XStart;
+            entryColumns = target.Left - x;
             columnsOutside = entryColumns;
             entryColumns = startOutside;
         }
         else
         {
-            int startOutside = line.XStart - (int)target.Right;
-            entryColumns = x - (int)target.Right;
+            int startOutside = line.XStart - target.Right;
+            entryColumns = x - target.Right;
             columnsOutside = entryColumns;
             entryColumns = startOutside;
         }
@@ -336,24 +336,24 @@ public sealed class SurfacePainter
                 return;
             }
             y = line.YStart + rowsToEntry;
-            if (y > (int)target.Bottom)
+            if (y > target.Bottom)
             {
                 return;
             }
-            x = ((line.Delta < 0) ? ((int)target.Left) : ((int)target.Right));
+            x = ((line.Delta < 0) ? target.Left : target.Right);
         }
         // endOverhang is zero or negative: it counts the columns by which the end point lies
         // beyond the window, and these come off columnBudget.
-        int endOverhang = line.XEnd - (int)target.Left;
+        int endOverhang = line.XEnd - target.Left;
         if (endOverhang >= 0)
         {
-            endOverhang = Math.Min((int)target.Right - line.XEnd, 0);
+            endOverhang = Math.Min(target.Right - line.XEnd, 0);
         }
         int columnBudget = columnsLeft + endOverhang;
         // Rows past Bottom come off the row count.
-        if (line.YEnd - (int)target.Bottom > 0)
+        if (line.YEnd - target.Bottom > 0)
         {
-            rowsLeft -= line.YEnd - (int)target.Bottom;
+            rowsLeft -= line.YEnd - target.Bottom;
         }
         while (true)
         {
@@ -391,7 +391,7 @@ public sealed class SurfacePainter
         x = startX;
         // entryColumns is the number of columns before the window is reached from the start, on the
         // side the line approaches from.
-        int entryColumns = (line.Leftward ? (x - (int)target.Right) : ((int)target.Left - x));
+        int entryColumns = (line.Leftward ? (x - target.Right) : (target.Left - x));
         if (entryColumns > 0)
         {
             columnsLeft -= entryColumns;
@@ -407,15 +407,15 @@ public sealed class SurfacePainter
                 accumulator -= line.Columns;
                 y++;
             }
-            if (y > (int)target.Bottom)
+            if (y > target.Bottom)
             {
                 return;
             }
-            x = (line.Leftward ? ((int)target.Right) : ((int)target.Left));
+            x = (line.Leftward ? target.Right : target.Left);
         }
         // If y is still above the window, the entry is recomputed from the start with the same
         // rounding as Steep, overriding the side-clip counts.
-        if (y < (int)target.Top)
+        if (y < target.Top)
         {
             int restartX = line.XStart;
             int restartY = line.YStart;
@@ -424,7 +424,7 @@ public sealed class SurfacePainter
             accumulator = restartAccumulator;
             y = restartY;
             x = restartX;
-            (int entryQuotient, int entryRemainder) = MulDiv((int)target.Top - y, line.Columns, line.Rows, 0);
+            (int entryQuotient, int entryRemainder) = MulDiv(target.Top - y, line.Columns, line.Rows, 0);
             int columnsToEntry = entryQuotient + ((entryRemainder + divisor >= line.Columns) ? 1 : 0);
             int entryAccumulator = MulDiv(columnsToEntry, line.Rows, line.Columns, divisor).Item2;
             accumulator = entryAccumulator % line.Rows;
@@ -435,23 +435,23 @@ public sealed class SurfacePainter
                 return;
             }
             x += (line.Leftward ? (-columnsToEntry) : columnsToEntry);
-            if (line.Leftward ? (x < (int)target.Left) : (x > (int)target.Right))
+            if (line.Leftward ? (x < target.Left) : (x > target.Right))
             {
                 return;
             }
             y = target.Top;
         }
         // Columns by which the end point lies outside the window, on either side, come off columnsLeft.
-        if ((int)target.Left - line.XEnd > 0)
+        if (target.Left - line.XEnd > 0)
         {
-            columnsLeft -= (int)target.Left - line.XEnd;
+            columnsLeft -= target.Left - line.XEnd;
         }
-        if (line.XEnd - (int)target.Right > 0)
+        if (line.XEnd - target.Right > 0)
         {
-            columnsLeft -= line.XEnd - (int)target.Right;
+            columnsLeft -= line.XEnd - target.Right;
         }
         // rowsLeft counts the rows left before Bottom; the walk stops when a row step would pass it.
-        int rowsLeft = (int)target.Bottom - y;
+        int rowsLeft = target.Bottom - y;
         while (true)
         {
             Plot(target, x, y, colour);
@@ -479,7 +479,7 @@ public sealed class SurfacePainter
         // a, b and divisor are cut to their low 16 bits, and the product plus added fits in uint.
         // For example, MulDiv(3, 10, 4, 0) gives (7, 2). At every call site the divisor is Rows or
         // Columns, both nonzero there.
-        uint product = (uint)(ushort)a * (uint)(ushort)b + (uint)added;
+        uint product = (ushort)a * (uint)(ushort)b + (uint)added;
         uint quotient = product / (ushort)divisor;
         if (quotient <= 65535)
         {
