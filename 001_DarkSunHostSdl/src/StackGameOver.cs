@@ -118,8 +118,7 @@ internal sealed class StackGameOver : IGameOverHost, IGuiMessageSource
             BinaryPrimitives.WriteUInt16LittleEndian(appended.AsSpan(12), 1);
             if (_session.Stack.Input.Append(appended) == 0)
             {
-                GuiMessage discarded = default;
-                _session.Stack.Poll.Poll(null, out discarded);
+                _session.Stack.Poll.Poll(null, out _);
             }
             // The OK press is returned whatever the append or poll produced, so a hidden session
             // never waits.

@@ -124,7 +124,7 @@ public sealed class GffArchiveSet
         uint need = (uint)bytes.Length;
         // Directory room needed: 12 bytes for a chunk record, plus 8 more below for a new type's
         // tag and count. These match the record sizes the directory encodes.
-        uint growth = 12;
+        uint growth;
         while (true)
         {
             growth = 12;

@@ -275,15 +275,13 @@ public sealed class ScriptMachine : IScriptEvaluation, IInstructionStream
                 prefix.CopyTo(joined.AsSpan(at));
                 at += prefix.Length;
                 name.CopyTo(joined.AsSpan(at));
-                at += name.Length;
                 // The overflow test below is >= because the terminator needs one byte past the
                 // text, so a joined string as long as the buffer is refused.
-                byte[] result = joined;
                 // A name that does not fit would silently replace a neighbour -- refused.
-                if (result.Length >= into.Length)
+                if (joined.Length >= into.Length)
                     throw new ScriptFatalException("Script name string overflows the string buffer.");
-                result.CopyTo(into, 0);
-                into[result.Length] = 0;
+                joined.CopyTo(into, 0);
+                into[joined.Length] = 0;
                 return;
             }
             case 2:
