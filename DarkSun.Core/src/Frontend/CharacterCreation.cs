@@ -169,7 +169,8 @@ public sealed class CharacterCreation
                 Activate(message[1], message);
                 // A picture arrow or class button re-checks whether the sheet may be accepted.
                 ushort identification = message[1];
-                // Controls from 2001 to 2009 cover the picture arrow and the eight class buttons.
+                // Controls 2001 to 2009 cover the picture arrow and the eight class buttons, and
+                // 2027 is the second picture arrow.
                 // The gate runs after Activate, so it sees the new classes.
                 if (identification >= PictureArrow && identification <= Thief || identification == SecondPictureArrow) DoneGate();
                 return 0;
