@@ -353,16 +353,8 @@ public sealed class EffectServices : IEffectServices
         Span<byte> record = stackalloc byte[10];
 
         // The entry of the effect being removed: the one of this kind held by this actor.
-        short entry = -1;
-        for (int i = 0; i < table.Count && entry == -1; i++)
-        {
-            if (table.Kind(i) == kind && table.Owner(i) == actor)
-            {
-                entry = (short)i;
-            }
-        }
-
-        if (entry == -1)
+        int entry = table.FindKind(actor, (byte)kind);
+        if (entry == table.Count)
         {
             return;
         }
