@@ -296,7 +296,7 @@ public sealed class AnimationStepping
             {
                 // A combat creature that is not hasted anchors at its bitmap's bottom centre.
                 var (kind, record) = world.Objects.Entry(visible.Owner(Table.VisibleIndex(actor)));
-                if (kind == ObjectKind.Combatant && !world.ConditionsOf(visible.Owner(Table.VisibleIndex(actor))).Has(EffectKind.Hasted) && Table.BitmapSlot(actor) != -1)
+                if (kind == ObjectKind.Combatant && !world.ConditionsOf(cachedSlot).Has(EffectKind.Hasted) && Table.BitmapSlot(actor) != -1)
                 {
                     var (bmpWidth, bmpHeight) = Table.BitmapSize(actor);
                     Table.SetAnchor(actor, (sbyte)(bmpWidth / 2), bmpHeight);
