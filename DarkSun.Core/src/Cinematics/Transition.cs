@@ -95,18 +95,12 @@ public sealed class Transition
             _video.CopySurface(subsource, subdestination);
         }
 
-        if (subdestination != -1)
-        {
-            _video.ReleaseSurface(subdestination);
-        }
-        if (subsource != -1)
-        {
-            _video.ReleaseSurface(subsource);
-        }
+        ReleaseCreated(subdestination, subsource);
     }
 
 
-    private void ReleaseCreated(params int[] handles)
+    /// <summary>Releases, in the order given, each handle that is not -1.</summary>
+    private void ReleaseCreated(params ReadOnlySpan<int> handles)
     {
         foreach (int handle in handles)
         {
@@ -116,7 +110,6 @@ public sealed class Transition
             }
         }
     }
-
 
     public void CopyTwoRectangles(int source, int destination,
         ScreenRect first, ScreenRect second)
