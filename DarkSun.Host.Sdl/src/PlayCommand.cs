@@ -353,7 +353,7 @@ internal static class PlayCommand
                     $"{ScreensSummary(window)}");
                 break;
             // A click goes to the character screens when they are open, then
-            // to the automap, and otherwise walks the party.
+            // to the automap, and otherwise walks the party; a right click goes to the scene.
             case StepKind.RightClick or StepKind.Click
                     when window.Screens is { Active: true } screens:
                 screens.Click(step.A, step.B, step.Kind == StepKind.RightClick);
@@ -364,6 +364,10 @@ internal static class PlayCommand
                 map.Click(step.A, step.B);
                 Console.WriteLine($"click at ({step.A}, {step.B}): " +
                     $"{map.Status}; {Summary(session)}");
+                break;
+            case StepKind.RightClick:
+                window.SceneRightClickAt(step.A, step.B);
+                Console.WriteLine($"rclick at ({step.A}, {step.B}): {window.Status}; {Summary(session)}");
                 break;
             case StepKind.Click:
                 var result = WalkResult.Ignored;

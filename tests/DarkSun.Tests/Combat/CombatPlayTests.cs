@@ -28,13 +28,16 @@ public class CombatPlayTests(ITestOutputHelper log)
     private static int[] HitPoints(string output, int actor) =>
         [.. Regex.Matches(output, $@"actor {actor}: .* hit points (-?\d+)").Select(m => int.Parse(m.Groups[1].Value))];
 
-    [Fact]
-    public void AnAttackMissesOrHitsForItsDamage()
+    [Theory]
+    // The world screen's right button, or a right click on the scene, puts the input in attack mode.
+    [InlineData("--right")]
+    [InlineData("--rclick", "100", "60")]
+    public void AnAttackMissesOrHitsForItsDamage(params string[] attackMode)
     {
         using var game = new TestGame();
         game.AddFoe();
 
-        var (code, output) = Play(game, [.. PlaceFoe, .. Strike, .. StrikeAgain]);
+        var (code, output) = Play(game, [.. PlaceFoe, .. attackMode, .. Strike[1..], .. StrikeAgain]);
 
         Assert.Equal(0, code);
         Assert.Contains("click at (180, 108): Attacked; combat 1", output);
