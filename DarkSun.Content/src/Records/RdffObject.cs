@@ -8,6 +8,10 @@ public sealed record RdffObject(
     IReadOnlyList<ItemRecord> Items,
     IReadOnlyList<RdffRecord> Layout)
 {
+    /// <summary>The payload that marks a typed record's slot: an empty payload of its own, so a record
+    /// that was already empty in the chunk is not taken for a slot.</summary>
+    private static readonly byte[] Slot = new byte[0];
+
     /// <summary>Extract the known payload blocks while keeping their exact chain metadata.</summary>
     public static RdffObject Read(int id, ReadOnlySpan<byte> chunk)
     {
@@ -22,18 +26,18 @@ public sealed record RdffObject(
             if (record.Action != RdffRecord.EndAction && record.Type == RdffRecord.CombatantType && combatant is null && record.Payload.Length == 58)
             {
                 combatant = CombatantRecord.Read(record.Payload);
-                // The emptied payload marks a slot for ToChunk to refill.
-                layout.Add(record with { Payload = [] });
+                // The slot payload marks the record for ToChunk to refill.
+                layout.Add(record with { Payload = Slot });
             }
             else if (record.Action != RdffRecord.EndAction && record.Type == RdffRecord.CharacterType && character is null && record.Payload.Length == 71)
             {
                 character = CharacterRecord.Read(record.Payload);
-                layout.Add(record with { Payload = [] });
+                layout.Add(record with { Payload = Slot });
             }
             else if (record.Action != RdffRecord.EndAction && record.Type == RdffRecord.ItemType && record.Payload.Length == ItemRecord.Size)
             {
                 items.Add(ItemRecord.Read(record.Payload));
-                layout.Add(record with { Payload = Array.Empty<byte>() });
+                layout.Add(record with { Payload = Slot });
             }
             else layout.Add(record);
         }
@@ -43,16 +47,16 @@ public sealed record RdffObject(
     /// <summary>Serialize the supplied typed data into its existing chain layout.</summary>
     public byte[] ToChunk()
     {
-        // Items fill empty item slots in list order, one per slot.
+        // Items fill item slots in list order, one per slot.
         var items = Items.GetEnumerator();
         var pc = Combatant;
         var pcc = Character;
         var records = new List<RdffRecord>(Layout.Count);
         foreach (var record in Layout)
         {
-            // End records and records that still hold bytes pass through untouched.
-            if (record.Action == RdffRecord.EndAction || record.Payload.Length != 0) { records.Add(record); continue; }
-            // Clearing pc means only the first empty combatant slot gets the record.
+            // End records and records that are not slots pass through untouched.
+            if (record.Action == RdffRecord.EndAction || record.Payload != Slot) { records.Add(record); continue; }
+            // Clearing pc means only the first combatant slot gets the record.
             if (record.Type == RdffRecord.CombatantType && pc is not null) { records.Add(record with { Payload = pc.ToBytes() }); pc = null; }
             else if (record.Type == RdffRecord.CharacterType && pcc is not null) { records.Add(record with { Payload = pcc.ToBytes() }); pcc = null; }
             else if (record.Type == RdffRecord.ItemType && items.MoveNext()) records.Add(record with { Payload = items.Current.ToBytes() });
