@@ -64,13 +64,13 @@ namespace DarkSun.Core.Frontend
                     : IdleCallback(message);
             }
 
-            // Keyboard messages are never routed here; they always get -1.
+            // Event 4 is never routed; it always gets -1. Key messages (event 6) are routed below.
             if (message.Event is GuiEvent.Four)
             {
                 return -1;
             }
 
-            // With no window open, every non-idle, non-keyboard message goes to the global handler
+            // With no window open, every other message goes to the global handler
             // with word 0 set to 3, or returns 0 when there is none.
             if (_windows.Windows.Count is 0)
             {

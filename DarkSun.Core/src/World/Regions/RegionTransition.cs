@@ -99,7 +99,7 @@ namespace DarkSun.Core.World.Regions
         /// </summary>
         public TransferArchive Archive { get; }
 
-        /// <summary>For nfall_memory: the queued script loop. (handle, subcode, random).</summary>
+        /// <summary>For nfall_memory: the queued script loop, as (chunk, entry, type): the region's MAS chunk from entry 0.</summary>
         public Action<int, int, int>? Script { get; set; }
 
         /// <summary>This session's log.</summary>
