@@ -46,8 +46,8 @@ public sealed class PartyRoster
         for (var member = start; member < Size && found == ObjectStore.NoObject; member++)
             if (ExternalId(store, member) < 0)
                 found = member;
-        // Past the last member row, a joined guest is the next slot.
-        if (start == Size && GuestJoined && store.Entry(GuestHandle).Kind != ObjectKind.None)
+        // When no later member row qualifies, a joined guest is the next slot.
+        if (found == ObjectStore.NoObject && start <= Size && GuestJoined && store.Entry(GuestHandle).Kind != ObjectKind.None)
             found = GuestHandle;
         return found;
     }
