@@ -1174,7 +1174,7 @@ public sealed class GameWorld : IScriptWorld
         var next = characters.AsSpan(characterAt + layout.Offset(ObjectKind.Character, NextExperienceField));
         // The amount is a 16-bit word split across classes by integer division. For example, 1000
         // with three classes adds 333, and 65535 arrives as -1.
-        int total = BinaryPrimitives.ReadInt32LittleEndian(experience) + (short)amount / ClassCount((ushort)actor);
+        int total = BinaryPrimitives.ReadInt32LittleEndian(experience) + (short)amount / ClassCount(character);
         // Capping at 2,000,000,000 keeps the next addition of at most 32767 within int.
         total = Math.Min(total, ExperienceCeiling);
         // The next-experience field is raised to the new total but never lowered.

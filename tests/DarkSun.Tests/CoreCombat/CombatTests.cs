@@ -87,6 +87,22 @@ public class CombatTests
     }
 
     [Fact]
+    public void ExperienceIsSplitAmongTheClassesOfTheMembersOwnCharacter()
+    {
+        var world = World();
+        world.Registers.Mode = 2;
+        var records = world.CombatRecords;
+        // The member's combatant row 0 names character 2, which has two classes; character 0 has one.
+        CombatRecords.SetWord(records.Combatant(0), CombatRecords.CharacterIndex, 2);
+        records.Character(2)[CombatRecords.ClassIds] = 1;
+        records.Character(2)[CombatRecords.ClassIds + 1] = 2;
+
+        world.AwardExperience(Member, 90);
+
+        Assert.Equal(45, BinaryPrimitives.ReadInt32LittleEndian(records.Character(2)));
+    }
+
+    [Fact]
     public void AnUnarmedAttackHitsForItsDiceOrMisses()
     {
         // One blow of 1d4+2: a roll that always hits, then one that needs a natural 20.
