@@ -164,7 +164,7 @@ public sealed class RosterWindow(GameWorld world, CharacterRoster roster, IRoste
                     }
                 }
                 roster.Top = Page;
-                roster.Selected = (short)(position - roster.Top - 1);
+                roster.Selected = (short)(position + 1 - roster.Top);
                 ShowRows();
                 roster.SelectFirstOutsideParty();
                 screen.Refresh(1);
@@ -201,7 +201,7 @@ public sealed class RosterWindow(GameWorld world, CharacterRoster roster, IRoste
                     Page = 0;
                 }
                 roster.Top = Page;
-                roster.Selected = (short)(position - roster.Top + 1);
+                roster.Selected = (short)(position - 1 - roster.Top);
                 ShowRows();
                 roster.SelectFirstOutsideParty();
                 screen.Refresh(1);
