@@ -231,4 +231,36 @@ public class GameShellTests
         Assert.True(over);
         Assert.Equal(2, titles);
     }
+    [Fact]
+    public void ANewGamesPartyEntersAnUnvisitedRegionAsItWas()
+    {
+        using var game = Game();
+        game.AddRegion();
+        game.AddMasterScript(TestGame.OtherRegion);
+        var titles = 0;
+        string before = "", after = "";
+        var standing = -1;
+
+        var code = Run(game, (title, window) =>
+        {
+            if (titles++ > 0)
+            {
+                Press(title, TitleScreen.ExitButton);
+                return;
+            }
+            Assert.True(CreateMember(title, window));
+            Press(title, TitleScreen.StartButton);
+            window.Ticks(8);
+            before = Party(window);
+            Assert.True(window.Session.Enter(TestGame.OtherRegion, 20, 10));
+            (after, standing) = (Party(window), window.Session.World.Resolver.Visible.Count);
+            window.RequestEnd();
+        });
+
+        Assert.Equal(0, code);
+        // The member alone stands in the new region, and the three empty slots stay empty: the
+        // opening's party is not built again.
+        Assert.Equal(1, standing);
+        Assert.Equal(before[before.IndexOf(';')..], after[after.IndexOf(';')..]);
+    }
 }

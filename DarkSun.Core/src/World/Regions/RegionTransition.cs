@@ -535,6 +535,8 @@ namespace DarkSun.Core.World.Regions
             LoadWalls(world.Region);
             // A forced open clears the map marks without a fresh party setup.
             Setup(world.Region, fresh, fresh || forceFresh);
+            // The opening is over: a region entered later takes its party from the transfer.
+            NewParty = null;
             CreateActors();
             LoadVisibleBitmaps();
             // The one draw of the scene, LoadUpRegion.c__15045.
