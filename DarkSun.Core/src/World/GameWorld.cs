@@ -205,7 +205,7 @@ public sealed class GameWorld : IScriptWorld
                 break;
             }
 
-            (int Count, bool Full) step = Transfer(contents, found, receiver, template, count);
+            (int Count, bool Full) step = Transfer(contents, found, receiver, template, count - moved);
             // The running total wraps to 16 bits like the count.
             moved = (short)(moved + step.Count);
             full = step.Full;
@@ -232,10 +232,10 @@ public sealed class GameWorld : IScriptWorld
         // loop.
         if (!CanHold(receiver)) throw new ScriptFatalException($"Give to object {receiver}, which holds no items (the original loops forever).");
         // A stack larger than the count stays with the holder, less the count,
-        // and the receiver gets freshly made items.
+        // and the receiver gets freshly made items of the stack's own id.
         if (charges > count && charges > 1)
         {
-            int made = CreateItems(receiver, Math.Abs(item), count, -2);
+            int made = CreateItems(receiver, Math.Abs((short)Objects.RecordValue(ObjectKind.Item, entry, 72)), count, -2);
             Objects.SetRecordValue(ObjectKind.Item, entry, 82, (short)(charges - count));
             return (made, false);
         }

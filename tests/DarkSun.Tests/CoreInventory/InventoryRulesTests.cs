@@ -7,7 +7,7 @@ namespace DarkSun.Tests.CoreInventory;
 /// <summary>The rules the inventory and party screens rest on, through the world's own inventory, trade and item use.</summary>
 public class InventoryRulesTests
 {
-    private const int Member = 0, ItemHandle = 320, PackLink = 79, NextItem = 1, Slot = 85;
+    private const int Member = 0, ItemHandle = 320, PackLink = 79, NextItem = 1, Slot = 85, ItemId = 72, Charges = 82;
 
     /// <summary>One member (handle 0, combatant 0) whose pack link holds item 0 (handle 320) at <paramref name="position"/>.</summary>
     private static GameWorld World(byte position)
@@ -16,11 +16,14 @@ public class InventoryRulesTests
         Array.Fill(offsets, (short)ObjectLayout.Unavailable);
         byte[] types = new byte[ObjectLayout.FieldCount];
         short[] edges = new short[ObjectLayout.Kinds * ObjectLayout.EdgeWords];
-        // Items: the next-item link at 4 and the slot byte at 17; combatants: the pack link at 10.
+        // Items: the id at 0, the charges at 2, the next-item link at 4 and the slot byte at 17;
+        // combatants: the pack link at 10.
+        offsets[ItemId] = 0;
+        offsets[Charges] = 2;
         offsets[NextItem] = 4;
         offsets[Slot] = 17;
         offsets[ObjectLayout.FieldCount + PackLink] = 10;
-        (types[NextItem], types[Slot], types[PackLink]) = (22, 16, 21);
+        (types[NextItem], types[Slot], types[PackLink], types[ItemId], types[Charges]) = (22, 16, 21, 19, 19);
         edges[0] = NextItem;
         edges[ObjectLayout.EdgeWords] = PackLink;
         var layout = new ObjectLayout(offsets, types, [21, 58, 16, 71, 16], edges);
@@ -84,5 +87,44 @@ public class InventoryRulesTests
 
         Assert.Equal(1, world.Rest.Cache.Counter(1, Member, Level));
         Assert.Equal(Power + 1, world.QuickSpells.History(Member, 0));
+    }
+
+    /// <summary>Makes no item: it notes the template asked for and refuses.</summary>
+    private sealed class RefusingFactory : IItemFactory
+    {
+        public List<int> Asked { get; } = [];
+        public int Instantiate(int handle, int template)
+        {
+            Asked.Add(template);
+            return 1;
+        }
+    }
+
+    /// <summary>The member's pack holds stacks of item 7 (3, then 4 at handle 321); the
+    /// receiver is combatant 1 (handle 5) with an empty pack.</summary>
+    [Fact]
+    public void AGiftTakesNoMoreThanItsCountAndMakesItemsOfTheStackItCuts()
+    {
+        const int Receiver = 5, Id = 7;
+        GameWorld world = World(position: 14);
+        var factory = new RefusingFactory();
+        world.ItemFactory = factory;
+        world.Objects.SetEntry(Receiver, ObjectKind.Combatant, 1);
+        world.Objects.SetEntry(ItemHandle + 1, ObjectKind.Item, 1);
+        BinaryPrimitives.WriteInt16LittleEndian(world.CombatRecords.Combatant(1)[10..], 9999);
+        foreach (var (record, charges, next) in new[] { (0, 3, ItemHandle + 1), (1, 4, 9999) })
+        {
+            Span<byte> item = world.CombatRecords.Item(record);
+            BinaryPrimitives.WriteInt16LittleEndian(item, Id);
+            BinaryPrimitives.WriteInt16LittleEndian(item[2..], (short)charges);
+            BinaryPrimitives.WriteInt16LittleEndian(item[4..], (short)next);
+        }
+        world.Resolver.FreeLists.Rebuild();
+
+        // Five of any item: one stack moves whole, and the other is cut for what is still owed,
+        // with items of its own id.
+        Assert.Equal(5, world.Give(5, 32767, Receiver, Member));
+        Assert.NotEmpty(factory.Asked);
+        Assert.All(factory.Asked, template => Assert.Equal(Id, template));
     }
 }
