@@ -515,8 +515,10 @@ internal static class PlayCommand
     {
         // The region number must be a plain integer, or parsing throws.
         var region = int.Parse(step.Name, CultureInfo.InvariantCulture);
-        session.Guard("tport", () => session.World.TeleportParty(region, step.A, step.B));
-        Console.WriteLine($"party teleported to region {region}, tile ({step.A}, {step.B}); {Summary(session)}");
+        // A teleport that fails leaves the party in its region, and the line says so.
+        var moved = session.Guard("tport", () => session.World.TeleportParty(region, step.A, step.B))
+            && session.World.Region == region;
+        Console.WriteLine($"party {(moved ? "teleported" : "not teleported")} to region {region}, tile ({step.A}, {step.B}); {Summary(session)}");
     }
 
     /// <summary>

@@ -69,6 +69,7 @@ public class WorldPlayTests(ITestOutputHelper log)
 
         Assert.Equal(0, code);
         Assert.Contains("Region 9: the game folder has no RGN9.GFF", output);
+        Assert.Contains("party not teleported to region 9", output);
         Assert.Contains($"region {TestGame.Region}", output);
         Assert.Contains($"party 0: pixel ({TestGame.PartyX}, {TestGame.PartyY})", output);
     }
