@@ -205,7 +205,7 @@ public sealed class GameWorld : IScriptWorld
                 break;
             }
 
-            (int Count, bool Full) step = Transfer(contents, found, receiver, template, count - moved);
+            (int Count, bool Full) step = Transfer(contents, found, receiver, count - moved);
             // The running total wraps to 16 bits like the count.
             moved = (short)(moved + step.Count);
             full = step.Full;
@@ -218,7 +218,7 @@ public sealed class GameWorld : IScriptWorld
     /// Moves the found stack of the contents to the receiver, returning how many
     /// items went and whether the receiver refused them.
     /// </summary>
-    private (int Count, bool Full) Transfer(ContentList list, int found, int receiver, int item, int count)
+    private (int Count, bool Full) Transfer(ContentList list, int found, int receiver, int count)
     {
         int entry = list[found].Index;
         short charges = (short)Objects.RecordValue(ObjectKind.Item, entry, 82);
